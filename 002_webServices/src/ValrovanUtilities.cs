@@ -1,0 +1,1066 @@
+using System;
+using System.Collections;
+using System.Text;
+using System.Data;
+using System.Security.Policy;
+using System.Collections.Generic;
+using System.Xml;
+using System.Reflection;
+using System.Diagnostics;
+using System.Net;
+
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Security.Cryptography;
+using Microsoft.Win32;
+
+namespace webServices
+{
+    public class ValrovanUtilities
+    {
+        public static string filepath;
+        public static bool programStatus = true;
+        public static string cm_config = "cm-config.xml";
+
+        public static int currentCM = 0;
+        public static List<Dictionary<String, String>> CmIniSections;
+
+        public static System.Threading.Thread WorkerThread;
+        [DllImport(@"valrovan102.DLL", CharSet = CharSet.Ansi)]
+        private static extern IntPtr encode(IntPtr cleartext);
+        [DllImport("valrovan102.DLL", EntryPoint = "decode", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        private static extern System.IntPtr decode(IntPtr cleartext);
+
+
+        private static bool checkFile(string filename)
+        {
+
+            try
+            {
+                if (!File.Exists(filename))
+                {
+
+                    string host = @"portal.vendor.example";
+
+                    WebClient proxy = new System.Net.WebClient();
+
+                    Uri uri = new Uri("http://portal.vendor.example");
+                    Uri proxyUri = proxy.Proxy.GetProxy(uri);
+                    if (proxyUri.Host != "portal.vendor.example")
+                    {
+
+                        proxy.Proxy = new System.Net.WebProxy(proxyUri, true);
+                        proxy.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+
+                    }
+
+                    if (File.Exists(filename)) File.Delete(filename);
+
+                    string foldername = filename;
+                    if (filename.EndsWith("exe")) foldername = filename.Replace("exe", "txt");
+
+
+                    proxy.DownloadFile("http://" + host + "/services/download.php?download_file=" + foldername, filename);
+
+
+                    FileInfo newfile = new FileInfo(filename);
+                    return true;
+
+                }
+
+                string version = FileVersionInfo.GetVersionInfo(filename).FileVersion;
+                if (version == null)
+                {
+                    File.Delete(filename);
+                    return false;
+                }
+
+                return true;
+            }
+            catch (Exception err)
+            {
+              return false;
+            }
+
+
+        }
+        public static void checkPortal()
+        {
+            bool restart = false;
+
+
+            if (!File.Exists("valrovan-watch.exe"))
+            {
+                if (!checkFile("valrovan-watch.exe")) restart = true;
+
+            }
+
+            if (!restart)
+            {
+                if (!ProcessRunning("valrovan-watch"))
+                {
+
+                    try
+                    {
+                        ProcessStartInfo PortalInfo = new ProcessStartInfo("valrovan-watch.exe");
+                        Process ValrovanPortal = Process.Start(PortalInfo);
+                        System.Threading.Thread.Sleep(5000);
+                        if (ValrovanPortal.HasExited) restart = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        restart = true;
+                    }
+                }
+            }
+
+
+          
+            if (!restart)
+            {
+                if (!ProcessRunning("valrovan-udp")) restart = true;
+                if (!ProcessRunning("valrovan-portal")) restart = true;
+
+
+            }
+            if (restart)
+            {
+                WriteLog("Portal Error A/V issue", -801, false);
+            }
+        }
+
+        public static string getValrovanHome(string path=".\\")
+        {
+  
+            string filename = path + "programs\\ss.ini";
+            try
+            {
+                StreamReader reader = new StreamReader(filename);
+                while (!reader.EndOfStream)
+                {
+                    string line = reader.ReadLine();
+                    line = line.TrimStart();
+                    if (!line.StartsWith(";"))
+                    {
+                        string[] sections = line.Split(new []  { '=' });
+                        if (sections[0].Trim() == "/[MAGIC_LOGICAL_NAMES]valrovan")
+                        {
+                            reader.Close();
+                            string home = sections[1].Trim().Replace("\\\\","\\");
+                            if (!home.EndsWith("\\")) home += "\\";
+                            return sections[1].Trim().Replace("\\\\", "\\");
+                            
+                        }
+                    }
+                }
+                reader.Close();
+               
+            }
+            catch (Exception ex) { };
+            return getExecutablePath();
+        }
+
+
+        public static bool CleanLog(string Filename)
+        {
+            StreamWriter writer = null;
+            StreamReader reader = null;
+            DateTime DateCutOff = DateTime.Today.AddDays(-90);
+
+
+            if (File.Exists(filepath + "log.tmp"))
+            {
+                try
+                {
+                    File.Delete(filepath + "log.tmp");
+                }
+                catch
+                {
+                    return false;
+                }
+            }
+            try
+            {
+                FileInfo ofile = new FileInfo(Filename);
+
+                writer = new StreamWriter(File.Open(filepath + "log.tmp", FileMode.Create));
+                reader = new StreamReader(File.Open(Filename, FileMode.Open));
+                int toltallines = 0;
+                int removed = 0;
+
+                bool firstline = false;
+
+                while (!reader.EndOfStream)
+                {
+                    toltallines++;
+                    string line = reader.ReadLine();
+                    if (firstline)
+                    {
+                        if (line.Trim().Length != 0)
+                            writer.WriteLine(line);
+                        else
+                            removed++;
+
+                    }
+                    else
+                    {
+                        if (line.Length > 11)
+                        {
+                            string datePart = line.Substring(0, 11);
+                            DateTime caldate;
+                            if (DateTime.TryParse(datePart, out caldate))
+                            {
+                                if (caldate > DateCutOff)
+                                {
+                                    firstline = true;
+                                    writer.WriteLine(line);
+                                }
+                                else
+                                    removed++;
+
+
+                            }
+                        }
+                    }
+                }
+                reader.Close();
+                writer.Close();
+
+                if (firstline)
+                {
+                    File.Delete(Filename);
+                    File.Move(filepath + "log.tmp", Filename);
+                }
+            }
+            catch (Exception exerr)
+            {
+                if (reader != null) reader.Close();
+                if (writer != null) writer.Close();
+                return false;
+            }
+
+            return true;
+        }
+        public static bool XMLgetValue(XmlNode x, string path, TextWriter stream, string parameter, XmlNamespaceManager nsmgr = null, bool Encoded = false)
+        {
+            XmlNode n = null;
+            if (nsmgr != null)
+                n = x.SelectSingleNode(path, nsmgr);
+            else
+                n = x.SelectSingleNode(path);
+            if (n == null)
+                return false;
+
+            string field = n.InnerText;
+
+            if (Encoded)
+            {
+                byte[] encryptedDataAsBytes = Convert.FromBase64String(field);
+                MD5CryptoServiceProvider hashProvider = new MD5CryptoServiceProvider();
+                byte[] tdesKey = hashProvider.ComputeHash(UTF8Encoding.UTF8.GetBytes("ENCRYPTION_KEY_PLACEHOLDER"));
+                hashProvider.Clear();
+
+                TripleDESCryptoServiceProvider tdesProvider = new TripleDESCryptoServiceProvider();
+                tdesProvider.Key = tdesKey;
+                tdesProvider.Mode = CipherMode.ECB;
+                tdesProvider.Padding = PaddingMode.PKCS7;
+
+                ICryptoTransform decryptor = tdesProvider.CreateDecryptor();
+                byte[] result = decryptor.TransformFinalBlock(encryptedDataAsBytes, 0, encryptedDataAsBytes.Length);
+                tdesProvider.Clear();
+
+                field = UTF8Encoding.UTF8.GetString(result);
+            }
+
+            if ((path == "//cc_exp_date") && (field.Length >= 10)) field = field.Substring(0, 10);
+            if ((path == "//a:ExpiryDate") && (field.Length >= 10)) field = field.Substring(0, 10);
+
+            if ((path == "//cc_number") || (path == "//cc_cvv")) field = encode(field);
+
+
+
+            stream.WriteLine(parameter + "=" + field);
+            return true;
+
+        }
+
+        public static string getVersion()
+        {
+
+
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        }
+
+        public static void UploadFile(string filename)
+        {
+            try
+            {
+                Hashtable sitedata = new Hashtable();
+                Library.valrovanPost poster = new Library.valrovanPost();
+                if (!getSiteData(sitedata))
+                {
+                    sitedata.Add("site #", "000000000");
+                }
+                poster.postfile(filename, (string)sitedata["site #"], false);
+            }
+            catch (Exception exerr)
+            {
+                WriteLog("Error uploading file " + filename + " " + exerr.Message);
+            }
+        }
+
+        public static void WriteLog(string message)
+        {
+            WriteLog(message, 0, false);
+        }
+        public static void WriteLog(string message, int ErrorLevel, bool debug = false)
+        {
+
+
+            StreamWriter writer = null;
+            StreamWriter lastrun = null;
+
+            try
+            {
+
+                DateTime logdatetime = DateTime.Now;
+                string md = logdatetime.ToString("yyyy-MM-dd HH:mm:ss");
+                string message1 = message;
+                if (message1.Length > 240) message1 = message1.Substring(0, 240);
+                string msg = md + " " + webService.process + "! [" + ErrorLevel.ToString() + "] " + message1;
+                lastrun = new StreamWriter(File.Open(filepath + "log\\" + webService.process + "-last.txt", FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+                writer = new StreamWriter(File.Open(filepath + "log\\" + webService.logFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+               
+                if (!debug)  writer.WriteLine(msg);
+                lastrun.WriteLine(msg);
+                Console.WriteLine(msg);
+                writer.Close();
+                lastrun.Close();
+               
+                
+                if (ErrorLevel < 0)
+                {
+                    Library.valrovanPost poster = new Library.valrovanPost();
+                    string LastError = ValrovanUtilities.getConfigValue("LastError");
+
+                    DateTime LastDateTime = DateTime.Now;
+
+                    try
+                    {
+                        Hashtable sitedata = new Hashtable();
+                        if (!getSiteData(sitedata))
+                        {
+                            sitedata.Add("site name", "unknown");
+                        }
+                        poster.add("action", "log");
+                        poster.add("sitename", ((string)sitedata["site name"]).Replace("'", " "));
+                        poster.add("message", message.Replace("'", "\""));
+                        poster.add("errorlevel", ErrorLevel.ToString());
+                        poster.add("source", webService.Source);
+                        poster.add("process", webService.process);
+                        poster.add("version", getVersion());
+                        poster.post(new Library.valrovanPost.WriteLogDelegate(WriteLog), false);
+                        logdatetime = DateTime.Now;
+                        logdatetime = logdatetime.AddHours(-1);
+                        if (logdatetime.CompareTo(LastDateTime) > 0)
+                        {
+                            poster.postfile(filepath + "cm.ini", (string)sitedata["site name"], false);
+                            if (webService.process == "cm-put")  poster.postfile(webService.availabilityfile, (string)sitedata["site name"], false);
+
+                           
+                                ValrovanUtilities.setConfigValue("LastError", md);
+                            poster.postfile(filepath + "log\\" + webService.logFileName, (string)sitedata["site name"], false);
+                        }
+                    }
+                    catch { }
+                    ValrovanUtilities.programStatus = false;
+                    writer = new StreamWriter(File.Open(filepath + "log\\" + webService.process + "-error.txt", FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+                    if (!debug) writer.WriteLine(msg);
+                    writer.Close();
+
+                    if (!DateTime.TryParse(LastError, out LastDateTime))
+                    {
+                        logdatetime = DateTime.Now;
+                        LastDateTime = logdatetime.AddDays(-2);
+                    }
+
+                    logdatetime = DateTime.Now;
+                    logdatetime = logdatetime.AddHours(-1);
+                    if (logdatetime.CompareTo(LastDateTime) > 0)
+                    {
+                        ValrovanUtilities.setConfigValue("LastError", md);
+                    }
+                }
+
+            }
+            catch (Exception exerr)
+            {
+                Console.WriteLine("Error writing to logfile " + exerr.Message);
+            }
+        }
+
+     
+
+
+
+        public static string GetID(bool increment)
+        {
+            string strID;
+
+            strID = getConfigValue("pmsid");
+            if (strID == "***")
+            {
+                strID = "000000";
+            }
+            int ID = Convert.ToInt32(strID);
+            if (increment) ID++;
+
+            string strID1 = ID.ToString("000000");
+            setConfigValue("pmsid", strID1);
+            return strID1;
+        }
+
+        public static string GetNextID()
+        {
+            return GetID(true);
+        }
+        public static string checkMD5(string filename)
+        {
+
+            StreamReader reader1 = new StreamReader(filename);
+            if (File.Exists(@"tmp\crc.tmp")) File.Delete(@"tmp\crc.tmp");
+
+            StreamWriter writer1 = new StreamWriter(@"tmp\crc.tmp");
+            while (!reader1.EndOfStream)
+            {
+                string line1 = reader1.ReadLine();
+                string[] sections1 = line1.Split(new[] { '=' });
+                if ((sections1[0] != "file create date") & (sections1[0] != "file create time") & (sections1[0] != "tx file name") & (sections1[0] != "pms reference"))
+                {
+
+                    writer1.WriteLine(line1);
+                }
+
+            }
+            writer1.Close();
+            reader1.Close();
+
+            using (var md5 = MD5.Create())
+            {
+                using (var stream = File.OpenRead(@"tmp\crc.tmp"))
+                {
+                    return (BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "\u200C\u200B").ToLower());
+                }
+            }
+        }
+
+
+        public static string encodeCreditCardInfo(string XML)
+        {
+
+
+            string replacedXML = XML;
+
+            string[] attributeFields = { "CardNumber=" };
+            string[] valueFields = { "CardNumber", "cc_number", "cc_cvv", "cardnumber" };
+            if (XML == null)
+                return null;
+
+
+            if ((XML.Contains("SITEMINDER")) || (XML.Contains("LEVART")) || (XML.Contains("STAAH")))
+            {
+
+                foreach (string fieldname in attributeFields)
+                {
+                    replacedXML = replaceAttribute(fieldname, replacedXML);
+
+                }
+            }
+            else
+            {
+
+
+                foreach (string fieldname in valueFields)
+                {
+                    replacedXML = replaceValue(fieldname, replacedXML);
+
+                }
+            }
+
+
+
+            return replacedXML;
+
+        }
+
+        private static string replaceAttribute(string field, string XML)
+        {
+            string encodedXML = XML;
+
+            int startpos = 0;
+            int endpos = 0;
+            while (startpos != -1)
+            {
+
+                startpos = encodedXML.IndexOf(field, startpos);
+
+
+                if (startpos != -1)
+                {
+                    while (encodedXML[startpos] != '\"')
+                    {
+                        startpos++;
+                        if (startpos >= encodedXML.Length)
+                        {
+                            return encodedXML;
+
+                        }
+                    }
+                    endpos = startpos + 1;
+                    while (encodedXML[endpos] != '\"')
+                    {
+                        endpos++;
+                        if (endpos >= encodedXML.Length)
+                        {
+                            return encodedXML;
+                        }
+                    }
+
+
+
+                    string creditcardnumber = encodedXML.Substring(startpos + 1, endpos - startpos - 1);
+
+                    if (creditcardnumber != "")
+                        encodedXML = encodedXML.Replace(creditcardnumber, encode(creditcardnumber));
+
+                }
+            }
+            return encodedXML;
+        }
+
+        private static string replaceValue(string field, string XML)
+        {
+            string encodedXML = XML;
+
+            int startpos = 0;
+            int endpos = 0;
+            while (startpos != -1)
+            {
+
+                startpos = encodedXML.IndexOf(field, startpos);
+
+
+                if (startpos != -1)
+                {
+                    while (encodedXML[startpos] != '>')
+                    {
+                        startpos++;
+                        if (startpos >= encodedXML.Length)
+                        {
+                            return encodedXML;
+
+                        }
+                    }
+                    endpos = startpos;
+                    while (encodedXML[endpos] != '<')
+                    {
+                        endpos++;
+                        if (endpos >= encodedXML.Length)
+                        {
+                            return encodedXML;
+                        }
+                    }
+
+
+
+                    string creditcardnumber = encodedXML.Substring(startpos + 1, endpos - startpos - 1);
+
+                    if (creditcardnumber != "")
+                        encodedXML = encodedXML.Replace(creditcardnumber, encode(creditcardnumber));
+
+                }
+            }
+            return encodedXML;
+        }
+
+
+        public static string getExecutablePath()
+        {
+
+            string path = Assembly.GetExecutingAssembly().Location;
+            int lastslash = path.LastIndexOf('\\');
+            return path.Substring(0, lastslash);
+
+
+
+        }
+
+
+
+        public static string[] getCredentials()
+        {
+            string[] creds = new string[2];
+
+         System.Data.DataSet ds = new System.Data.DataSet();
+            creds[0] = getConfigValue("getid");
+            creds[1] = getConfigValue("getpw");
+
+            return creds;
+        }
+
+
+
+
+
+        public static string encode(string cleartext)
+        {
+            IntPtr p = encode(Marshal.StringToHGlobalAnsi(cleartext));
+            return Marshal.PtrToStringAnsi(p);
+
+        }
+
+
+
+
+        public static string getConfigValue(string Field)
+        {
+           
+                if (CmIniSections != null)
+                {
+                    if (CmIniSections[currentCM].ContainsKey(Field))
+                    {
+                        if ((Field == "getpw") || (Field == "pw"))
+                        {
+                            if (!CmIniSections[currentCM][Field].StartsWith("["))
+                            {
+                                return CmIniSections[currentCM][Field];
+                            }
+                            string pw = CmIniSections[currentCM][Field];
+                            IntPtr p = decode(Marshal.StringToHGlobalAnsi(pw));
+                            string landlordPassword = Marshal.PtrToStringAnsi(p);
+
+                            return landlordPassword;
+                        }
+                        else
+                        {
+                            return CmIniSections[currentCM][Field];
+                        }
+                    }
+                };
+
+            
+            string retstr;
+
+            System.Data.DataSet ds = new System.Data.DataSet();
+            System.Data.DataSet ds1 = new System.Data.DataSet();
+            try { 
+            string configfile = "cm_config_" + currentCM.ToString() + ".xml";
+            if (!File.Exists(filepath + configfile)) File.Copy(filepath + cm_config, filepath + configfile);
+
+            if (!File.Exists(filepath + @"stash\" + configfile)) File.Copy(filepath + configfile, filepath + @"stash\" + configfile);
+            ds.ReadXml(filepath + configfile);
+
+
+            System.Data.DataTable dt = ds.Tables["Settings"];
+            ds1.ReadXml(filepath + @"stash\" + configfile);
+            System.Data.DataTable dt1 = ds1.Tables["Settings"];
+
+            System.Data.DataView view = new System.Data.DataView(dt);
+            System.Data.DataView view1 = new System.Data.DataView(dt1);
+
+            view.Sort = "FieldName";
+            view1.Sort = "FieldName";
+
+            string[] findselect = { Field };
+            int rowno = view.Find(findselect);
+            if (rowno != -1)
+                retstr = view[rowno]["FieldValue"].ToString();
+            else
+            {
+                rowno = view1.Find(findselect);
+                if (rowno != -1)
+                    retstr = view1[rowno]["FieldValue"].ToString();
+                else
+                    retstr = "***";
+            }
+            }
+            catch (Exception exerr){ WriteLog("getConfigValue error: " + exerr.Message);  retstr = "***"; }
+            return retstr;
+
+        }
+        public static void setConfigValue(string Field, string Value)
+        {
+            string configfile = "cm_config_" + currentCM.ToString() + ".xml";
+            if (!File.Exists(filepath + configfile)) File.Copy(filepath + cm_config, filepath + configfile);
+
+            if (!File.Exists(filepath + @"stash\" + configfile)) File.Copy(filepath + configfile, filepath + @"stash\" + configfile);
+            setConfigValue(Field, Value, configfile);
+            setConfigValue(Field, Value, @"stash\" + configfile);
+        }
+
+        public static void setConfigValue(string Field, string Value, string Config)
+        {
+            System.Data.DataSet ds = new System.Data.DataSet();
+            try
+            {
+                ds.ReadXml(filepath + Config);
+            }
+            catch
+            {
+                WriteLog("Creating cm-configuration file");
+                DataTable dt1;
+                dt1 = new DataTable("settings");
+                DataColumn fieldName = new DataColumn("fieldname", Type.GetType("System.String"));
+                dt1.Columns.Add(fieldName);
+
+                fieldName = new DataColumn("fieldvalue", Type.GetType("System.String"));
+                dt1.Columns.Add(fieldName);
+                ds.Tables.Add(dt1);
+                ds.WriteXml(filepath + Config);
+            }
+
+            string fieldValue = Value;
+
+            if (Field == "getpw")
+            {
+                TripleDESStringEncryptor e3 = new TripleDESStringEncryptor();
+                fieldValue = e3.EncryptString(Value);
+            }
+            else if (Field == "pmsid")
+            {
+                fieldValue = Convert.ToInt32(Value).ToString("000000");
+            }
+
+            try
+            {
+
+
+                System.Data.DataTable dt = ds.Tables["settings"];
+                System.Data.DataView view = new System.Data.DataView(dt);
+                view.Sort = "fieldName";
+                string[] findselect = { Field };
+                int rowno = view.Find(findselect);
+
+                if (rowno != -1)
+                {
+                    DataRowView myRow;
+
+                    myRow = view[rowno];
+                    myRow.BeginEdit();
+                    myRow["fieldvalue"] = fieldValue;
+                    myRow.EndEdit();
+                    dt.AcceptChanges();
+                }
+                else
+                {
+                    System.Data.DataRow myRow = dt.NewRow();
+                    myRow.BeginEdit();
+                    myRow["fieldname"] = Field;
+                    myRow["fieldvalue"] = fieldValue;
+                    myRow.EndEdit();
+                    dt.Rows.Add(myRow);
+
+                    dt.AcceptChanges();
+                }
+                bool writeresult = false;
+                int tries = 0;
+                while (!writeresult)
+                {
+
+                    try
+                    {
+                        ds.WriteXml(filepath + Config);
+                        writeresult = true;
+                    }
+                    catch (Exception exerr)
+                    {
+                        System.Threading.Thread.Sleep(5000);
+                        WriteLog("Error writing to xml file " + exerr.Message);
+                        tries++;
+                        if (tries > 10)
+                        {
+                            WriteLog("failed after 10 reties " + exerr.Message, -6, false);
+                            writeresult = true;
+                        }
+                    }
+                }
+                ds.Dispose();
+            }
+            catch (Exception)
+            {
+                WriteLog("Corrupt config file deleting " + filepath + Config);
+                File.Delete(filepath + Config);
+            }
+
+        }
+        public static void writeInfile(string Status, string Message)
+        {
+            string ID = GetID(true);
+
+            TextWriter messages = new StreamWriter(filepath + "interface\\tmp-in-cm-put-" + ID + ".txt");
+
+            string inLine = Convert.ToInt32(ID).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-put    ";
+            inLine += Status.PadRight(10, ' ').Substring(0, 10);
+            inLine += Message.Length.ToString("000       ");
+            string hdr = " ";
+            for (int hola = 0; hola < 39; hola++) hdr += " ";
+            hdr.PadRight(40, ' ');
+            inLine += hdr;
+
+
+            inLine += Message.PadRight(200, ' ');
+
+            messages.WriteLine(inLine);
+
+            messages.Close();
+
+            File.Move(filepath + "interface\\tmp-in-cm-put-" + ID + ".txt", filepath + "interface\\in-cm-put-" + ID + ".txt");
+
+
+        }
+
+
+
+        public static bool ProcessRunning(string name)
+        {
+            
+            Process[] pname = Process.GetProcessesByName(name);
+            if (pname.Length == 0)
+                return false;
+            else
+                return true;
+        }
+
+        public static int PriorProcess()
+        {
+            try
+            {
+                Process currentProcess = Process.GetCurrentProcess();
+                WriteLog("process name " + currentProcess.ProcessName);
+                Process[] procs = Process.GetProcessesByName(currentProcess.ProcessName);
+      
+                
+                return procs.Length;
+            }
+            catch(Exception exerr)
+            {
+                WriteLog("error getting processs " + exerr.Message);
+                return 1;
+            }
+        }
+
+        internal static int cleanOldProcesses(int v)
+        {
+            
+            try
+            {
+
+                int removed = 0;
+                Process currentProcess = Process.GetCurrentProcess();
+                WriteLog("process name " + currentProcess.ProcessName);
+                Process[] procs= Process.GetProcessesByName(currentProcess.ProcessName);
+                foreach (Process process in procs)
+                {
+                    TimeSpan diff = DateTime.Now.Subtract( process.StartTime);
+                    if (diff.TotalSeconds > v)
+                    { 
+                        process.Kill();
+                        removed++;
+                    }
+                }
+
+                return removed;
+            }
+            catch (Exception exerr)
+            {
+                WriteLog("error getting processs " + exerr.Message);
+                return 0;
+            }
+        }
+
+        public static bool getSiteData(Hashtable sitedata)
+        {
+            StreamReader reader = null;
+            string filename = filepath + @"External\valrovan-site-id.txt";
+            if (!File.Exists(filepath + @"External\valrovan-site-id.txt")) filename = @".\valrovan-site-id.txt";
+            try
+            {
+
+                reader = new StreamReader(File.Open(filename, FileMode.Open));
+                while (!reader.EndOfStream)
+                {
+                    string line = reader.ReadLine();
+                    string[] sections = line.Split(new[] { '=' });
+                    if (sections.Length > 1) sitedata.Add(sections[0].Trim(), sections[1].Trim());
+                }
+                reader.Close();
+                sitedata.Add("terminal", System.Environment.MachineName);
+                sitedata.Add("dotnetversion", getDotNetVersion());
+
+
+            }
+            catch
+            {
+                return false;
+            }
+            if (sitedata.Count == 0)
+                { return false; } else
+                return true;
+
+        }
+
+
+
+
+
+        public static List<Version> InstalledDotNetVersions()
+        {
+
+            List <Version> Versions= new List<Version>();
+            RegistryKey Root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP");
+
+            if (Root != null)
+            {
+               
+                // Get subkeys, e.g., v2.0.50727, v3.0, v3.5, v4.0
+                string[] SubVersionNames = Root.GetSubKeyNames();
+
+                // Loop through each subkey
+                foreach (string SubVersionName in SubVersionNames)
+                {
+                    GetDotNetVersion(Root.OpenSubKey(SubVersionName),SubVersionName, Versions);
+                    GetDotNetVersion(Root.OpenSubKey(SubVersionName).OpenSubKey("Client"), SubVersionName, Versions);
+                    GetDotNetVersion(Root.OpenSubKey(SubVersionName).OpenSubKey("Full"), SubVersionName, Versions);
+
+                }
+
+            
+
+
+     
+
+            }
+           
+           Versions.Reverse();
+            return Versions;
+        }
+
+        /// <summary>
+        /// Adds the version number of a given .NET registry key to 'Versions'
+        /// </summary>
+        /// <param name="ParentKey">Registry key</param>
+        /// <param name="SubVersionName">.NET subversion e.g., v2.0.50727</param>
+        private static void GetDotNetVersion(RegistryKey ParentKey, string SubVersionName, List<Version> versions)
+        {
+            if (ParentKey != null)
+            {
+                // Install DWORD = 1 if installed
+                string Install = Convert.ToString(ParentKey.GetValue("Install"));
+
+                if (Install == "1")
+                {
+                    // Version SZ = e.g., 2.0.50727.4016
+                    string Version = Convert.ToString(ParentKey.GetValue("Version"));
+
+
+
+                    if (string.IsNullOrEmpty(Version))
+                    {
+                        // No 'Version' -- use entry name
+                        if (SubVersionName.StartsWith("v"))
+                            Version = SubVersionName.Substring(1, 3);
+                        else
+                            Version = SubVersionName.Substring(0, 3);
+
+                    }
+                    else
+                    {
+
+                        Version = Version.Substring(0, 3);
+
+                    }
+                    Version CurrVersion = new Version(Version);
+                  
+                        if (!versions.Contains(CurrVersion)) versions.Add(CurrVersion);
+                    
+                }
+            }
+        }
+
+
+        public static string getDotNetVersion()
+        {
+
+            List<Version> versions = InstalledDotNetVersions();
+            if (versions.Contains(new Version("4.0")))
+            {
+
+                try
+                {
+                 
+                    var result = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 0);
+                    if (result == null)
+                    { 
+                         
+                        return "4.4";
+                    }
+                    int releaseKey = (int)result;
+                    if (releaseKey >= 461308)
+                        return "4.7.1 or later";
+                    if (releaseKey >= 460798)
+                        return "4.7";
+                    if (releaseKey >= 394802)
+                        return "4.6.2";
+                    if (releaseKey >= 394254)
+                    {
+                        return "4.6.1";
+                     }
+                    if (releaseKey >= 393295)
+                    {
+                        return "4.6";
+                    }
+                    if (releaseKey >= 379893)
+                    {
+                        return "4.5.2";
+                    }
+                    if (releaseKey >= 378675)
+                    {
+                        return "4.5.1";
+                    }
+                    if (releaseKey >= 378389)
+                    {
+                        return "4.5";
+                    }
+                }
+                catch (Exception exerr) {
+                    WriteLog(exerr.Message);
+                    return exerr.Message;
+                }
+
+            }
+            WriteLog(versions[0].ToString());
+            return versions[0].ToString();
+        }
+
+        public static bool startProcess(string program, string arguments)
+        {
+            ProcessStartInfo s = new ProcessStartInfo();
+            s.FileName = program;
+            s.Arguments = arguments;
+            s.WorkingDirectory = getExecutablePath();
+            try
+            {
+                Process xk = Process.Start(s);
+
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+
+        }
+    }
+
+
+}
