@@ -23,7 +23,7 @@ namespace webServices
         public static string cm_config = "cm-config.xml";
 
         public static int currentCM = 0;
-        public static List<Dictionary<String, String>> CmIniSections;
+        public static List<Dictionary<String, String>> cmIni;
 
         public static System.Threading.Thread WorkerThread;
         [DllImport(@"valrovan102.DLL", CharSet = CharSet.Ansi)]
@@ -588,7 +588,7 @@ namespace webServices
         {
 
             string path = Assembly.GetExecutingAssembly().Location;
-            int lastslash = path.LastIndexOf('\\');
+            int lastslash = path.LastIndexOfAny(new[] { '\\', '/' });
             return path.Substring(0, lastslash);
 
 
@@ -625,17 +625,17 @@ namespace webServices
         public static string getConfigValue(string Field)
         {
            
-                if (CmIniSections != null)
+                if (cmIni != null)
                 {
-                    if (CmIniSections[currentCM].ContainsKey(Field))
+                    if (cmIni[currentCM].ContainsKey(Field))
                     {
                         if ((Field == "getpw") || (Field == "pw"))
                         {
-                            if (!CmIniSections[currentCM][Field].StartsWith("["))
+                            if (!cmIni[currentCM][Field].StartsWith("["))
                             {
-                                return CmIniSections[currentCM][Field];
+                                return cmIni[currentCM][Field];
                             }
-                            string pw = CmIniSections[currentCM][Field];
+                            string pw = cmIni[currentCM][Field];
                             IntPtr p = decode(Marshal.StringToHGlobalAnsi(pw));
                             string landlordPassword = Marshal.PtrToStringAnsi(p);
 
@@ -643,7 +643,7 @@ namespace webServices
                         }
                         else
                         {
-                            return CmIniSections[currentCM][Field];
+                            return cmIni[currentCM][Field];
                         }
                     }
                 };
@@ -1046,7 +1046,9 @@ namespace webServices
         {
             ProcessStartInfo s = new ProcessStartInfo();
             s.FileName = program;
-            s.Arguments = arguments;
+            // Mono splits the arguments as a Unix shell does, where a backslash escapes the next
+            // character; doubled, a path's backslashes reach the program as they were written.
+            s.Arguments = arguments.Replace("\\", "\\\\");
             s.WorkingDirectory = getExecutablePath();
             try
             {

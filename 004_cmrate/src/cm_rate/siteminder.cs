@@ -9,7 +9,7 @@ using System.Collections;
 
 namespace cm_rate
 {
-    class Siteminder
+    partial class Siteminder
     {
         public Siteminder()
         {

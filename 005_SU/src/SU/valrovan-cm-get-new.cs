@@ -220,7 +220,7 @@ namespace SU
     /// Download class selected when the cm value is SU; process constructs it with the empty
     /// constructor and calls downloadBookings directly.
     /// </summary>
-    public class SU
+    public partial class SU
     {
         public SU()
         {}
@@ -269,7 +269,7 @@ namespace SU
                 retval = reader.ReadToEnd();
                 // Errors stays null unless the reply carries an Errors object, and reservations
                 // stays null unless it carries that array.
-                Resp ret = JsonConvert.DeserializeObject<Resp>(retval);
+                global::Resp ret = JsonConvert.DeserializeObject<global::Resp>(retval);
 
                 // Any non-null Status, whatever its text, is taken as failure; only a reply
                 // without Status goes on to the reservation list.

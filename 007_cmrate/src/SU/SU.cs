@@ -15,7 +15,7 @@ using System.Text;
 
  namespace SU
 {
-    public class SU
+    public partial class SU
     {
         /// <summary>
         /// Builds one room entry per item of rooms.days, each with a single date object covering

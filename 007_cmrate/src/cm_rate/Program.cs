@@ -374,7 +374,8 @@ namespace cm_rate
                 // is logged with code -21.
                 if (destination.ToUpper() == "SITEMINDER")
                 {
-
+                    Siteminder push = new Siteminder();
+                    push.send(availabilityfile);
                 }
                 else
                     if (destination.ToUpper() == "UPDATE247")

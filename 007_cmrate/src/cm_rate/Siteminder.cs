@@ -11,7 +11,7 @@ using System.Collections.Generic;
 
 namespace cm_rate
 {
-    class Siteminder
+    partial class Siteminder
     {
         internal static int Send(Rooms rooms, string room, Dictionary<string, string> d)
         {

@@ -42,3 +42,14 @@ public class response
     }
 }
 }
+
+namespace cm_rate
+{
+[System.SerializableAttribute()]
+[System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+public class responseDescription
+{
+    [XmlElementAttribute(Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
+    public string error;
+}
+}
