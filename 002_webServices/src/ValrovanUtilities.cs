@@ -343,7 +343,9 @@ namespace webServices
                     Library.valrovanPost poster = new Library.valrovanPost();
                     string LastError = ValrovanUtilities.getConfigValue("LastError");
 
-                    DateTime LastDateTime = DateTime.Now;
+                    // The files go up at most once an hour, counted from the LastError setting.
+                    DateTime LastDateTime;
+                    if (!DateTime.TryParse(LastError, out LastDateTime)) LastDateTime = DateTime.Now.AddDays(-2);
 
                     try
                     {

@@ -52,6 +52,8 @@ namespace Library
                 else if (strXML.Contains("UpdateRatePackages")) url = "https://api.resonline.com.au/direct/2.0/services/InventoryService.svc";
                 else if (strXML.Contains("GetHotelRooms")) url = "https://api.resonline.com.au/direct/2.0/services/ContentService.svc";
                 else if (strXML.Contains("GetStaticData")) url = "https://api.resonline.com.au/direct/2.0/services/ContentService.svc";
+                // The fixed base gives way to the cm's getep when it is set.
+                if (CM_G.getConfigValue("getep") != "") url = url.Replace("https://api.resonline.com.au/direct/2.0/", CM_G.getConfigValue("getep"));
             }
 
             Random generator = new Random();

@@ -51,6 +51,15 @@ namespace valrovan24
         string content;
  
         /// <summary>
+        /// The API's base address: the cm's getep when set, else the channel's own.
+        /// </summary>
+        static string ApiBase()
+        {
+            string ep = CM_G.getConfigValue("getep");
+            return ep == "" ? "https://beds24.com/api/v2/" : ep;
+        }
+
+        /// <summary>
         /// Returns 0 on success or
         ///     3 API Error
         ///     4 Error writing file
@@ -62,7 +71,7 @@ namespace valrovan24
             // that is not a flat JSON object of strings or one with no refreshToken.
             try
             {
-                var client = new RestClient("https://beds24.com/api/v2/authentication/setup");
+                var client = new RestClient(ApiBase() + "authentication/setup");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "application/json");
@@ -205,7 +214,7 @@ namespace valrovan24
         //otherwise get a new token and make sure we easily
         //identify the time of expiry of the token
 
-            var client = new RestClient("https://beds24.com/api/v2/authentication/token");
+            var client = new RestClient(ApiBase() + "authentication/token");
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "application/json");
@@ -277,7 +286,7 @@ namespace valrovan24
                 lastDate = DateTime.Now.AddDays(-4).ToString("yyyy-MM-dd HH:mm:ss");
             }
             // The status parameter repeats once for each booking state to be included.
-            string tmp = "https://beds24.com/api/v2/bookings?&includeInfoItems=true&includeStripeCharges=true&status=confirmed&status=request&status=new&status=cancelled&status=black&modifiedFrom=" + lastDate;
+            string tmp = ApiBase() + "bookings?&includeInfoItems=true&includeStripeCharges=true&status=confirmed&status=request&status=new&status=cancelled&status=black&modifiedFrom=" + lastDate;
 
             var client = new RestClient(tmp);
             client.Timeout = -1;
@@ -314,7 +323,7 @@ namespace valrovan24
 
             string authToken = AuthToken("get");
 
-            var client = new RestClient("https://beds24.com/api/v2/inventory/calendar");
+            var client = new RestClient(ApiBase() + "inventory/calendar");
             client.Timeout = -1;
             var request = new RestRequest(Method.POST);
             request.AddHeader("token", authToken);
