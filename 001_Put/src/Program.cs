@@ -416,9 +416,11 @@ namespace Put
                             }
                             else
                             {
-                                // An unknown destination sends nothing. g.programStatus is left
-                                // true, so the queued file is still deleted below.
+                                // An unknown destination sends nothing. The negative log level
+                                // clears g.programStatus; it is set back so the queued file is
+                                // still deleted below.
                                 g.WriteLog("cm-put: bad cm :" + destination, -1001, false);
+                                g.programStatus = true;
                             }
                         }
                     }

@@ -1,9 +1,171 @@
-// SKELETON - to be written
+/*
+ * Sends an availability export to SiteMinder as one OTA_HotelAvailNotifRQ inside the WS-Security
+ * SOAP envelope that cm_rate.Siteminder uses: one AvailStatusMessage per room type and day range,
+ * with consecutive days of equal count merged into one range. put sends a file at once (the put
+ * program does not queue for SiteMinder); send is the same for a queued file. The outcome goes to
+ * Program.putstatus and Program.writeInfile, as Levart.send reports it.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using webServices;
+
 namespace Put
 {
     class Siteminder
     {
-        public int put(string availabilityfile, string cm) { return 0; }
-        public int send(string availabilityfile) { return 0; }
+        /// <summary>
+        /// cm is the 1-based section of cm.ini in use. The get program starts the put program with
+        /// no file to flush the queue; there is then nothing to send.
+        /// </summary>
+        public int put(string availabilityfile, string cm)
+        {
+            if (availabilityfile == "") return 0;
+            g.WriteLog("SITEMINDER cm " + cm + " sending " + availabilityfile);
+            return send(availabilityfile);
+        }
+
+        /// <summary>
+        /// 1 when the file cannot be read or the reply holds a faultstring or Error, else 0.
+        /// </summary>
+        public int send(string availabilityfile)
+        {
+            StreamReader fIn;
+            Program.putstatus = "Success - sent to SiteMinder";
+            try
+            {
+                fIn = new StreamReader(availabilityfile);
+            }
+            catch
+            {
+                g.WriteLog("PUT::Error opening file " + availabilityfile, -19, false);
+                Program.writeInfile("error", "Error opening file " + availabilityfile, "000");
+                return 1;
+            }
+
+            webService.Source = "SITEMINDER";
+            string[] cred = g.getCredentials();
+            List<roomTypes> rooms = new List<roomTypes>();
+            roomTypes room = null;
+            availability now = null;
+
+            while (!fIn.EndOfStream)
+            {
+                string[] p = fIn.ReadLine().Split(',');
+                for (int i = 0; i <= p.GetUpperBound(0); i++)
+                {
+                    string[] q = p[i].Split('=');
+                    if (q.GetUpperBound(0) > 0)
+                        q[1] = q[1].Trim(new char[] { '\"', ' ' });
+                    switch (q[0])
+                    {
+                        case "RoomTypeID":
+                            room = new roomTypes();
+                            room.InvCode = q[1];
+                            rooms.Add(room);
+                            break;
+
+                        case "FromDate":
+                        case "Date":
+                            now = new availability();
+                            room.avail.Add(now);
+                            if (!DateTime.TryParse(q[1], out now.StartDate))
+                            {
+                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
+                                Program.writeInfile("error", "PUT::Bad input Date:: " + q[1], "000");
+                                return 1;
+                            }
+                            if (q[0] == "Date") now.FinishDate = now.StartDate;
+                            break;
+
+                        case "ToDate":
+                            if (!DateTime.TryParse(q[1], out now.FinishDate))
+                            {
+                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
+                                Program.writeInfile("error", "PUT::Bad input Date:: " + q[1], "000");
+                                return 1;
+                            }
+                            break;
+
+                        case "Count":
+                            now.Count = Convert.ToInt32(q[1]);
+                            // A range that follows the previous one with the same count extends it.
+                            int last = room.avail.Count - 1;
+                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
+                            {
+                                room.avail[last - 1].FinishDate = now.FinishDate;
+                                room.avail.RemoveAt(last);
+                                now = room.avail[last - 1];
+                            }
+                            break;
+                    }
+                }
+            }
+            fIn.Close();
+
+            string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>"
+                    + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">"
+                    + " <soap:Header>"
+                    + " <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\">"
+                    + " <wsse:UsernameToken>"
+                    + " <wsse:Username>" + cred[0] + "</wsse:Username> "
+                    + " <wsse:Password Type=\"http://dcs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + cred[1] + "</wsse:Password>"
+                    + " </wsse:UsernameToken>"
+                    + " </wsse:Security>"
+                    + " </soap:Header>"
+                    + " <soap:Body> ";
+            xml += "<OTA_HotelAvailNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" Version=\"1.0\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\">"
+                + "<POS><Source><RequestorID Type=\"22\" ID=\"VALROVAN\" /></Source></POS>"
+                + "<AvailStatusMessages HotelCode=\"" + g.getConfigValue("hotel") + "\">";
+            foreach (roomTypes r in rooms)
+                foreach (availability a in r.avail)
+                    xml += "<AvailStatusMessage BookingLimit=\"" + a.Count.ToString() + "\">"
+                        + "<StatusApplicationControl Start=\"" + a.StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + a.FinishDate.ToString("yyyy-MM-dd") + "\" InvTypeCode=\"" + r.InvCode + "\" />"
+                        + "</AvailStatusMessage>";
+            xml += "</AvailStatusMessages></OTA_HotelAvailNotifRQ></soap:Body></soap:Envelope>";
+
+            XmlDocument doc = webService.request(xml, cred[0], cred[1], g.getConfigValue("putep"), "put");
+
+            // A faultstring, or an Error (the channel's, or the Errors document of no reply).
+            string err = null;
+            XmlNodeList errors = doc.GetElementsByTagName("faultstring");
+            if (errors.Count != 0) err = errors[0].InnerText;
+            errors = doc.GetElementsByTagName("Error");
+            if (err == null && errors.Count != 0)
+                err = errors[0].Attributes["ShortText"] != null ? errors[0].Attributes["ShortText"].Value : errors[0].InnerText;
+            if (err != null)
+            {
+                g.WriteLog("PUT::Server returned error: " + err, -23, false);
+                Program.writeInfile("error", "Server returned error: " + err, "000");
+                Program.putstatus = "Error - " + err;
+                return 1;
+            }
+
+            errors = doc.GetElementsByTagName("Warning");
+            if (errors.Count != 0)
+            {
+                for (int i = 0; i < errors.Count; i++) g.WriteLog("PUT::Server returned warnings: " + errors[i].InnerText, -21, false);
+                Program.writeInfile("error", "warnings returned -" + errors[0].InnerText, "000");
+                return 0;
+            }
+
+            g.WriteLog("Availability successfully updated");
+            Program.writeInfile("report", "availability data send successfully", "000");
+            return 0;
+        }
+
+        private class roomTypes
+        {
+            public string InvCode;
+            public List<availability> avail = new List<availability>();
+        }
+
+        private class availability
+        {
+            public DateTime StartDate;
+            public DateTime FinishDate;
+            public int Count;
+        }
     }
 }

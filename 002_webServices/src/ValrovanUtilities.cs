@@ -771,7 +771,10 @@ namespace webServices
 
                     try
                     {
-                        ds.WriteXml(filepath + Config);
+                        // Written aside and renamed over the old file, so the companion program
+                        // reading it at the same moment never finds it half written.
+                        ds.WriteXml(filepath + Config + ".tmp");
+                        File.Replace(filepath + Config + ".tmp", filepath + Config, null);
                         writeresult = true;
                     }
                     catch (Exception exerr)

@@ -1,9 +1,265 @@
-// SKELETON - to be written
+/*
+ * RESONLINE channel, through the SOAP operations that Library.WebServiceNew routes for it. send
+ * pushes an availability export as UpdateRatePackages, one RatePackage per room with its day
+ * ranges; downloadBookings asks GetBookings and writes one booking file per Booking and the
+ * in-cm-get record. The credentials travel in the SOAP header.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using webServices;
+
 namespace ResOnLine
 {
     public class ResOnline
     {
-        public int send(string availabilityfile) { return 0; }
-        public void downloadBookings() { }
+        public const string nameSpace = "http://cm.schema.com/direct/2.0/";
+
+        /// <summary>
+        /// 1 on a bad file or when the channel refused the update (WebServiceNew has logged why,
+        /// so the queued file stays), else 0.
+        /// </summary>
+        public int send(string availabilityfile)
+        {
+            StreamReader fIn;
+            try
+            {
+                fIn = new StreamReader(availabilityfile);
+            }
+            catch
+            {
+                g.WriteLog("Error opening file " + availabilityfile);
+                g.writeInfile("error", "Error opening file " + availabilityfile);
+                return 1;
+            }
+
+            List<roomTypes> rooms = new List<roomTypes>();
+            roomTypes room = null;
+            availability now = null;
+
+            while (!fIn.EndOfStream)
+            {
+                string[] p = fIn.ReadLine().Split(',');
+                for (int i = 0; i <= p.GetUpperBound(0); i++)
+                {
+                    string[] q = p[i].Split('=');
+                    if (q.GetUpperBound(0) > 0)
+                        q[1] = q[1].Trim(new char[] { '\"', ' ' });
+                    switch (q[0])
+                    {
+                        case "RoomTypeID":
+                            room = new roomTypes();
+                            room.InvCode = q[1];
+                            rooms.Add(room);
+                            break;
+
+                        case "FromDate":
+                        case "Date":
+                            now = new availability();
+                            room.avail.Add(now);
+                            if (!DateTime.TryParse(q[1], out now.StartDate))
+                            {
+                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
+                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                return 1;
+                            }
+                            if (q[0] == "Date") now.FinishDate = now.StartDate;
+                            break;
+
+                        case "ToDate":
+                            if (!DateTime.TryParse(q[1], out now.FinishDate))
+                            {
+                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
+                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                return 1;
+                            }
+                            break;
+
+                        case "Count":
+                            now.Count = Convert.ToInt32(q[1]);
+                            // A range that follows the previous one with the same count extends it.
+                            int last = room.avail.Count - 1;
+                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
+                            {
+                                room.avail[last - 1].FinishDate = now.FinishDate;
+                                room.avail.RemoveAt(last);
+                                now = room.avail[last - 1];
+                            }
+                            break;
+                    }
+                }
+            }
+            fIn.Close();
+
+            string body = "<UpdateRatePackages xmlns=\"" + nameSpace + "\"><HotelId>" + g.getConfigValue("hotel") + "</HotelId><RatePackages>";
+            foreach (roomTypes r in rooms)
+            {
+                body += "<RatePackage RoomId=\"" + r.InvCode + "\">";
+                foreach (availability a in r.avail)
+                    body += "<DateRange From=\"" + a.StartDate.ToString("yyyy-MM-dd") + "\" To=\"" + a.FinishDate.ToString("yyyy-MM-dd") + "\" Available=\"" + a.Count.ToString() + "\" />";
+                body += "</RatePackage>";
+            }
+            body += "</RatePackages></UpdateRatePackages>";
+
+            string[] cred = g.getCredentials();
+            XmlDocument doc = Library.WebServiceNew.Request(envelope(cred, body), cred[0], cred[1], g.getConfigValue("putep"), "put", "RESONLINE");
+            if (doc == null)
+            {
+                g.writeInfile("error", "RESONLINE refused the availability update, see the log");
+                return 1;
+            }
+            g.WriteLog("Availability successfully updated");
+            g.writeInfile("report", "availability data send successfully");
+            return 0;
+        }
+
+        /// <summary>
+        /// Asks GetBookings for the hotel's new bookings; the channel serves each one once.
+        /// </summary>
+        public void downloadBookings()
+        {
+            string[] cred = g.getCredentials();
+            string body = "<GetBookings xmlns=\"" + nameSpace + "\"><HotelId>" + g.getConfigValue("hotel") + "</HotelId></GetBookings>";
+            XmlDocument doc = Library.WebServiceNew.Request(envelope(cred, body), cred[0], cred[1], g.getConfigValue("getep"), "get", "RESONLINE");
+            if (doc == null)
+            {
+                g.WriteLog("cm-get::RESONLINE Error retrieving bookings", -17, false);
+                return;
+            }
+
+            XmlNamespaceManager xnm = new XmlNamespaceManager(doc.NameTable);
+            xnm.AddNamespace("a", nameSpace);
+            bool rx_reservations = false;
+            foreach (XmlNode x in doc.SelectNodes("//a:Bookings/a:Booking", xnm))
+                if (outputReservation(x, xnm)) rx_reservations = true;
+
+            if (!rx_reservations)
+            {
+                g.WriteLog("cm-get::RESONLINE no new bookings");
+                return;
+            }
+            string ID = g.GetID(false);
+            TextWriter tw2 = new StreamWriter(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");
+            tw2.Write((Convert.ToInt32(ID)).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-get    file rx   ");
+            for (int i = 0; i < 250; i++) tw2.Write(" ");
+            tw2.WriteLine();
+            tw2.Close();
+            File.Move(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt", g.filepath + "interface\\in-cm-get-" + ID + ".txt");
+        }
+
+        private bool outputReservation(XmlNode x, XmlNamespaceManager xnm)
+        {
+            string id = value(x, "@BookingId", xnm);
+            if (id == "")
+            {
+                g.WriteLog("cm-get::RESONLINE Error extracting ID", -31, false);
+                return false;
+            }
+            string status = value(x, "@Status", xnm);
+            string ID = g.GetNextID();
+            string fileName = webService.folder + "\\booking-" + ID + ".txt";
+            TextWriter tw;
+            try
+            {
+                tw = new StreamWriter(fileName);
+            }
+            catch
+            {
+                g.WriteLog("cm-get::RESONLINE Error opening booking file", -32, false);
+                return false;
+            }
+
+            tw.WriteLine("channel manager=RESONLINE");
+            tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
+            tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
+            tw.WriteLine("id=" + id);
+            tw.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            tw.WriteLine("tx file name=" + Library.WebServiceNew.XmlFile);
+            tw.WriteLine("reference=" + id);
+            tw.WriteLine("pms reference=valrovan" + ID);
+            if (status == "Cancelled")
+            {
+                tw.WriteLine("action=cancel");
+                g.WriteLog("Cancelled booking " + ID + " ID = " + id);
+            }
+            else if (status == "Modified")
+            {
+                tw.WriteLine("action=modify");
+                g.WriteLog("Modified booking " + ID + " ID = " + id);
+            }
+            else
+            {
+                tw.WriteLine("action=new");
+                g.WriteLog("New booking " + ID + " ID = " + id);
+            }
+            tw.WriteLine("booking source=" + value(x, "@Channel", xnm));
+            tw.WriteLine("first name=" + value(x, "a:Guest/@FirstName", xnm));
+            tw.WriteLine("surname=" + value(x, "a:Guest/@LastName", xnm));
+            tw.WriteLine("total=" + value(x, "a:Total", xnm));
+            tw.WriteLine("address 1=" + value(x, "a:Guest/@Address", xnm));
+            tw.WriteLine("suburb=" + value(x, "a:Guest/@Suburb", xnm));
+            tw.WriteLine("state=" + value(x, "a:Guest/@State", xnm));
+            tw.WriteLine("postcode=" + value(x, "a:Guest/@PostCode", xnm));
+            tw.WriteLine("home phone #=" + value(x, "a:Guest/@Phone", xnm));
+            tw.WriteLine("email=" + value(x, "a:Guest/@Email", xnm));
+
+            foreach (XmlNode room in x.SelectNodes("a:Room", xnm))
+            {
+                tw.WriteLine("[room type]");
+                tw.WriteLine("arrive=" + value(room, "@CheckIn", xnm));
+                tw.WriteLine("depart=" + value(room, "@CheckOut", xnm));
+                tw.WriteLine("room type=" + value(room, "@RoomId", xnm));
+                tw.WriteLine("room count=" + value(room, "@Quantity", xnm));
+                tw.WriteLine("adults=" + value(room, "@Adults", xnm));
+                tw.WriteLine("children=" + value(room, "@Children", xnm));
+                tw.WriteLine("rate code=" + value(room, "@RatePackageId", xnm));
+                foreach (XmlNode rate in room.SelectNodes("a:Rate", xnm))
+                    tw.WriteLine("rate amount " + value(rate, "@Date", xnm) + "=" + value(rate, "@Amount", xnm));
+            }
+
+            webService.writeNotes(tw, value(x, "a:Comments", xnm));
+            g.XMLgetValue(x, "a:Payment/@CardType", tw, "payment method", xnm);
+            g.XMLgetValue(x, "a:Payment/a:CardNumber", tw, "card #", xnm);
+            g.XMLgetValue(x, "a:Payment/@ExpiryDate", tw, "card expiry date", xnm);
+            g.XMLgetValue(x, "a:Payment/@CardHolder", tw, "cardholder name", xnm);
+
+            tw.WriteLine("[end]");
+            tw.WriteLine();
+            tw.WriteLine();
+            tw.WriteLine();
+            tw.WriteLine(g.encodeCreditCardInfo(x.OuterXml));
+            tw.Close();
+            g.UploadFile(fileName);
+            return true;
+        }
+
+        private static string value(XmlNode x, string path, XmlNamespaceManager xnm)
+        {
+            XmlNode n = x.SelectSingleNode(path, xnm);
+            return n == null ? "" : n.InnerText;
+        }
+
+        private static string envelope(string[] cred, string body)
+        {
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
+                "<soap:Header><Credential xmlns=\"" + nameSpace + "\"><Username>" + System.Security.SecurityElement.Escape(cred[0]) + "</Username>" +
+                "<Password>" + System.Security.SecurityElement.Escape(cred[1]) + "</Password></Credential></soap:Header>" +
+                "<soap:Body>" + body + "</soap:Body></soap:Envelope>";
+        }
+
+        private class roomTypes
+        {
+            public string InvCode;
+            public List<availability> avail = new List<availability>();
+        }
+
+        private class availability
+        {
+            public DateTime StartDate;
+            public DateTime FinishDate;
+            public int Count;
+        }
     }
 }

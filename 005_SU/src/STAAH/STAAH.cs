@@ -1,9 +1,326 @@
-// SKELETON - to be written
+/*
+ * STAAH channel. GetReservations reads the undelivered bookings (THS_ReadRQ, answered by
+ * THS_ResRetrieveRS), writes one booking file each and the in-cm-get record, and confirms them with
+ * THS_NotifReportRQ. STAAHInterface.send pushes an availability export as THS_HotelAvailNotifRQ.
+ * Each message is an OTA message inside the THS_ wrapper that STAAH_rate uses, which carries the
+ * credentials in its Authentication block.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using webServices;
+
 public class STAAH
 {
-    public int GetReservations(bool fromfile, string folder) { return 0; }
+    /// <summary>
+    /// One pass: the channel's reply (or, with fromfile, the first *.xml in folder) becomes booking
+    /// files. Returns 1 while the channel says more bookings remain and this pass confirmed some,
+    /// so Get asks again; 0 when done, in file mode, or on an error.
+    /// </summary>
+    public int GetReservations(bool fromfile, string folder)
+    {
+        webService.Source = "STAAH";
+        string[] cred = g.getCredentials();
+        XmlDocument doc;
+        string txFile;
+
+        if (fromfile)
+        {
+            string[] files = Directory.GetFiles(folder, "*.xml");
+            if (files.Length == 0)
+            {
+                g.WriteLog("cm-get::STAAH no reply file in " + folder, -40, false);
+                return 0;
+            }
+            doc = new XmlDocument();
+            doc.Load(files[0]);
+            txFile = files[0];
+        }
+        else
+        {
+            string read = "<OTA_ReadRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\" Version=\"1.000\">" +
+                "<ReadRequests><HotelReadRequest HotelCode=\"" + g.getConfigValue("hotel") + "\">" +
+                "<SelectionCriteria SelectionType=\"Undelivered\" /></HotelReadRequest></ReadRequests></OTA_ReadRQ>";
+            doc = webService.request(wrap("THS_ReadRQ", cred, read), cred[0], cred[1], g.getConfigValue("getep"), "get");
+            txFile = webService.xmlFile;
+        }
+
+        string err = errorText(doc);
+        if (err != null)
+        {
+            g.WriteLog("cm-get::STAAH returned error: " + err, -41, false);
+            return 0;
+        }
+
+        List<string[]> written = new List<string[]>();
+        foreach (XmlNode x in doc.SelectNodes("//Reservations/Reservation"))
+        {
+            string[] ids = outputReservation(x, txFile);
+            if (ids != null) written.Add(ids);
+        }
+        if (written.Count == 0)
+        {
+            g.WriteLog("cm-get::STAAH no new bookings");
+            return 0;
+        }
+
+        string ID = g.GetID(false);
+        TextWriter tw2 = new StreamWriter(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");
+        tw2.Write((Convert.ToInt32(ID)).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-get    file rx   ");
+        for (int i = 0; i < 250; i++) tw2.Write(" ");
+        tw2.WriteLine();
+        tw2.Close();
+        File.Move(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt", g.filepath + "interface\\in-cm-get-" + ID + ".txt");
+
+        if (fromfile) return 0;
+
+        // The channel forgets the bookings confirmed here.
+        string report = "<OTA_NotifReportRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\" Version=\"1.000\">" +
+            "<Success /><NotifDetails><HotelNotifReport><HotelReservations>";
+        foreach (string[] ids in written)
+            report += "<HotelReservation ResStatus=\"" + ids[1] + "\"><UniqueID Type=\"14\" ID=\"" + ids[0] + "\" />" +
+                "<ResGlobalInfo><HotelReservationIDs><HotelReservationID ResID_Type=\"10\" ResID_Value=\"valrovan" + ids[2] + "\" /></HotelReservationIDs></ResGlobalInfo></HotelReservation>";
+        report += "</HotelReservations></HotelNotifReport></NotifDetails></OTA_NotifReportRQ>";
+        XmlDocument ack = webService.request(wrap("THS_NotifReportRQ", cred, report), cred[0], cred[1], g.getConfigValue("getep"), "notif");
+        err = errorText(ack);
+        if (err != null)
+        {
+            g.WriteLog("cm-get::STAAH notif report refused: " + err, -42, false);
+            return 0;
+        }
+        g.WriteLog("cm-get::STAAH notif report sent for " + written.Count.ToString() + " bookings");
+
+        XmlNode more = doc.SelectSingleNode("//Reservations/@MoreIndicator");
+        return (more != null && more.Value == "true") ? 1 : 0;
+    }
+
+    /// <summary>
+    /// One booking file for one Reservation; returns its channel id, status and pms number, or
+    /// null when it could not be written.
+    /// </summary>
+    private string[] outputReservation(XmlNode x, string txFile)
+    {
+        string id = value(x, "@ResID");
+        if (id == "")
+        {
+            g.WriteLog("cm-get::STAAH Error extracting ID", -31, false);
+            return null;
+        }
+        string status = value(x, "@Status");
+        string ID = g.GetNextID();
+        string fileName = webService.folder + "\\booking-" + ID + ".txt";
+        TextWriter tw;
+        try
+        {
+            tw = new StreamWriter(fileName);
+        }
+        catch
+        {
+            g.WriteLog("cm-get::STAAH Error opening booking file", -32, false);
+            return null;
+        }
+
+        tw.WriteLine("channel manager=STAAH");
+        tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
+        tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
+        tw.WriteLine("id=" + id);
+        tw.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+        tw.WriteLine("tx file name=" + txFile);
+        tw.WriteLine("reference=" + id);
+        tw.WriteLine("pms reference=valrovan" + ID);
+        if (status == "Cancel")
+        {
+            tw.WriteLine("action=cancel");
+            g.WriteLog("Cancelled booking " + ID + " ID = " + id);
+        }
+        else if (status == "Modify")
+        {
+            tw.WriteLine("action=modify");
+            g.WriteLog("Modified booking " + ID + " ID = " + id);
+        }
+        else
+        {
+            tw.WriteLine("action=new");
+            g.WriteLog("New booking " + ID + " ID = " + id);
+        }
+        tw.WriteLine("booking source=" + value(x, "@Source"));
+        tw.WriteLine("first name=" + value(x, "Guest/FirstName"));
+        tw.WriteLine("surname=" + value(x, "Guest/LastName"));
+        tw.WriteLine("total=" + value(x, "Total/@Amount"));
+        tw.WriteLine("address 1=" + value(x, "Guest/Address"));
+        tw.WriteLine("suburb=" + value(x, "Guest/City"));
+        tw.WriteLine("state=" + value(x, "Guest/State"));
+        tw.WriteLine("postcode=" + value(x, "Guest/PostCode"));
+        tw.WriteLine("home phone #=" + value(x, "Guest/Phone"));
+        tw.WriteLine("email=" + value(x, "Guest/Email"));
+
+        foreach (XmlNode room in x.SelectNodes("Room"))
+        {
+            tw.WriteLine("[room type]");
+            tw.WriteLine("arrive=" + value(room, "@Arrive"));
+            tw.WriteLine("depart=" + value(room, "@Depart"));
+            tw.WriteLine("room type=" + value(room, "@RoomTypeCode"));
+            tw.WriteLine("room count=" + value(room, "@Quantity"));
+            tw.WriteLine("adults=" + value(room, "@Adults"));
+            tw.WriteLine("children=" + value(room, "@Children"));
+            tw.WriteLine("rate code=" + value(room, "@RatePlanCode"));
+            foreach (XmlNode rate in room.SelectNodes("Rate"))
+                tw.WriteLine("rate amount " + value(rate, "@Date") + "=" + value(rate, "@Amount"));
+        }
+
+        webService.writeNotes(tw, value(x, "Comments"));
+        g.XMLgetValue(x, "PaymentCard/@CardType", tw, "payment method");
+        g.XMLgetValue(x, "PaymentCard/@CardNumber", tw, "card #");
+        g.XMLgetValue(x, "PaymentCard/@ExpireDate", tw, "card expiry date");
+        g.XMLgetValue(x, "PaymentCard/@CardHolderName", tw, "cardholder name");
+
+        tw.WriteLine("[end]");
+        tw.WriteLine();
+        tw.WriteLine();
+        tw.WriteLine();
+        tw.WriteLine(g.encodeCreditCardInfo("STAAH " + x.OuterXml));
+        tw.Close();
+        g.UploadFile(fileName);
+        return new[] { id, status == "" ? "New" : status, ID };
+    }
+
+    private static string value(XmlNode x, string path)
+    {
+        XmlNode n = x.SelectSingleNode(path);
+        return n == null ? "" : n.InnerText;
+    }
+
+    /// <summary>
+    /// The message of the first Error element: the channel's own, or the Errors document that
+    /// webService.request returns when there was no reply. null when there is none.
+    /// </summary>
+    private static string errorText(XmlDocument doc)
+    {
+        XmlNodeList e = doc.GetElementsByTagName("Error");
+        if (e.Count == 0) return null;
+        return e[0].Attributes["ShortText"] != null ? e[0].Attributes["ShortText"].Value : e[0].InnerText;
+    }
+
+    private static string wrap(string root, string[] cred, string message)
+    {
+        return "<" + root + "><Authentication><Username>" + System.Security.SecurityElement.Escape(cred[0]) + "</Username>" +
+            "<Password>" + System.Security.SecurityElement.Escape(cred[1]) + "</Password></Authentication>" + message + "</" + root + ">";
+    }
+
     public class STAAHInterface
     {
-        public int send(string availabilityfile) { return 0; }
+        /// <summary>
+        /// Sends the export as one THS_HotelAvailNotifRQ, one AvailStatusMessage per room and
+        /// range, to putep. 1 on a bad file or an error reply (the queued file then stays), else 0.
+        /// </summary>
+        public int send(string availabilityfile)
+        {
+            StreamReader fIn;
+            try
+            {
+                fIn = new StreamReader(availabilityfile);
+            }
+            catch
+            {
+                g.WriteLog("Error opening file " + availabilityfile);
+                g.writeInfile("error", "Error opening file " + availabilityfile);
+                return 1;
+            }
+
+            webService.Source = "STAAH";
+            string[] cred = g.getCredentials();
+            List<roomTypes> rooms = new List<roomTypes>();
+            roomTypes room = null;
+            availability now = null;
+
+            while (!fIn.EndOfStream)
+            {
+                string[] p = fIn.ReadLine().Split(',');
+                for (int i = 0; i <= p.GetUpperBound(0); i++)
+                {
+                    string[] q = p[i].Split('=');
+                    if (q.GetUpperBound(0) > 0)
+                        q[1] = q[1].Trim(new char[] { '\"', ' ' });
+                    switch (q[0])
+                    {
+                        case "RoomTypeID":
+                            room = new roomTypes();
+                            room.InvCode = q[1];
+                            rooms.Add(room);
+                            break;
+
+                        case "FromDate":
+                        case "Date":
+                            now = new availability();
+                            room.avail.Add(now);
+                            if (!DateTime.TryParse(q[1], out now.StartDate))
+                            {
+                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
+                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                return 1;
+                            }
+                            if (q[0] == "Date") now.FinishDate = now.StartDate;
+                            break;
+
+                        case "ToDate":
+                            if (!DateTime.TryParse(q[1], out now.FinishDate))
+                            {
+                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
+                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                return 1;
+                            }
+                            break;
+
+                        case "Count":
+                            now.Count = Convert.ToInt32(q[1]);
+                            // A range that follows the previous one with the same count extends it.
+                            int last = room.avail.Count - 1;
+                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
+                            {
+                                room.avail[last - 1].FinishDate = now.FinishDate;
+                                room.avail.RemoveAt(last);
+                                now = room.avail[last - 1];
+                            }
+                            break;
+                    }
+                }
+            }
+            fIn.Close();
+
+            string xml = "<OTA_HotelAvailNotifRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\" Target=\"Production\" Version=\"1.000\">" +
+                "<AvailStatusMessages HotelCode=\"" + g.getConfigValue("hotel") + "\">";
+            foreach (roomTypes r in rooms)
+                foreach (availability a in r.avail)
+                    xml += "<AvailStatusMessage BookingLimit=\"" + a.Count.ToString() + "\">" +
+                        "<StatusApplicationControl Start=\"" + a.StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + a.FinishDate.ToString("yyyy-MM-dd") + "\" InvTypeCode=\"" + r.InvCode + "\" />" +
+                        "</AvailStatusMessage>";
+            xml += "</AvailStatusMessages></OTA_HotelAvailNotifRQ>";
+
+            XmlDocument doc = webService.request(wrap("THS_HotelAvailNotifRQ", cred, xml), cred[0], cred[1], g.getConfigValue("putep"), "put");
+            string err = errorText(doc);
+            if (err != null)
+            {
+                g.WriteLog("PUT::Server returned error: " + err, -25, false);
+                g.writeInfile("error", "Server returned error: " + err);
+                return 1;
+            }
+            g.WriteLog("Availability successfully updated");
+            g.writeInfile("report", "availability data send successfully");
+            return 0;
+        }
+
+        private class roomTypes
+        {
+            public string InvCode;
+            public List<availability> avail = new List<availability>();
+        }
+
+        private class availability
+        {
+            public DateTime StartDate;
+            public DateTime FinishDate;
+            public int Count;
+        }
     }
 }
