@@ -157,6 +157,8 @@ namespace Library
                 if (retry == 0)
                 {
                     CM_G.WriteLog("First try error " + ex.Message);
+                    // A response left open holds one of the few connections a host gets.
+                    if (ex.Response != null) ex.Response.Close();
                     return WebServiceNew.Request(strXML, username, password, url, action, Source, 1);
                 }
                 // On the retry, the server's error body, if any, is read and logged with code -21,
@@ -172,6 +174,7 @@ namespace Library
                 System.IO.StreamReader reserrSR = new System.IO.StreamReader(ReserrStream, System.Text.Encoding.GetEncoding("utf-8"));
                 string strReserrXML = "";
                 strReserrXML = reserrSR.ReadToEnd().Replace("&acirc;", "&#226;").Replace("&eacute;", "&#233;").Replace("&atilde;", "&#227;").Replace("&ordm;", "&#186;");
+                resp.Close();
                 CM_G.WriteLog("PUT::Server returned errors: " + strReserrXML, -21, false);
                 return null;
             }
@@ -189,6 +192,7 @@ namespace Library
             // entities are rewritten as numeric references before LoadXml, which would otherwise
             // throw.
             strRESPXML = respSr.ReadToEnd().Replace("&acirc;", "&#226;").Replace("&eacute;", "&#233;").Replace("&atilde;", "&#227;").Replace("&ordm;", "&#186;");
+            resp.Close();
 
             XmlDocument x = new XmlDocument();
 

@@ -274,6 +274,7 @@ namespace Library
                 StreamReader errReader = new StreamReader(errStream, Encoding.GetEncoding("utf-8"));
                 string errText = "";
                 errText = errReader.ReadToEnd();
+                resp.Close();
                 return (int)resp.StatusCode;
             }
             catch (Exception)
@@ -285,6 +286,7 @@ namespace Library
             StreamReader rd = new StreamReader(dataStream, Encoding.GetEncoding("utf-8"));
             string result = "";
             result = rd.ReadToEnd();
+            resp.Close();
             string[] results = result.Split('|');
             int code = 0;
             if (!int.TryParse(results[0], out code))

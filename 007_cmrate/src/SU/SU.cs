@@ -92,6 +92,7 @@ using System.Text;
                 StreamReader sr = new StreamReader(respStream, Encoding.GetEncoding("utf-8"));
                 string html_respond = "";
                 html_respond = sr.ReadToEnd();
+                sr.Close();
 
                 // Newtonsoft fills Resp's public fields by name; only a Status of exactly "Fail"
                 // counts as a failure, and any other status returns 0.
@@ -167,6 +168,7 @@ using System.Text;
                 StreamReader sr = new StreamReader(respStream, Encoding.GetEncoding("utf-8"));
                 string html_respond = "";
                 html_respond = sr.ReadToEnd();
+                sr.Close();
 
 
                 Resp resps = Newtonsoft.Json.JsonConvert.DeserializeObject<Resp>(html_respond);
