@@ -32,7 +32,7 @@ namespace Backend.Tests
         /// Starts a program of bin/ from bin/, with MONO_IOMAP=all, feeds it input and returns what
         /// it printed once it has ended.
         /// </summary>
-        public static string Run(string exe, string input, params string[] args)
+        public static string RunWithInput(string exe, string input, params string[] args)
         {
             ProcessStartInfo si = new ProcessStartInfo("mono", exe + " " + string.Join(" ", args));
             si.WorkingDirectory = Bin;
@@ -57,7 +57,7 @@ namespace Backend.Tests
 
         public static string Run(string exe, params string[] args)
         {
-            return Run(exe, "", args);
+            return RunWithInput(exe, "", args);
         }
 
         /// <summary>
