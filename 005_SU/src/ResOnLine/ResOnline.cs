@@ -34,69 +34,23 @@ namespace ResOnLine
                 return 1;
             }
 
-            List<roomTypes> rooms = new List<roomTypes>();
-            roomTypes room = null;
-            availability now = null;
-
-            while (!fIn.EndOfStream)
+            List<Put.Export.roomTypes> rooms;
+            try
             {
-                string[] p = fIn.ReadLine().Split(',');
-                for (int i = 0; i <= p.GetUpperBound(0); i++)
-                {
-                    string[] q = p[i].Split('=');
-                    if (q.GetUpperBound(0) > 0)
-                        q[1] = q[1].Trim(new char[] { '\"', ' ' });
-                    switch (q[0])
-                    {
-                        case "RoomTypeID":
-                            room = new roomTypes();
-                            room.InvCode = q[1];
-                            rooms.Add(room);
-                            break;
-
-                        case "FromDate":
-                        case "Date":
-                            now = new availability();
-                            room.avail.Add(now);
-                            if (!DateTime.TryParse(q[1], out now.StartDate))
-                            {
-                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
-                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                return 1;
-                            }
-                            if (q[0] == "Date") now.FinishDate = now.StartDate;
-                            break;
-
-                        case "ToDate":
-                            if (!DateTime.TryParse(q[1], out now.FinishDate))
-                            {
-                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
-                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                return 1;
-                            }
-                            break;
-
-                        case "Count":
-                            now.Count = Convert.ToInt32(q[1]);
-                            // A range that follows the previous one with the same count extends it.
-                            int last = room.avail.Count - 1;
-                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
-                            {
-                                room.avail[last - 1].FinishDate = now.FinishDate;
-                                room.avail.RemoveAt(last);
-                                now = room.avail[last - 1];
-                            }
-                            break;
-                    }
-                }
+                rooms = Put.Export.Read(fIn);
             }
-            fIn.Close();
+            catch (FormatException e)
+            {
+                g.WriteLog(e.Message, -25, false);
+                g.writeInfile("error", e.Message);
+                return 1;
+            }
 
             string body = "<UpdateRatePackages xmlns=\"" + nameSpace + "\"><HotelId>" + g.getConfigValue("hotel") + "</HotelId><RatePackages>";
-            foreach (roomTypes r in rooms)
+            foreach (Put.Export.roomTypes r in rooms)
             {
                 body += "<RatePackage RoomId=\"" + r.InvCode + "\">";
-                foreach (availability a in r.avail)
+                foreach (Put.Export.availability a in r.avail)
                     body += "<DateRange From=\"" + a.StartDate.ToString("yyyy-MM-dd") + "\" To=\"" + a.FinishDate.ToString("yyyy-MM-dd") + "\" Available=\"" + a.Count.ToString() + "\" />";
                 body += "</RatePackage>";
             }
@@ -247,19 +201,6 @@ namespace ResOnLine
                 "<soap:Header><Credential xmlns=\"" + nameSpace + "\"><Username>" + System.Security.SecurityElement.Escape(cred[0]) + "</Username>" +
                 "<Password>" + System.Security.SecurityElement.Escape(cred[1]) + "</Password></Credential></soap:Header>" +
                 "<soap:Body>" + body + "</soap:Body></soap:Envelope>";
-        }
-
-        private class roomTypes
-        {
-            public string InvCode;
-            public List<availability> avail = new List<availability>();
-        }
-
-        private class availability
-        {
-            public DateTime StartDate;
-            public DateTime FinishDate;
-            public int Count;
         }
     }
 }

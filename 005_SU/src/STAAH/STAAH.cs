@@ -230,68 +230,22 @@ public class STAAH
 
             webService.Source = "STAAH";
             string[] cred = g.getCredentials();
-            List<roomTypes> rooms = new List<roomTypes>();
-            roomTypes room = null;
-            availability now = null;
-
-            while (!fIn.EndOfStream)
+            List<Put.Export.roomTypes> rooms;
+            try
             {
-                string[] p = fIn.ReadLine().Split(',');
-                for (int i = 0; i <= p.GetUpperBound(0); i++)
-                {
-                    string[] q = p[i].Split('=');
-                    if (q.GetUpperBound(0) > 0)
-                        q[1] = q[1].Trim(new char[] { '\"', ' ' });
-                    switch (q[0])
-                    {
-                        case "RoomTypeID":
-                            room = new roomTypes();
-                            room.InvCode = q[1];
-                            rooms.Add(room);
-                            break;
-
-                        case "FromDate":
-                        case "Date":
-                            now = new availability();
-                            room.avail.Add(now);
-                            if (!DateTime.TryParse(q[1], out now.StartDate))
-                            {
-                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
-                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                return 1;
-                            }
-                            if (q[0] == "Date") now.FinishDate = now.StartDate;
-                            break;
-
-                        case "ToDate":
-                            if (!DateTime.TryParse(q[1], out now.FinishDate))
-                            {
-                                g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
-                                g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                return 1;
-                            }
-                            break;
-
-                        case "Count":
-                            now.Count = Convert.ToInt32(q[1]);
-                            // A range that follows the previous one with the same count extends it.
-                            int last = room.avail.Count - 1;
-                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
-                            {
-                                room.avail[last - 1].FinishDate = now.FinishDate;
-                                room.avail.RemoveAt(last);
-                                now = room.avail[last - 1];
-                            }
-                            break;
-                    }
-                }
+                rooms = Put.Export.Read(fIn);
             }
-            fIn.Close();
+            catch (FormatException e)
+            {
+                g.WriteLog(e.Message, -25, false);
+                g.writeInfile("error", e.Message);
+                return 1;
+            }
 
             string xml = "<OTA_HotelAvailNotifRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\" Target=\"Production\" Version=\"1.000\">" +
                 "<AvailStatusMessages HotelCode=\"" + g.getConfigValue("hotel") + "\">";
-            foreach (roomTypes r in rooms)
-                foreach (availability a in r.avail)
+            foreach (Put.Export.roomTypes r in rooms)
+                foreach (Put.Export.availability a in r.avail)
                     xml += "<AvailStatusMessage BookingLimit=\"" + a.Count.ToString() + "\">" +
                         "<StatusApplicationControl Start=\"" + a.StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + a.FinishDate.ToString("yyyy-MM-dd") + "\" InvTypeCode=\"" + r.InvCode + "\" />" +
                         "</AvailStatusMessage>";
@@ -308,19 +262,6 @@ public class STAAH
             g.WriteLog("Availability successfully updated");
             g.writeInfile("report", "availability data send successfully");
             return 0;
-        }
-
-        private class roomTypes
-        {
-            public string InvCode;
-            public List<availability> avail = new List<availability>();
-        }
-
-        private class availability
-        {
-            public DateTime StartDate;
-            public DateTime FinishDate;
-            public int Count;
         }
     }
 }

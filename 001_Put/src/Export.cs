@@ -1,0 +1,85 @@
+/*
+ * An availability export as the newer Put classes read it (the format Levart.send reads): for each
+ * room type its day ranges with counts, where a range that follows the previous one with the same
+ * count is joined to it, as Levart.send does.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Put
+{
+    class Export
+    {
+        public class roomTypes
+        {
+            public string InvCode;
+            public List<availability> avail = new List<availability>();
+        }
+
+        public class availability
+        {
+            public DateTime StartDate;
+            public DateTime FinishDate;
+            public int Count;
+        }
+
+        /// <summary>
+        /// Reads the export to its end and closes it. A date that does not parse throws a
+        /// FormatException whose message names it.
+        /// </summary>
+        public static List<roomTypes> Read(StreamReader fIn)
+        {
+            List<roomTypes> rooms = new List<roomTypes>();
+            roomTypes room = null;
+            availability now = null;
+
+            while (!fIn.EndOfStream)
+            {
+                string[] p = fIn.ReadLine().Split(',');
+                for (int i = 0; i <= p.GetUpperBound(0); i++)
+                {
+                    string[] q = p[i].Split('=');
+                    if (q.GetUpperBound(0) > 0)
+                        q[1] = q[1].Trim(new char[] { '\"', ' ' });
+                    switch (q[0])
+                    {
+                        case "RoomTypeID":
+                            room = new roomTypes();
+                            room.InvCode = q[1];
+                            rooms.Add(room);
+                            break;
+
+                        case "FromDate":
+                        case "Date":
+                            now = new availability();
+                            room.avail.Add(now);
+                            if (!DateTime.TryParse(q[1], out now.StartDate))
+                                throw new FormatException("PUT::Bad input Date: " + q[1]);
+                            if (q[0] == "Date") now.FinishDate = now.StartDate;
+                            break;
+
+                        case "ToDate":
+                            if (!DateTime.TryParse(q[1], out now.FinishDate))
+                                throw new FormatException("PUT::Bad input Date: " + q[1]);
+                            break;
+
+                        case "Count":
+                            now.Count = Convert.ToInt32(q[1]);
+                            // A range that follows the previous one with the same count extends it.
+                            int last = room.avail.Count - 1;
+                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
+                            {
+                                room.avail[last - 1].FinishDate = now.FinishDate;
+                                room.avail.RemoveAt(last);
+                                now = room.avail[last - 1];
+                            }
+                            break;
+                    }
+                }
+            }
+            fIn.Close();
+            return rooms;
+        }
+    }
+}
