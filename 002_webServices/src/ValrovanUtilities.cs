@@ -408,6 +408,10 @@ namespace webServices
         public static string GetID(bool increment)
         {
             string strID;
+            // One id sequence serves every section of cm.ini (booking and interface files share
+            // one folder): it is kept with the first section's settings.
+            int section = currentCM;
+            currentCM = 0;
 
             strID = getConfigValue("pmsid");
             if (strID == "***")
@@ -419,6 +423,7 @@ namespace webServices
 
             string strID1 = ID.ToString("000000");
             setConfigValue("pmsid", strID1);
+            currentCM = section;
             return strID1;
         }
 
