@@ -179,6 +179,20 @@ namespace Library
             return cmd.ExecuteReader();
         }
 
+        public int ExecNonQuery(string Query, params SQLiteParameter[] parameters)
+        {
+            SQLiteCommand cmd = new SQLiteCommand(Query, m_dbConnection);
+            cmd.Parameters.AddRange(parameters);
+            return cmd.ExecuteNonQuery();
+        }
+
+        public SQLiteDataReader ExecQuery(string Query, params SQLiteParameter[] parameters)
+        {
+            SQLiteCommand cmd = new SQLiteCommand(Query, m_dbConnection);
+            cmd.Parameters.AddRange(parameters);
+            return cmd.ExecuteReader();
+        }
+
         public string DateToDBDate(DateTime dt)
         {
             // Zero-padded 24-hour format, so stored values sort as text in time order.

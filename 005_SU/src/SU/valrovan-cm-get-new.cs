@@ -279,9 +279,22 @@ namespace SU
                     return;
                 }
 
+                bool written = false;
                 foreach (Reservation x in ret.reservations)
                 {
-                    
+                    if (outputReservation(x))
+                        written = true;
+                }
+
+                if (written)
+                {
+                    string ID = webServices.g.GetID(false);
+                    TextWriter tw2 = new StreamWriter(webServices.g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");
+                    tw2.Write((Convert.ToInt32(ID)).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-get    file rx   ");
+                    for (int i = 0; i < 250; i++) tw2.Write(" ");
+                    tw2.WriteLine();
+                    tw2.Close();
+                    File.Move(webServices.g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt", webServices.g.filepath + "interface\\in-cm-get-" + ID + ".txt");
                 }
 
                 
@@ -290,6 +303,124 @@ namespace SU
             {
                 webServices.g.WriteLog("Error Uploading " + error.Message);
             }
+        }
+
+        /// <summary>
+        /// Writes one reservation as output\booking-NNNNNN.txt, the key=value booking file of the
+        /// other channels followed by the reservation as indented JSON, and appends its line to
+        /// log\cm-resv.txt. False when the file could not be written.
+        /// </summary>
+        private bool outputReservation(Reservation x)
+        {
+            string ID = webServices.g.GetNextID();
+            TextWriter tw = null;
+            string status = x.status ?? "";
+            try
+            {
+                tw = new StreamWriter(webServices.webService.folder + "\\booking-" + ID + ".txt");
+            }
+            catch
+            {
+                webServices.g.WriteLog("cm-get::SU Error opening booking file", -32, false);
+                return false;
+            }
+
+            tw.WriteLine("channel manager=SU");
+            tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
+            tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
+            StreamWriter log = new StreamWriter(new FileStream(webServices.g.filepath + "log\\cm-resv.txt", FileMode.Append));
+            log.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + x.id + " " + status + " ");
+            log.Write(" " + x.booked_at);
+            tw.WriteLine("id=" + x.id);
+            tw.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            tw.WriteLine("tx file name=" + webServices.webService.xmlFile);
+            tw.WriteLine("reference=" + x.id);
+            tw.WriteLine("pms reference=valrovan" + ID);
+            if (status.ToLower().StartsWith("cancel"))
+            {
+                tw.WriteLine("action=cancel");
+                webServices.g.WriteLog("Cancelled booking " + ID + " ID = " + x.id);
+            }
+            else if (status.ToLower().StartsWith("modif"))
+            {
+                tw.WriteLine("action=modify");
+                webServices.g.WriteLog("Modified booking " + ID + " ID = " + x.id);
+            }
+            else
+            {
+                tw.WriteLine("action=new");
+                webServices.g.WriteLog("New booking " + ID + " ID = " + x.id);
+            }
+            DateTime booked;
+            if (DateTime.TryParse(x.booked_at, out booked))
+            {
+                tw.WriteLine("booking create date=" + booked.ToString("yyyy-MM-dd"));
+                tw.WriteLine("booking create time=" + booked.ToString("HH:mm:ss"));
+            }
+            if (x.affiliation != null)
+            {
+                tw.WriteLine("booking source=" + x.affiliation.source);
+                tw.WriteLine("channel code=" + x.affiliation.OTA_Code);
+            }
+
+            Customer c = x.customer;
+            log.Write(" " + x.id);
+            tw.WriteLine("first name=" + c.first_name);
+            tw.WriteLine("surname=" + c.last_name);
+            log.Write(" " + c.last_name);
+            tw.WriteLine("total=" + x.totalprice);
+            tw.WriteLine("address 1=" + c.address);
+            tw.WriteLine("suburb=" + c.city);
+            tw.WriteLine("state=" + c.state);
+            tw.WriteLine("postcode=" + c.zip);
+            tw.WriteLine("country=" + c.countrycode);
+            tw.WriteLine("home phone #=" + c.telephone);
+            tw.WriteLine("email=" + c.email);
+
+            if (x.rooms != null)
+                foreach (Room r in x.rooms)
+                {
+                    DateTime arrive, depart;
+                    DateTime.TryParse(r.arrival_date, out arrive);
+                    DateTime.TryParse(r.departure_date, out depart);
+                    tw.WriteLine("[room type]");
+                    tw.WriteLine("arrive=" + arrive.ToString("yyyy-MM-dd"));
+                    log.Write(" " + arrive.ToString("yyyy-MM-dd"));
+                    tw.WriteLine("depart=" + depart.ToString("yyyy-MM-dd"));
+                    tw.WriteLine("room type=" + r.id);
+                    tw.WriteLine("room count=1");
+                    tw.WriteLine("adults=" + r.numberofadults);
+                    tw.WriteLine("children=" + r.numberofchildren);
+                    tw.WriteLine("rate code=" + (r.price != null && r.price.Count > 0 ? r.price[0].rate_id : ""));
+                    if (r.price != null)
+                        foreach (Price p in r.price)
+                        {
+                            DateTime night;
+                            if (DateTime.TryParse(p.date, out night))
+                                tw.WriteLine("rate amount " + night.ToString("yyyy-MM-dd") + "=" + p.priceaftertax);
+                        }
+                }
+            log.WriteLine();
+            log.Close();
+
+            webServices.webService.writeNotes(tw, c.remarks);
+
+            if (!string.IsNullOrEmpty(c.cc_type)) tw.WriteLine("payment method=" + c.cc_type);
+            if (!string.IsNullOrEmpty(c.cc_number)) tw.WriteLine("card #=" + webServices.g.encode(c.cc_number));
+            if (!string.IsNullOrEmpty(c.cc_expiration_date)) tw.WriteLine("card expiry date=" + c.cc_expiration_date);
+            if (!string.IsNullOrEmpty(c.cc_name)) tw.WriteLine("cardholder name=" + c.cc_name);
+
+            tw.WriteLine("[end]");
+            tw.WriteLine();
+            tw.WriteLine();
+            tw.WriteLine();
+            // The card number and code go into the reply copy encoded, as the other channels do.
+            if (!string.IsNullOrEmpty(c.cc_number)) c.cc_number = webServices.g.encode(c.cc_number);
+            if (!string.IsNullOrEmpty(c.cc_cvc)) c.cc_cvc = webServices.g.encode(c.cc_cvc);
+            tw.WriteLine(JsonConvert.SerializeObject(x, Newtonsoft.Json.Formatting.Indented));
+            tw.Close();
+            webServices.g.UploadFile(webServices.webService.folder + "\\booking-" + ID + ".txt");
+            return true;
         }
 
     }

@@ -47,7 +47,7 @@ namespace cm_rate
 
                 // d must hold getid, getpw, hotel and cm; a missing key throws to the caller
                 // instead of returning 1.
-                System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(encoding, d["getid"], d["getpw"], "https://secure.staah.net/common-cgi/valrovan/Rate.pl", "rate", d["cm"].ToUpper());
+                System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(encoding, d["getid"], d["getpw"], d.ContainsKey("rateep") ? d["rateep"] : "https://secure.staah.net/common-cgi/valrovan/Rate.pl", "rate", d["cm"].ToUpper());
 
                 if (returnXml == null)
                     return 1;
