@@ -782,6 +782,7 @@ namespace Update247
                                     rooms[i].avail[d].Count = rooms[i].avail[d + 1].Count;
                                     rooms[i].avail[d].StartDate = rooms[i].avail[d + 1].StartDate;
                                     rooms[i].avail[d].FinishDate = rooms[i].avail[d + 1].FinishDate;
+                                    rooms[i].avail[d].MinStay = rooms[i].avail[d + 1].MinStay;
                                 }
                                 rooms[i].Count--;
                             }

@@ -68,7 +68,7 @@ namespace cm_rate
                             (!o.ContainsKey("rate plan")  && !o.ContainsKey("type")))
                         {
                             CM_G.WriteLog("SaveToDB.Save Cannot process line " + line + " from file " + Filename, -100);
-
+                            continue;
                         }
 
 
