@@ -259,7 +259,7 @@ namespace webServices
         /// <summary>
         /// Tells the hotel system that booking files are waiting, as the other channels do.
         /// </summary>
-        private static void writeGetRecord()
+        public static void writeGetRecord()
         {
             string ID = g.GetID(false);
             TextWriter tw = new StreamWriter(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");

@@ -93,13 +93,7 @@ namespace ResOnLine
                 g.WriteLog("cm-get::RESONLINE no new bookings");
                 return;
             }
-            string ID = g.GetID(false);
-            TextWriter tw2 = new StreamWriter(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");
-            tw2.Write((Convert.ToInt32(ID)).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-get    file rx   ");
-            for (int i = 0; i < 250; i++) tw2.Write(" ");
-            tw2.WriteLine();
-            tw2.Close();
-            File.Move(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt", g.filepath + "interface\\in-cm-get-" + ID + ".txt");
+            webService.writeGetRecord();
         }
 
         private bool outputReservation(XmlNode x, XmlNamespaceManager xnm)

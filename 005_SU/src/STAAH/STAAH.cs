@@ -65,13 +65,7 @@ public class STAAH
             return 0;
         }
 
-        string ID = g.GetID(false);
-        TextWriter tw2 = new StreamWriter(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");
-        tw2.Write((Convert.ToInt32(ID)).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-get    file rx   ");
-        for (int i = 0; i < 250; i++) tw2.Write(" ");
-        tw2.WriteLine();
-        tw2.Close();
-        File.Move(g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt", g.filepath + "interface\\in-cm-get-" + ID + ".txt");
+        webService.writeGetRecord();
 
         if (fromfile) return 0;
 

@@ -288,13 +288,7 @@ namespace SU
 
                 if (written)
                 {
-                    string ID = webServices.g.GetID(false);
-                    TextWriter tw2 = new StreamWriter(webServices.g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt");
-                    tw2.Write((Convert.ToInt32(ID)).ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  HH:mm:ss  ") + "cm-get    file rx   ");
-                    for (int i = 0; i < 250; i++) tw2.Write(" ");
-                    tw2.WriteLine();
-                    tw2.Close();
-                    File.Move(webServices.g.filepath + "interface\\tmp-in-cm-get-" + ID + ".txt", webServices.g.filepath + "interface\\in-cm-get-" + ID + ".txt");
+                    webServices.webService.writeGetRecord();
                 }
 
                 
