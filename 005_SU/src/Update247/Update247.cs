@@ -191,7 +191,8 @@ namespace Update247
                 }
             } else
             {
-                o.Load(filename);
+                // from=<folder> hands over the folder: its saved reply is read.
+                o.Load(Directory.Exists(filename) ? Directory.GetFiles(filename, "*.xml")[0] : filename);
             }
 
             XmlSerializer mySerializer = null;
@@ -219,9 +220,10 @@ namespace Update247
                     foreach (var booking in bl.booking)
                     {
                         resvData=outputReservation(booking, o);
+                        // A written booking gets the in-cm-get record, acknowledged or not.
+                        if (resvData.bookingID != "ERROR") doAck = true;
                         if (resvData.bookingID != "ERROR" && doReply)
                         {
-                            doAck = true;
                             XmlDocument o2 = sendMessage(acknowledgeBooking, parameters, "acknowledge_booking.php");
                             if (o2 != null) {
                                 if (o2.DocumentElement.InnerText != "successful")
