@@ -289,33 +289,13 @@ namespace webServices
                 return null;
             }
             string status = x.Attributes["ResStatus"] == null ? "" : x.Attributes["ResStatus"].Value;
-            string ID = g.GetNextID();
-            string fileName = folder + "\\booking-" + ID + ".txt";
-            TextWriter tw;
-            try
-            {
-                tw = new StreamWriter(fileName);
-            }
-            catch
-            {
-                g.WriteLog("cm-get::" + Source + " Error opening booking file", -32, false);
-                return null;
-            }
-
-            tw.WriteLine("channel manager=" + Source);
-            tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
-            tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
-            tw.WriteLine("id=" + id);
-            tw.WriteLine("cm-get version=" + Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            tw.WriteLine("tx file name=" + (xmlMainFile != "" ? xmlMainFile : xmlFile));
-            tw.WriteLine("reference=" + id);
-            tw.WriteLine("pms reference=valrovan" + ID);
-
             string action = "new";
             if (status == "Cancel" || status == "Cancelled") action = "cancel";
             else if (status == "Modify" || status == "Modified") action = "modify";
-            tw.WriteLine("action=" + action);
-            g.WriteLog((action == "cancel" ? "Cancelled" : action == "modify" ? "Modified" : "New") + " booking " + ID + " ID = " + id);
+            string ID = g.GetNextID();
+            string fileName = folder + "\\booking-" + ID + ".txt";
+            TextWriter tw = openBooking(ID, id, xmlMainFile != "" ? xmlMainFile : xmlFile, action);
+            if (tw == null) return null;
 
             DateTime created;
             if (DateTime.TryParse(attr(x, "@CreateDateTime", ns), out created))
@@ -393,6 +373,35 @@ namespace webServices
             tw.Close();
             g.UploadFile(fileName);
             return new[] { id, status == "" ? "Book" : status, ID };
+        }
+
+        /// <summary>
+        /// Opens output\booking-ID.txt and writes the head that every channel's booking file starts
+        /// with, up to its action (new, modify or cancel); null, logged, when it cannot be opened.
+        /// </summary>
+        public static TextWriter openBooking(string ID, string id, string txFile, string action)
+        {
+            TextWriter tw;
+            try
+            {
+                tw = new StreamWriter(folder + "\\booking-" + ID + ".txt");
+            }
+            catch
+            {
+                g.WriteLog("cm-get::" + Source + " Error opening booking file", -32, false);
+                return null;
+            }
+            tw.WriteLine("channel manager=" + Source);
+            tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
+            tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
+            tw.WriteLine("id=" + id);
+            tw.WriteLine("cm-get version=" + Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            tw.WriteLine("tx file name=" + txFile);
+            tw.WriteLine("reference=" + id);
+            tw.WriteLine("pms reference=valrovan" + ID);
+            tw.WriteLine("action=" + action);
+            g.WriteLog((action == "cancel" ? "Cancelled" : action == "modify" ? "Modified" : "New") + " booking " + ID + " ID = " + id);
+            return tw;
         }
 
         /// <summary>

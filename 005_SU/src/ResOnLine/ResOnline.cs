@@ -107,40 +107,8 @@ namespace ResOnLine
             string status = value(x, "@Status", xnm);
             string ID = g.GetNextID();
             string fileName = webService.folder + "\\booking-" + ID + ".txt";
-            TextWriter tw;
-            try
-            {
-                tw = new StreamWriter(fileName);
-            }
-            catch
-            {
-                g.WriteLog("cm-get::RESONLINE Error opening booking file", -32, false);
-                return false;
-            }
-
-            tw.WriteLine("channel manager=RESONLINE");
-            tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
-            tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
-            tw.WriteLine("id=" + id);
-            tw.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            tw.WriteLine("tx file name=" + Library.WebServiceNew.XmlFile);
-            tw.WriteLine("reference=" + id);
-            tw.WriteLine("pms reference=valrovan" + ID);
-            if (status == "Cancelled")
-            {
-                tw.WriteLine("action=cancel");
-                g.WriteLog("Cancelled booking " + ID + " ID = " + id);
-            }
-            else if (status == "Modified")
-            {
-                tw.WriteLine("action=modify");
-                g.WriteLog("Modified booking " + ID + " ID = " + id);
-            }
-            else
-            {
-                tw.WriteLine("action=new");
-                g.WriteLog("New booking " + ID + " ID = " + id);
-            }
+            TextWriter tw = webService.openBooking(ID, id, Library.WebServiceNew.XmlFile, status == "Cancelled" ? "cancel" : status == "Modified" ? "modify" : "new");
+            if (tw == null) return false;
             tw.WriteLine("booking source=" + value(x, "@Channel", xnm));
             tw.WriteLine("first name=" + value(x, "a:Guest/@FirstName", xnm));
             tw.WriteLine("surname=" + value(x, "a:Guest/@LastName", xnm));

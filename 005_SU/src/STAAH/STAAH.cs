@@ -104,40 +104,8 @@ public class STAAH
         string status = value(x, "@Status");
         string ID = g.GetNextID();
         string fileName = webService.folder + "\\booking-" + ID + ".txt";
-        TextWriter tw;
-        try
-        {
-            tw = new StreamWriter(fileName);
-        }
-        catch
-        {
-            g.WriteLog("cm-get::STAAH Error opening booking file", -32, false);
-            return null;
-        }
-
-        tw.WriteLine("channel manager=STAAH");
-        tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
-        tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
-        tw.WriteLine("id=" + id);
-        tw.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
-        tw.WriteLine("tx file name=" + txFile);
-        tw.WriteLine("reference=" + id);
-        tw.WriteLine("pms reference=valrovan" + ID);
-        if (status == "Cancel")
-        {
-            tw.WriteLine("action=cancel");
-            g.WriteLog("Cancelled booking " + ID + " ID = " + id);
-        }
-        else if (status == "Modify")
-        {
-            tw.WriteLine("action=modify");
-            g.WriteLog("Modified booking " + ID + " ID = " + id);
-        }
-        else
-        {
-            tw.WriteLine("action=new");
-            g.WriteLog("New booking " + ID + " ID = " + id);
-        }
+        TextWriter tw = webService.openBooking(ID, id, txFile, status == "Cancel" ? "cancel" : status == "Modify" ? "modify" : "new");
+        if (tw == null) return null;
         tw.WriteLine("booking source=" + value(x, "@Source"));
         tw.WriteLine("first name=" + value(x, "Guest/FirstName"));
         tw.WriteLine("surname=" + value(x, "Guest/LastName"));
