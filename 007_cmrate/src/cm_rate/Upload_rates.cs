@@ -18,6 +18,19 @@ namespace cm_rate
     {
         public static string token = "000000";
 
+        /// <summary>
+        /// The rate sender of each channel, by the cm value of its cm.ini section.
+        /// </summary>
+        static readonly Dictionary<string, Func<Rooms, string, Dictionary<string, string>, int>> senders =
+            new Dictionary<string, Func<Rooms, string, Dictionary<string, string>, int>>
+            {
+                { "SITEMINDER", Siteminder.Send },
+                { "LEVART", Levart_rate.Send },
+                { "STAAH", STAAH_rate.Send },
+                { "UPDATE247", Update247_rate.Send },
+                { "SU", SU.SU.Rate_Send },
+            };
+
         public static void Upload()
         {
             ValrovanDB db = new ValrovanDB("cm.sqlite", "rates");
@@ -39,7 +52,7 @@ namespace cm_rate
                 }
                 Dictionary<string, string> d = webServices.g.cmIni[cmNumber - 1];
                 string channel = d.ContainsKey("cm") ? d["cm"].ToUpper() : "";
-                if (channel != "SITEMINDER" && channel != "LEVART" && channel != "STAAH" && channel != "UPDATE247" && channel != "SU")
+                if (!senders.ContainsKey(channel))
                 {
                     CM_G.WriteLog("Upload_rates: cm " + cm + " " + channel.ToLower() + " not supported", -21);
                     continue;
@@ -83,19 +96,7 @@ namespace cm_rate
                     reader.Close();
 
                     CM_G.WriteLog("Upload_rates: cm " + cm + " " + channel + " room " + room + " sending " + rooms.days.Count.ToString() + " ranges, token " + token);
-                    int ret;
-                    if (channel == "SITEMINDER")
-                        ret = Siteminder.Send(rooms, room, d);
-                    else if (channel == "LEVART")
-                        ret = Levart_rate.Send(rooms, room, d);
-                    else if (channel == "STAAH")
-                        ret = STAAH_rate.Send(rooms, room, d);
-                    else if (channel == "UPDATE247")
-                        ret = Update247_rate.Send(rooms, room, d);
-                    else
-                        ret = SU.SU.Rate_Send(rooms, room, d);
-
-                    if (ret == 0)
+                    if (senders[channel](rooms, room, d) == 0)
                     {
                         int n = db.ExecNonQuery("update rates set uploaded=1 where uploaded=0 and cm=@cm and room=@room",
                             new SQLiteParameter("@cm", cm), new SQLiteParameter("@room", room));
