@@ -285,14 +285,37 @@ namespace Backend.Tests
         public void G11_EverySectionRunsAPassAndStartsThePutProgram()
         {
             using (new Standin())
-            using (Work work = new Work(Section("SITEMINDER", "1") + Section("LEVART", "2")))
+            using (Work work = new Work(Section("SITEMINDER", "1") + Section("LEVART", "2") + Section("STAAH", "3") + Section("RESONLINE", "4")))
             {
                 Get(work.Arg);
                 Repo.WaitForPrograms();
-                Assert.Equal(Expected("SITEMINDER").Concat(Expected("LEVART")).OrderBy(a => a), Actions(work).OrderBy(a => a));
+                Assert.Equal(new[] { "SITEMINDER", "LEVART", "STAAH", "RESONLINE" }.SelectMany(Expected).OrderBy(a => a), Actions(work).OrderBy(a => a));
+                // Each file names the saved reply that holds its own booking, and no card number is in clear.
+                foreach (string b in Bookings(work))
+                {
+                    Assert.Contains(Value(b, "id"), File.ReadAllText(Path.Combine(work.Dir, Value(b, "tx file name").Replace('\\', '/'))));
+                    if (b.Contains("card #=")) Assert.StartsWith("[", Value(b, "card #"));
+                }
+                Assert.Equal(10, Bookings(work).Count(b => b.Contains("card #=")));
                 string put = work.Log("cm-put.txt");
                 Assert.Matches(@"valrovan-cm-put-new\.exe path=\S+ cm=1\n", put);
                 Assert.Matches(@"valrovan-cm-put-new\.exe path=\S+ cm=2\n", put);
+            }
+        }
+
+        [Fact]
+        public void G1_ARefusedNotifReportIsLoggedAsRefused()
+        {
+            using (Standin standin = new Standin())
+            using (Work work = new Work(Section("LEVART")))
+            {
+                // Served as LV2001 under another name, so the stand-in refuses the report of LV2001.
+                string seed = Path.Combine(standin.State, "bookings", "levart");
+                File.Move(Path.Combine(seed, "LV2001.xml"), Path.Combine(seed, "LV2009.xml"));
+                Get(work.Arg);
+                Assert.Equal(Expected("LEVART"), Actions(work).OrderBy(a => a));
+                Assert.Contains("notif report refused: Unknown reservation LV2001", work.Log("cm-get-error.txt"));
+                Assert.DoesNotContain("notif report sent", work.Log("cm-get.txt"));
             }
         }
 

@@ -209,6 +209,9 @@ namespace webServices
             if (doc == null) return false;
             XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("a", "http://www.opentravel.org/OTA/2003/05");
+            // xmlMainFile, set by a SITEMINDER pass, names this pass's reply only.
+            string txFile = xmlMainFile != "" ? xmlMainFile : xmlFile;
+            xmlMainFile = "";
 
             foreach (string tag in new[] { "faultstring", "OTA_ErrorRS", "Error" })
             {
@@ -228,7 +231,7 @@ namespace webServices
             List<string[]> written = new List<string[]>();
             foreach (XmlNode x in reservations)
             {
-                string[] ids = outputReservation(x, ns);
+                string[] ids = outputReservation(x, ns, txFile);
                 if (ids != null) written.Add(ids);
             }
             if (written.Count == 0)
@@ -248,7 +251,10 @@ namespace webServices
                 body += "</HotelReservations></HotelNotifReport></NotifDetails></OTA_NotifReportRQ>";
                 XmlDocument ack = request(wrap(body, cred[0], cred[1]), cred[0], cred[1], g.getConfigValue("getep"), "notif");
                 XmlNodeList bad = ack.GetElementsByTagName("Error");
-                if (bad.Count != 0 || ack.GetElementsByTagName("faultstring").Count != 0)
+                XmlNodeList otaErrors = ack.GetElementsByTagName("OTA_ErrorRS");
+                if (otaErrors.Count != 0)
+                    g.WriteLog("cm-get::" + Source + " notif report refused: " + (otaErrors[0].Attributes["ErrorMessage"] != null ? otaErrors[0].Attributes["ErrorMessage"].Value : ""), -22, false);
+                else if (bad.Count != 0 || ack.GetElementsByTagName("faultstring").Count != 0)
                     g.WriteLog("cm-get::" + Source + " notif report refused: " + ack.DocumentElement.InnerText + (bad.Count != 0 && bad[0].Attributes["ShortText"] != null ? bad[0].Attributes["ShortText"].Value : ""), -22, false);
                 else
                     g.WriteLog("cm-get::" + Source + " notif report sent for " + written.Count.ToString() + " bookings");
@@ -280,7 +286,7 @@ namespace webServices
         /// One booking file for one HotelReservation; returns its channel id, status and pms number,
         /// or null when it could not be written.
         /// </summary>
-        private static string[] outputReservation(XmlNode x, XmlNamespaceManager ns)
+        private static string[] outputReservation(XmlNode x, XmlNamespaceManager ns, string txFile)
         {
             string id = attr(x, "a:UniqueID/@ID", ns);
             if (id == "")
@@ -294,7 +300,7 @@ namespace webServices
             else if (status == "Modify" || status == "Modified") action = "modify";
             string ID = g.GetNextID();
             string fileName = folder + "\\booking-" + ID + ".txt";
-            TextWriter tw = openBooking(ID, id, xmlMainFile != "" ? xmlMainFile : xmlFile, action);
+            TextWriter tw = openBooking(ID, id, txFile, action);
             if (tw == null) return null;
 
             DateTime created;
@@ -361,7 +367,8 @@ namespace webServices
                 writeNotes(tw, comment.InnerText);
 
             g.XMLgetValue(x, ".//a:PaymentCard/@CardCode", tw, "payment method", ns);
-            g.XMLgetValue(x, ".//a:PaymentCard/@CardNumber", tw, "card #", ns);
+            string card = attr(x, ".//a:PaymentCard/@CardNumber", ns);
+            if (card != "") tw.WriteLine("card #=" + g.encode(card));
             g.XMLgetValue(x, ".//a:PaymentCard/@ExpireDate", tw, "card expiry date", ns);
             g.XMLgetValue(x, ".//a:PaymentCard/a:CardHolderName", tw, "cardholder name", ns);
 

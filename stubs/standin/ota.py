@@ -2,7 +2,8 @@
 # wsse:UsernameToken, replies in a SOAP envelope, errors as soap:Fault) and LEVART (bare OTA
 # messages, errors as OTA_ErrorRS). Both check Basic auth / UsernameToken and the hotel code,
 # record availability (InvCount, BookingLimit) and rates (AmountAfterTax) per day, serve the seeded
-# HotelReservation fragments to OTA_ReadRQ and deliver those an OTA_NotifReportRQ reports.
+# HotelReservation fragments to OTA_ReadRQ and deliver those an OTA_NotifReportRQ reports; a report
+# naming a reservation that is not pending is refused.
 import base64
 import datetime
 import re
@@ -76,6 +77,10 @@ def answer(ctx, channel, op, msg, hotel):
             ctx.log("%s: serving booking %s" % (channel, booking_id))
         return reply(channel, "OTA_ResRetrieveRS", "<Success/><ReservationsList>" + found + "</ReservationsList>")
     elif op == "OTA_NotifReportRQ":
+        pending = [booking_id for booking_id, file in ctx.bookings(channel)]
+        for unique in msg.iter("{%s}UniqueID" % OTA):
+            if unique.get("ID") not in pending:
+                return error(channel, "Unknown reservation " + unique.get("ID"))
         for unique in msg.iter("{%s}UniqueID" % OTA):
             ctx.deliver(channel, unique.get("ID"))
             ctx.log("%s: booking %s reported, delivered" % (channel, unique.get("ID")))

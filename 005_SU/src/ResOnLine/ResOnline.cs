@@ -136,7 +136,7 @@ namespace ResOnLine
 
             webService.writeNotes(tw, value(x, "a:Comments", xnm));
             g.XMLgetValue(x, "a:Payment/@CardType", tw, "payment method", xnm);
-            g.XMLgetValue(x, "a:Payment/a:CardNumber", tw, "card #", xnm);
+            if (value(x, "a:Payment/a:CardNumber", xnm) != "") tw.WriteLine("card #=" + g.encode(value(x, "a:Payment/a:CardNumber", xnm)));
             g.XMLgetValue(x, "a:Payment/@ExpiryDate", tw, "card expiry date", xnm);
             g.XMLgetValue(x, "a:Payment/@CardHolder", tw, "cardholder name", xnm);
 

@@ -133,7 +133,7 @@ public class STAAH
 
         webService.writeNotes(tw, value(x, "Comments"));
         g.XMLgetValue(x, "PaymentCard/@CardType", tw, "payment method");
-        g.XMLgetValue(x, "PaymentCard/@CardNumber", tw, "card #");
+        if (value(x, "PaymentCard/@CardNumber") != "") tw.WriteLine("card #=" + g.encode(value(x, "PaymentCard/@CardNumber")));
         g.XMLgetValue(x, "PaymentCard/@ExpireDate", tw, "card expiry date");
         g.XMLgetValue(x, "PaymentCard/@CardHolderName", tw, "cardholder name");
 
