@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using webServices;
 
 namespace Put
 {
@@ -22,6 +23,36 @@ namespace Put
             public DateTime StartDate;
             public DateTime FinishDate;
             public int Count;
+        }
+
+        /// <summary>
+        /// Opens and reads the export for STAAH and RESONLINE. A file that cannot be opened or read
+        /// is logged and reported with g.writeInfile, and gives null.
+        /// </summary>
+        public static List<roomTypes> Read(string availabilityfile)
+        {
+            StreamReader fIn;
+            try
+            {
+                fIn = new StreamReader(availabilityfile);
+            }
+            catch
+            {
+                g.WriteLog("Error opening file " + availabilityfile);
+                g.writeInfile("error", "Error opening file " + availabilityfile);
+                return null;
+            }
+
+            try
+            {
+                return Read(fIn);
+            }
+            catch (FormatException e)
+            {
+                g.WriteLog(e.Message, -25, false);
+                g.writeInfile("error", e.Message);
+                return null;
+            }
         }
 
         /// <summary>

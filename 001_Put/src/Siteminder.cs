@@ -58,18 +58,7 @@ namespace Put
                 return 1;
             }
 
-            string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>"
-                    + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">"
-                    + " <soap:Header>"
-                    + " <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\">"
-                    + " <wsse:UsernameToken>"
-                    + " <wsse:Username>" + cred[0] + "</wsse:Username> "
-                    + " <wsse:Password Type=\"http://dcs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + cred[1] + "</wsse:Password>"
-                    + " </wsse:UsernameToken>"
-                    + " </wsse:Security>"
-                    + " </soap:Header>"
-                    + " <soap:Body> ";
-            xml += "<OTA_HotelAvailNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" Version=\"1.0\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\">"
+            string xml = "<OTA_HotelAvailNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" Version=\"1.0\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\">"
                 + "<POS><Source><RequestorID Type=\"22\" ID=\"VALROVAN\" /></Source></POS>"
                 + "<AvailStatusMessages HotelCode=\"" + g.getConfigValue("hotel") + "\">";
             foreach (Put.Export.roomTypes r in rooms)
@@ -77,9 +66,9 @@ namespace Put
                     xml += "<AvailStatusMessage BookingLimit=\"" + a.Count.ToString() + "\">"
                         + "<StatusApplicationControl Start=\"" + a.StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + a.FinishDate.ToString("yyyy-MM-dd") + "\" InvTypeCode=\"" + r.InvCode + "\" />"
                         + "</AvailStatusMessage>";
-            xml += "</AvailStatusMessages></OTA_HotelAvailNotifRQ></soap:Body></soap:Envelope>";
+            xml += "</AvailStatusMessages></OTA_HotelAvailNotifRQ>";
 
-            XmlDocument doc = webService.request(xml, cred[0], cred[1], g.getConfigValue("putep"), "put");
+            XmlDocument doc = webService.request(webService.wrap(xml, cred[0], cred[1]), cred[0], cred[1], g.getConfigValue("putep"), "put");
 
             // A faultstring, or an Error (the channel's, or the Errors document of no reply).
             string err = null;

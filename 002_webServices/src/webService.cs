@@ -173,7 +173,7 @@ namespace webServices
         /// An OTA message as the current Source sends it: inside SiteMinder's WS-Security
         /// envelope, or bare for Levart.
         /// </summary>
-        private static string wrap(string body, string username, string password)
+        public static string wrap(string body, string username, string password)
         {
             string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
             if (Source.ToUpper() != "SITEMINDER") return xml + body;

@@ -22,29 +22,8 @@ namespace ResOnLine
         /// </summary>
         public int send(string availabilityfile)
         {
-            StreamReader fIn;
-            try
-            {
-                fIn = new StreamReader(availabilityfile);
-            }
-            catch
-            {
-                g.WriteLog("Error opening file " + availabilityfile);
-                g.writeInfile("error", "Error opening file " + availabilityfile);
-                return 1;
-            }
-
-            List<Put.Export.roomTypes> rooms;
-            try
-            {
-                rooms = Put.Export.Read(fIn);
-            }
-            catch (FormatException e)
-            {
-                g.WriteLog(e.Message, -25, false);
-                g.writeInfile("error", e.Message);
-                return 1;
-            }
+            List<Put.Export.roomTypes> rooms = Put.Export.Read(availabilityfile);
+            if (rooms == null) return 1;
 
             string body = "<UpdateRatePackages xmlns=\"" + nameSpace + "\"><HotelId>" + g.getConfigValue("hotel") + "</HotelId><RatePackages>";
             foreach (Put.Export.roomTypes r in rooms)

@@ -178,31 +178,10 @@ public class STAAH
         /// </summary>
         public int send(string availabilityfile)
         {
-            StreamReader fIn;
-            try
-            {
-                fIn = new StreamReader(availabilityfile);
-            }
-            catch
-            {
-                g.WriteLog("Error opening file " + availabilityfile);
-                g.writeInfile("error", "Error opening file " + availabilityfile);
-                return 1;
-            }
-
             webService.Source = "STAAH";
             string[] cred = g.getCredentials();
-            List<Put.Export.roomTypes> rooms;
-            try
-            {
-                rooms = Put.Export.Read(fIn);
-            }
-            catch (FormatException e)
-            {
-                g.WriteLog(e.Message, -25, false);
-                g.writeInfile("error", e.Message);
-                return 1;
-            }
+            List<Put.Export.roomTypes> rooms = Put.Export.Read(availabilityfile);
+            if (rooms == null) return 1;
 
             string xml = "<OTA_HotelAvailNotifRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\" Target=\"Production\" Version=\"1.000\">" +
                 "<AvailStatusMessages HotelCode=\"" + g.getConfigValue("hotel") + "\">";

@@ -307,44 +307,14 @@ namespace SU
         private bool outputReservation(Reservation x)
         {
             string ID = webServices.g.GetNextID();
-            TextWriter tw = null;
             string status = x.status ?? "";
-            try
-            {
-                tw = new StreamWriter(webServices.webService.folder + "\\booking-" + ID + ".txt");
-            }
-            catch
-            {
-                webServices.g.WriteLog("cm-get::SU Error opening booking file", -32, false);
-                return false;
-            }
+            TextWriter tw = webServices.webService.openBooking(ID, x.id, webServices.webService.xmlFile,
+                status.ToLower().StartsWith("cancel") ? "cancel" : status.ToLower().StartsWith("modif") ? "modify" : "new");
+            if (tw == null) return false;
 
-            tw.WriteLine("channel manager=SU");
-            tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
-            tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
             StreamWriter log = new StreamWriter(new FileStream(webServices.g.filepath + "log\\cm-resv.txt", FileMode.Append));
             log.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + x.id + " " + status + " ");
             log.Write(" " + x.booked_at);
-            tw.WriteLine("id=" + x.id);
-            tw.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            tw.WriteLine("tx file name=" + webServices.webService.xmlFile);
-            tw.WriteLine("reference=" + x.id);
-            tw.WriteLine("pms reference=valrovan" + ID);
-            if (status.ToLower().StartsWith("cancel"))
-            {
-                tw.WriteLine("action=cancel");
-                webServices.g.WriteLog("Cancelled booking " + ID + " ID = " + x.id);
-            }
-            else if (status.ToLower().StartsWith("modif"))
-            {
-                tw.WriteLine("action=modify");
-                webServices.g.WriteLog("Modified booking " + ID + " ID = " + x.id);
-            }
-            else
-            {
-                tw.WriteLine("action=new");
-                webServices.g.WriteLog("New booking " + ID + " ID = " + x.id);
-            }
             DateTime booked;
             if (DateTime.TryParse(x.booked_at, out booked))
             {
