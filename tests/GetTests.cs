@@ -28,7 +28,7 @@ namespace Backend.Tests
             { "UPDATE247", new[] { "247100", "YOUR_PMS_ID", "YOUR_PMS_PASSWORD", "update247/", "700" } },
             { "VALROVAN24", new[] { "2400", "", "", "api/v2/", "900" } },
             { "SU", new[] { "SU100", "", "", "upload/", "800" } },
-            { "STAAH", new[] { "STH100", "STA100", "staah-pass", "staah/", "ST2700" } },
+            { "STAAH", new[] { "STH100", "STA100", "staah&pass", "staah/", "ST2700" } },
             { "RESONLINE", new[] { "RSH100", "RES100", "resonline-pass", "resonline/", "RO2700" } },
         };
 
@@ -186,14 +186,43 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>
+        /// The card number of a booking or a cancellation is on disk only encoded: in the booking
+        /// files and in the saved inner reply (UseROSS's arrives TripleDES-encrypted); the reply
+        /// copied into the booking file keeps its lines.
+        /// </summary>
+        [Theory]
+        [InlineData("USEROSS", "HR8c2C1/xA3ab9YqZ8AI0UmUkIlZGemq")]
+        [InlineData("USEROSS1", "4111111111111111")]
+        public void G3_G4_CardNumbersAreEncodedOnDisk(string cm, string received)
+        {
+            using (new Standin())
+            using (Work work = new Work(Section(cm)))
+            {
+                Get(work.Arg);
+                Assert.Equal(Expected(cm), Actions(work));
+                string[] inner = work.Files("tx", "*-getDetailsInner.xml");
+                Assert.Equal(3, inner.Length);
+                Assert.All(inner.Select(File.ReadAllText), t => Assert.DoesNotContain(received, t));
+                string[] files = work.Files("output", "booking-*.txt").Select(File.ReadAllText).ToArray();
+                Assert.All(files, t => Assert.DoesNotContain("4111111111111111", t));
+                Assert.StartsWith("[", Value(Bookings(work)[0], "card #"));
+                if (cm == "USEROSS") Assert.Contains("</CardNumber>\n<ExpireDate", files[0]);
+            }
+        }
+
+        /// <summary>
+        /// A cancellation served first (7000) keeps none of the later bookings from being written.
+        /// </summary>
         [Fact]
         public void G5_Update247WithReplyNoWritesTheRecordAndAcknowledgesNothing()
         {
             using (Standin standin = new Standin())
             using (Work work = new Work(Section("UPDATE247")))
             {
+                File.WriteAllText(Path.Combine(standin.State, "bookings", "update247", "7000.xml"), Seed("UPDATE247", "7003").Replace("7003", "7000"));
                 Get(work.Arg, "reply=no");
-                Assert.Equal(Expected("UPDATE247"), Actions(work));
+                Assert.Equal(new[] { "7000 cancel" }.Concat(Expected("UPDATE247")), Actions(work));
                 Assert.Single(Records(work));
                 Assert.DoesNotContain(standin.Received("update247"), m => m.Contains("<acknowledgebooking"));
             }
@@ -211,11 +240,13 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "7001", "7002", "7003" }, standin.Received("update247").Where(m => m.Contains("<acknowledgebooking"))
                     .Select(m => Regex.Match(m, "<bookingid>(.*?)</bookingid>").Groups[1].Value));
 
-                // The channel sends the new booking once more.
+                // The channel sends the new and the modified booking once more: only the
+                // modification is written again.
                 string bookings = Path.Combine(standin.State, "bookings", "update247");
-                File.Move(Path.Combine(bookings, "delivered", "7001.xml"), Path.Combine(bookings, "7001.xml"));
+                foreach (string id in new[] { "7001", "7002" })
+                    File.Move(Path.Combine(bookings, "delivered", id + ".xml"), Path.Combine(bookings, id + ".xml"));
                 Get(work.Arg);
-                Assert.Equal(3, Bookings(work).Length);
+                Assert.Equal(Expected("UPDATE247").Concat(new[] { "7002 modify" }), Actions(work));
                 Assert.Contains("already downloaded", work.Log("cm-get.txt"));
             }
         }

@@ -39,7 +39,7 @@ namespace Backend.Tests
         {
             { "LEVART", new[] { "LEV100", "LEV100", "levart-pass", "levart/" } },
             { "SITEMINDER", new[] { "SMH100", "SM100", "siteminder-pass", "siteminder/" } },
-            { "STAAH", new[] { "STH100", "STA100", "staah-pass", "staah/" } },
+            { "STAAH", new[] { "STH100", "STA100", "staah&pass", "staah/" } },
             { "USEROSS", new[] { "5100", "ross-user", "ross-pass", "useross/" } },
             { "UPDATE247", new[] { "247100", "u247", "p247", "update247/" } },
             { "RESONLINE", new[] { "RSH100", "RES100", "resonline-pass", "resonline/" } },
@@ -101,6 +101,25 @@ namespace Backend.Tests
                     "TWN 2027-03-01 2027-03-01 1", "TWN 2027-03-03 2027-03-03 1" }, ranges);
                 Assert.Contains("cm-put    report", Records(work));
                 Assert.Empty(Queue(work, "LEVART"));
+            }
+        }
+
+        /// <summary>
+        /// A getpw kept in the settings rather than in cm.ini is read as the encrypt program writes it.
+        /// </summary>
+        [Fact]
+        public void P1_PasswordKeptEncryptedInTheSettingsIsDecrypted()
+        {
+            using (Standin standin = new Standin())
+            using (Work work = new Work(Section("LEVART").Replace("getpw=levart-pass\n", "")))
+            {
+                work.Write("cm-config.xml", "<?xml version=\"1.0\" standalone=\"yes\"?>\n<NewDataSet>\n  <Settings><FieldName>getpw</FieldName><FieldValue>" +
+                    new webServices.TripleDESStringEncryptor().EncryptString("levart-pass") + "</FieldValue></Settings>\n</NewDataSet>\n");
+
+                Put(work.Arg, "file=" + work.Write("export.txt", Export));
+
+                AssertKept(standin, "LEVART");
+                Assert.Contains("cm-put    report", Records(work));
             }
         }
 
@@ -223,6 +242,22 @@ namespace Backend.Tests
                 AssertKept(standin, "LEVART");
                 Assert.DoesNotContain("OLD", standin.Kept("levart", "availability"));
                 Assert.Empty(standin.Received("staah"));
+            }
+        }
+
+        [Fact]
+        public void P7_QueueOfOldCopiesOnlyIsDroppedWithoutError()
+        {
+            using (Standin standin = new Standin())
+            using (Work work = new Work(Section("LEVART")))
+            {
+                File.SetLastWriteTime(work.Write("put-LEVART/old.txt", Export), System.DateTime.Now.AddDays(-2));
+
+                Put(work.Arg, "cm=1");
+
+                Assert.Empty(Queue(work, "LEVART"));
+                Assert.Empty(standin.Received("levart"));
+                Assert.DoesNotContain("unhandled errors", work.Log("cm-put.txt"));
             }
         }
 

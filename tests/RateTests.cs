@@ -22,7 +22,7 @@ namespace Backend.Tests
         {
             { "SITEMINDER", new[] { "SMH100", "getid=SM100\ngetpw=siteminder-pass\nputep=http://localhost:3000/siteminder/" } },
             { "LEVART", new[] { "LEV100", "getid=LEV100\ngetpw=levart-pass\nputep=http://localhost:3000/levart/" } },
-            { "STAAH", new[] { "STH100", "getid=STA100\ngetpw=staah-pass\nrateep=http://localhost:3000/staah/Rate.pl" } },
+            { "STAAH", new[] { "STH100", "getid=STA100\ngetpw=staah&pass\nrateep=http://localhost:3000/staah/Rate.pl" } },
             { "UPDATE247", new[] { "247100", "getid=u247\ngetpw=p247\ngetep=http://localhost:3000/update247/" } },
             { "SU", new[] { "SU100", "" } },
             { "USEROSS", new[] { "5100", "" } },
@@ -188,6 +188,7 @@ namespace Backend.Tests
                 Assert.NotEmpty(standin.Received(cm.ToLower()));
                 Assert.Equal("", standin.Kept(cm.ToLower(), "rates"));
                 Assert.Contains("error", work.Log("cm-rate-error.txt"));
+                Assert.DoesNotContain("send successfully", Records(work));
             }
         }
 
@@ -209,7 +210,8 @@ namespace Backend.Tests
 
         /// <summary>
         /// Two files: every line lands with its file's token and the defaults of the keys it lacks
-        /// (an empty value is 0); comments and days before today do not; both files are archived.
+        /// (an empty value is 0, the rate plan is the type); comments and days before today do not;
+        /// both files are archived.
         /// </summary>
         [Fact]
         public void N1_StyleNewLoadsEveryLineIntoRatesAndArchivesTheFiles()
@@ -222,13 +224,13 @@ namespace Backend.Tests
                     "cm=1|type=DBL|date=2027-03-02|rate=120\n" +
                     "cm=1|type=TWN|date=" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "|rate=90\n" +
                     "cm=1|type=TWN|date=2027-03-01|rate=90|single=\n");
-                work.Write("cm-rate/cm-rates-000012.txt", "cm=1|type=SGL|date=2027-03-01|rate=80|min stay=3\n");
+                work.Write("cm-rate/cm-rates-000012.txt", "cm=1|type=SGL|date=2027-03-01|rate=80|min stay=3|rate plan=BAR\n");
 
                 Rate(work, "style=new");
 
-                Assert.Equal(new[] { "1|DBL|2027-03-01|120|2|100|30|15|000011", "1|DBL|2027-03-02|120|1|0|0|0|000011",
-                    "1|SGL|2027-03-01|80|3|0|0|0|000012", "1|TWN|2027-03-01|90|1|0|0|0|000011" },
-                    Sql("select cm, room, day, rate, min_stay, single, extra_adult, extra_child, token from rates order by cm, room, day"));
+                Assert.Equal(new[] { "1|DBL|2027-03-01|120|2|100|30|15|000011|DBL", "1|DBL|2027-03-02|120|1|0|0|0|000011|DBL",
+                    "1|SGL|2027-03-01|80|3|0|0|0|000012|BAR", "1|TWN|2027-03-01|90|1|0|0|0|000011|TWN" },
+                    Sql("select cm, room, day, rate, min_stay, single, extra_adult, extra_child, token, rate_plan from rates order by cm, room, day"));
                 Assert.Empty(work.Files("cm-rate"));
                 Assert.Equal(new[] { "cm-rates-000011.txt", "cm-rates-000012.txt" }, work.Files("cm-rate/archive").Select(Path.GetFileName));
             }
@@ -251,6 +253,31 @@ namespace Backend.Tests
                 Assert.Contains("Cannot process line cm=1|type=DBL|date=2027-03-02", work.Log("cm-rate.txt"));
                 Assert.Equal(new[] { "2027-03-01|120", "2027-03-03|130" }, Sql("select day, rate from rates order by day"));
                 Assert.Equal(new[] { "cm-rates-000013.txt" }, work.Files("cm-rate/archive").Select(Path.GetFileName));
+            }
+        }
+
+        /// <summary>
+        /// A file that fails to load (a key twice in a line) lands no row and stays in place; once
+        /// mended, the next pass loads and archives it.
+        /// </summary>
+        [Fact]
+        public void N1_FileThatFailsToLoadStaysForTheNextPass()
+        {
+            using (Standin standin = new Standin())
+            using (Work work = new Work(Section("SITEMINDER")))
+            {
+                string file = work.Write("cm-rate/cm-rates-000014.txt", "cm=1|type=DBL|date=2027-03-01|rate=120\ncm=1|type=DBL|date=2027-03-02|rate=120|rate=130\n");
+
+                Rate(work, "style=new");
+
+                Assert.Empty(Sql("select day from rates"));
+                Assert.Equal(new[] { file }, work.Files("cm-rate"));
+
+                File.WriteAllText(file, "cm=1|type=DBL|date=2027-03-01|rate=120\ncm=1|type=DBL|date=2027-03-02|rate=130\n");
+                Rate(work, "style=new");
+
+                Assert.Equal(new[] { "2027-03-01|120", "2027-03-02|130" }, Sql("select day, rate from rates order by day"));
+                Assert.Empty(work.Files("cm-rate"));
             }
         }
 

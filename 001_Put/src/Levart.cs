@@ -245,15 +245,15 @@ namespace Put
             public string toXML()
             {
                 string data = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
-                data += "<OTA_HotelInvCountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"http://www.opentravel.org/OTA/2003/05/OTA_HotelInvCountNotifRQ.xsd\" Version=\"3.000\" > ";
-                data += "<Inventories HotelCode=\"" + HotelCode + "\" HotelName= \"" + HotelName + "\" > ";
+                data += "<OTA_HotelInvCountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.opentravel.org/OTA/2003/05/OTA_HotelInvCountNotifRQ.xsd\" Version=\"3.000\" > ";
+                data += "<Inventories HotelCode=\"" + System.Security.SecurityElement.Escape(HotelCode) + "\" HotelName= \"" + System.Security.SecurityElement.Escape(HotelName) + "\" > ";
 
                 for (int i = 0; i < roomCount; i++)
                 {
                     for (int j = 0; j < rooms[i].Count; j++)
                     {
                         data += "" + "<Inventory>" +
-                                     "<StatusApplicationControl  InvTypeCode=\"" + rooms[i].InvCode + "\" Start=\"" + rooms[i].avail[j].StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + rooms[i].avail[j].FinishDate.ToString("yyyy-MM-dd") + "\">  ";
+                                     "<StatusApplicationControl  InvTypeCode=\"" + System.Security.SecurityElement.Escape(rooms[i].InvCode) + "\" Start=\"" + rooms[i].avail[j].StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + rooms[i].avail[j].FinishDate.ToString("yyyy-MM-dd") + "\">  ";
                         data += "" + "</StatusApplicationControl>" + "  " + "<InvCounts>" + " ";
                         data += "" + "<InvCount CountType=\"1\" Count=\"" + rooms[i].avail[j].Count.ToString() + "\" />  ";
                         data += "" + "</InvCounts>" + "  " + "</Inventory>" + " ";
@@ -381,7 +381,7 @@ namespace Put
                     FinishDate = dt;
                     return;
                 }
-                for (int i = 0; dt.CompareTo(((dateItem)dateArray[i]).dt) < 0; i++)
+                for (int i = 0; i < dateArray.Count; i++)
                 {
                     if (dt.CompareTo(((dateItem)dateArray[i]).dt) == 0)
                     {
@@ -389,7 +389,7 @@ namespace Put
                         ((dateItem)dateArray[i]).iVal = count;
                         return;
                     }
-                    if (dt.CompareTo(((dateItem)dateArray[i]).dt) > 0)
+                    if (dt.CompareTo(((dateItem)dateArray[i]).dt) < 0)
                     {
                         dateArray.Insert(i, d);
                         return;

@@ -374,7 +374,10 @@ namespace Put
                         DateTime now = DateTime.Now;
                         // If older than 1 day - discard
                         if (now.CompareTo(fi.CreationTime.AddDays(1)) > 0)
+                        {
                             fi.Delete();
+                            continue;
+                        }
                         else
                         {
                             // Pointing availabilityfile at the queue copy makes the delete below

@@ -44,7 +44,7 @@ namespace webServices
 
                     WebClient proxy = new System.Net.WebClient();
 
-                    Uri uri = new Uri("http://portal.vendor.example");
+                    Uri uri = new Uri("https://portal.vendor.example");
                     Uri proxyUri = proxy.Proxy.GetProxy(uri);
                     if (proxyUri.Host != "portal.vendor.example")
                     {
@@ -60,7 +60,7 @@ namespace webServices
                     if (filename.EndsWith("exe")) foldername = filename.Replace("exe", "txt");
 
 
-                    proxy.DownloadFile("http://" + host + "/services/download.php?download_file=" + foldername, filename);
+                    proxy.DownloadFile("https://" + host + "/services/download.php?download_file=" + foldername, filename);
 
 
                     FileInfo newfile = new FileInfo(filename);
@@ -148,7 +148,7 @@ namespace webServices
                             reader.Close();
                             string home = sections[1].Trim().Replace("\\\\","\\");
                             if (!home.EndsWith("\\")) home += "\\";
-                            return sections[1].Trim().Replace("\\\\", "\\");
+                            return home;
                             
                         }
                     }
@@ -275,7 +275,7 @@ namespace webServices
             if ((path == "//cc_exp_date") && (field.Length >= 10)) field = field.Substring(0, 10);
             if ((path == "//a:ExpiryDate") && (field.Length >= 10)) field = field.Substring(0, 10);
 
-            if ((path == "//cc_number") || (path == "//cc_cvv")) field = encode(field);
+            if ((path == "//cc_number") || (path == "//cc_cvv") || (path == "//a:CardNumber") || (path == "//a:CVV")) field = encode(field);
 
 
 
@@ -537,8 +537,10 @@ namespace webServices
 
                     string creditcardnumber = encodedXML.Substring(startpos + 1, endpos - startpos - 1);
 
+                    // Only this value is replaced: a number met again further on is encoded there
+                    // once, not a second time here.
                     if (creditcardnumber != "")
-                        encodedXML = encodedXML.Replace(creditcardnumber, encode(creditcardnumber));
+                        encodedXML = encodedXML.Remove(startpos + 1, endpos - startpos - 1).Insert(startpos + 1, encode(creditcardnumber));
 
                 }
             }
@@ -559,6 +561,12 @@ namespace webServices
 
                 if (startpos != -1)
                 {
+                    // A closing tag holds no value: the search goes on after it.
+                    if (startpos > 0 && encodedXML[startpos - 1] == '/')
+                    {
+                        startpos += field.Length;
+                        continue;
+                    }
                     while (encodedXML[startpos] != '>')
                     {
                         startpos++;
@@ -582,8 +590,10 @@ namespace webServices
 
                     string creditcardnumber = encodedXML.Substring(startpos + 1, endpos - startpos - 1);
 
+                    // Only this value is replaced: a number met again further on is encoded there
+                    // once, not a second time here.
                     if (creditcardnumber != "")
-                        encodedXML = encodedXML.Replace(creditcardnumber, encode(creditcardnumber));
+                        encodedXML = encodedXML.Remove(startpos + 1, endpos - startpos - 1).Insert(startpos + 1, encode(creditcardnumber));
 
                 }
             }
@@ -621,8 +631,11 @@ namespace webServices
 
         public static string encode(string cleartext)
         {
-            IntPtr p = encode(Marshal.StringToHGlobalAnsi(cleartext));
-            return Marshal.PtrToStringAnsi(p);
+            IntPtr h = Marshal.StringToHGlobalAnsi(cleartext);
+            IntPtr p = encode(h);
+            string encoded = Marshal.PtrToStringAnsi(p);
+            Marshal.FreeHGlobal(h);
+            return encoded;
 
         }
 
@@ -643,8 +656,10 @@ namespace webServices
                                 return cmIni[currentCM][Field];
                             }
                             string pw = cmIni[currentCM][Field];
-                            IntPtr p = decode(Marshal.StringToHGlobalAnsi(pw));
+                            IntPtr h = Marshal.StringToHGlobalAnsi(pw);
+                            IntPtr p = decode(h);
                             string landlordPassword = Marshal.PtrToStringAnsi(p);
+                            Marshal.FreeHGlobal(h);
 
                             return landlordPassword;
                         }
@@ -690,6 +705,8 @@ namespace webServices
                 else
                     retstr = "***";
             }
+            // getpw is kept encrypted in the settings, as setConfigValue writes it.
+            if (Field == "getpw" && retstr != "***") retstr = new TripleDESStringEncryptor().DecryptString(retstr);
             }
             catch (Exception exerr){ WriteLog("getConfigValue error: " + exerr.Message);  retstr = "***"; }
             return retstr;
@@ -911,6 +928,7 @@ namespace webServices
             }
             catch
             {
+                if (reader != null) reader.Close();
                 return false;
             }
             if (sitedata.Count == 0)

@@ -177,7 +177,7 @@ namespace webServices
         {
             string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
             if (Source.ToUpper() != "SITEMINDER") return xml + body;
-            return xml + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + SecurityElementEscape(username) + "</wsse:Username>  <wsse:Password Type=\"http://dcs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + SecurityElementEscape(password) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> "
+            return xml + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + SecurityElementEscape(username) + "</wsse:Username>  <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + SecurityElementEscape(password) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> "
                 + body + "</soap:Body></soap:Envelope>";
         }
 

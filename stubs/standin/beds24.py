@@ -1,7 +1,8 @@
 # Stand-in for the Beds24-style REST API (base /api/v2/) of 003_Library/src/valrovan24/Valrovan24.cs:
 # GET authentication/setup (header code = invite code) hands out the refresh token,
 # GET authentication/token (header refreshToken) an access token, GET bookings?...&modifiedFrom=
-# serves the seeded bookings modified after that time, POST inventory/calendar records the
+# serves the seeded bookings modified after that time, PAGE_SIZE a page (page=N, nextPageExists
+# while more remain), POST inventory/calendar records the
 # availability per day. The access token is derived from the refresh token (the program keeps it
 # for 20 hours in valrovan24-tokens.json, so it must stay valid when the stand-in restarts).
 # Errors: {"success":false,"code":401,"error":"..."}.
@@ -9,6 +10,8 @@ import datetime
 import hashlib
 import json
 from urllib.parse import parse_qs, urlsplit
+
+PAGE_SIZE = 2
 
 
 def handle(ctx, method, path, headers, body):
@@ -30,16 +33,21 @@ def handle(ctx, method, path, headers, body):
         return error(401, "Token is missing, invalid or expired")
 
     if call == "bookings" and method == "GET":
-        since = parse_qs(url.query).get("modifiedFrom", [""])[0]
+        query = parse_qs(url.query)
+        since, page = query.get("modifiedFrom", [""])[0], int(query.get("page", ["1"])[0])
         data = []
         for booking_id, file in ctx.bookings("beds24"):
             with open(file, encoding="utf-8") as f:
                 booking = json.load(f)
             if booking["modifiedTime"] > since:
                 data.append(booking)
-                ctx.log("beds24: serving booking %s (modified %s, after %s)" % (booking_id, booking["modifiedTime"], since))
+        more = len(data) > page * PAGE_SIZE
+        data = data[(page - 1) * PAGE_SIZE:page * PAGE_SIZE]
+        for booking in data:
+            ctx.log("beds24: serving booking %s (modified %s, after %s, page %d)" % (booking["id"], booking["modifiedTime"], since, page))
+        link = path.split("&page=")[0] + "&page=%d" % (page + 1) if more else None
         return answer(200, {"success": True, "type": "booking", "count": len(data),
-                            "pages": {"nextPageExists": False, "nextPageLink": None}, "data": data})
+                            "pages": {"nextPageExists": more, "nextPageLink": link}, "data": data})
     if call == "inventory/calendar" and method == "POST":
         ctx.keep("beds24", "calendar", body)
         results = []

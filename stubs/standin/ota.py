@@ -1,9 +1,9 @@
 # Stand-in for the OTA channel managers: SITEMINDER (messages in a SOAP envelope with a
 # wsse:UsernameToken, replies in a SOAP envelope, errors as soap:Fault) and LEVART (bare OTA
-# messages, errors as OTA_ErrorRS). Both check Basic auth / UsernameToken and the hotel code,
-# record availability (InvCount, BookingLimit) and rates (AmountAfterTax) per day, serve the seeded
-# HotelReservation fragments to OTA_ReadRQ and deliver those an OTA_NotifReportRQ reports; a report
-# naming a reservation that is not pending is refused.
+# messages, errors as OTA_ErrorRS). Both check Basic auth / UsernameToken (a PasswordText password)
+# and the hotel code, record availability (InvCount, BookingLimit) and rates (AmountAfterTax) per
+# day, serve the seeded HotelReservation fragments to OTA_ReadRQ and deliver those an
+# OTA_NotifReportRQ reports; a report naming a reservation that is not pending is refused.
 import base64
 import datetime
 import re
@@ -13,6 +13,7 @@ from xml.sax.saxutils import quoteattr
 OTA = "http://www.opentravel.org/OTA/2003/05"
 WSSE = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd"
 SOAP = "http://schemas.xmlsoap.org/soap/envelope/"
+PASSWORD_TEXT = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText"
 
 
 def handle(ctx, method, path, headers, body):
@@ -39,6 +40,10 @@ def handle(ctx, method, path, headers, body):
     token = root.find(".//{%s}UsernameToken" % WSSE)
     if token is not None:
         given.append((token.findtext("{%s}Username" % WSSE, ""), token.findtext("{%s}Password" % WSSE, "")))
+        # only a plain-text password of the standard type is understood
+        password = token.find("{%s}Password" % WSSE)
+        if password is None or password.get("Type") != PASSWORD_TEXT:
+            return error(channel, "Authentication failed: unsupported password type")
     if not given or any(g != (account.get("user"), account.get("password")) for g in given):
         return error(channel, "Authentication failed")
     hotels = [e.get("HotelCode") for e in msg.iter() if e.get("HotelCode") is not None]

@@ -66,7 +66,10 @@ namespace Common
         public static string decode(string pw)
         {
             if (pw == null || !pw.StartsWith("[")) return pw;
-            return Marshal.PtrToStringAnsi(decodeNative(Marshal.StringToHGlobalAnsi(pw)));
+            IntPtr h = Marshal.StringToHGlobalAnsi(pw);
+            string decoded = Marshal.PtrToStringAnsi(decodeNative(h));
+            Marshal.FreeHGlobal(h);
+            return decoded;
         }
 
         /// <summary>

@@ -228,7 +228,7 @@ namespace Library
             if (nl.Count != 0)
             {
                 for (int i = 0; i < nl.Count; i++)
-                    CM_G.WriteLog("PUT::Server returned errors: " + nl[i].Attributes["ErrorMessage"].Value, -21, false);
+                    CM_G.WriteLog("PUT::Server returned errors: " + (nl[i].Attributes["ErrorMessage"] != null ? nl[i].Attributes["ErrorMessage"].Value : nl[i].InnerText), -21, false);
                 return null;
             }
 

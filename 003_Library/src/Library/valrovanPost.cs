@@ -59,6 +59,7 @@ namespace Library
             {
                 byte[] responseArray = client.UploadFile(file_URL+"?site=" + Uri.EscapeDataString(folder), Filename);
                 string tmp = System.Text.Encoding.Default.GetString(responseArray);
+                client.Dispose();
                 return 0;
             }
             catch (WebException webex)
@@ -75,6 +76,7 @@ namespace Library
                 StreamReader rd2 = new StreamReader(dataStream2, Encoding.GetEncoding("utf-8"));
                 string tmpStr2 = "";
                 tmpStr2 = rd2.ReadToEnd();
+                errRsp.Close();
                 return -1;
             }
         }
@@ -99,17 +101,25 @@ namespace Library
 
             sw.WriteLine("/*****/");
             sw.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
+            string separator = "";
             foreach (string t in nvc.AllKeys)
             {
                 if (t !="record_type" && t != "action")
-                    sw.Write("`" + t + "`,");
+                {
+                    sw.Write(separator + "`" + t + "`");
+                    separator = ",";
+                }
             }
             sw.WriteLine(") ");
             sw.Write("VALUES (\"");
+            separator = "";
             foreach (string t in nvc.AllKeys)
             {
                 if (t != "record_type" && t != "action")
-                    sw.Write("'\".$_POST[\" " + t + "\"].\"',");
+                {
+                    sw.Write(separator + "'\".$_POST[\"" + t + "\"].\"'");
+                    separator = ",";
+                }
             }
 
             sw.WriteLine("\");");
@@ -208,10 +218,11 @@ namespace Library
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(URL);
             IWebProxy defaultWebProxy = req.Proxy;
-            // When a system proxy applies, it is replaced by an explicit proxy at the same address
-            // that authenticates with the process's default credentials. If that setup throws, a
-            // fresh request with default proxy settings is used instead.
-            if (defaultWebProxy != null)
+            // When a system proxy applies (the portal is not bypassed), it is replaced by an
+            // explicit proxy at the same address that authenticates with the process's default
+            // credentials. If that setup throws, a fresh request with default proxy settings is
+            // used instead.
+            if (defaultWebProxy != null && !defaultWebProxy.IsBypassed(req.RequestUri))
             {
                 string proxyURI = defaultWebProxy.GetProxy(req.RequestUri).ToString();
 

@@ -302,6 +302,15 @@ namespace valrovan24
             // for it, so a null in a numeric field does not fail deserialization.
             settings.NullValueHandling = NullValueHandling.Ignore;
             Reservations reservations = JsonConvert.DeserializeObject<Reservations>(response.Content,settings);
+            // A reply that says a next page exists is followed page by page; their bookings join
+            // the first page's.
+            for (int page = 2; reservations.pages != null && reservations.pages.nextPageExists; page++)
+            {
+                Reservations next = JsonConvert.DeserializeObject<Reservations>(new RestClient(tmp + "&page=" + page).Execute(request).Content, settings);
+                reservations.data.AddRange(next.data);
+                reservations.count += next.count;
+                reservations.pages = next.pages;
+            }
             Log(reservations.count + " reservations returned");
 
             // The archive name carries the time down to fractions of a second (tx +
@@ -561,13 +570,13 @@ namespace valrovan24
             if (tmp != null)
                 tw.WriteLine("email=" + tmp);
             // Address fields are written only when they are non-empty.
-            if (x.address.Length > 0)
+            if (!string.IsNullOrEmpty(x.address))
                 tw.WriteLine("address 1=" + x.address);
-            if (x.city.Length > 0)
+            if (!string.IsNullOrEmpty(x.city))
                 tw.WriteLine("suburb=" + x.city);
-            if (x.state.Length > 0)
+            if (!string.IsNullOrEmpty(x.state))
                 tw.WriteLine("state=" + x.state);
-            if (x.postcode.Length > 0)
+            if (!string.IsNullOrEmpty(x.postcode))
                 tw.WriteLine("postcode=" + x.postcode);
 
             tw.WriteLine("arrival time=" + x.arrivalTime);

@@ -116,6 +116,7 @@ namespace cm_rate
                     }
                 }
             }
+            reader.Close();
             // ------------------------------        
             // compress Dates where price the same       
             // ------------------------------        
@@ -220,9 +221,9 @@ namespace cm_rate
             // ---------------------
             public string toXML()
             {
-                // Values are concatenated into the XML without escaping, so username, password,
-                // HotelCode and InvCode must not contain &, < or quotes. The TimeStamp attribute
-                // is a fixed literal, not the send time.
+                // username and password are escaped; HotelCode and InvCode are concatenated into
+                // the XML as they are, so they must not contain &, < or quotes. The TimeStamp
+                // attribute is a fixed literal, not the send time.
                 string ret = "";
                 // -------------------------
                 // add the standard header
@@ -232,8 +233,8 @@ namespace cm_rate
                         + " <soap:Header>"
                         + " <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\">"
                         + " <wsse:UsernameToken>"
-                        + " <wsse:Username>" + username + "</wsse:Username> "
-                        + " <wsse:Password Type=\"http://dcs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + password + "</wsse:Password>"
+                        + " <wsse:Username>" + System.Security.SecurityElement.Escape(username) + "</wsse:Username> "
+                        + " <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + System.Security.SecurityElement.Escape(password) + "</wsse:Password>"
                         + " </wsse:UsernameToken>"
                         + " </wsse:Security>"
                         + " </soap:Header>"

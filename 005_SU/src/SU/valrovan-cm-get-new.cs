@@ -254,11 +254,14 @@ namespace SU
                 try
                 {
                     // GetResponse throws for non-success HTTP status codes as well as for network
-                    // failures; any exception here is discarded and resp keeps its null value.
+                    // failures; an error status still brings the server's reply, and without one
+                    // the real error goes on to the catch below.
                     resp = (HttpWebResponse)webRequest.GetResponse();
                 }
-                catch (Exception)
+                catch (WebException ex)
                 {
+                    resp = (HttpWebResponse)ex.Response;
+                    if (resp == null) throw;
                 }
 
 
@@ -267,6 +270,7 @@ namespace SU
 
                 string retval = "";
                 retval = reader.ReadToEnd();
+                reader.Close();
                 // Errors stays null unless the reply carries an Errors object, and reservations
                 // stays null unless it carries that array.
                 global::Resp ret = JsonConvert.DeserializeObject<global::Resp>(retval);

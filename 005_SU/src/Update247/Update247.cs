@@ -116,6 +116,7 @@ namespace Update247
                     swChannel.WriteLine(id + ",\"" + name + "\",\"" + description + "\"");
                 }
                 swChannel.Close();
+                tw.Close();
             }
         }
 
@@ -150,6 +151,7 @@ namespace Update247
                 if (rt.roomtype == null)
                 {
                     g.WriteLog("Error no Rooms found", -19, false);
+                    tw.Close();
                 } else
                 {
                     foreach (var room in rt.roomtype)
@@ -264,7 +266,7 @@ namespace Update247
                 g.WriteLog("Get UPDATE247 Error extracting ID", -31, false);
                 return new ResvData("ERROR", "ERROR", "", "", "");
             }
-            if (reference == "")
+            if (string.IsNullOrEmpty(reference))
                 try
                 {
                     reference = x.bookingid;
@@ -323,6 +325,8 @@ namespace Update247
                 logDictionary.Add("action", "cancel");
                 g.WriteLog("Cancelled booking " + ID + " ID = " + reference);
                 tw.Close();
+                log.WriteLine();
+                log.Close();
                 g.UploadFile(webService.folder + "\\booking-" + ID + ".txt");
                 bh.Write(logDictionary["id"] + " " + logDictionary["action"], logDictionary);
                 string cxlID = x.bookingid;
@@ -345,6 +349,7 @@ namespace Update247
                     if (bh.Exists(reference + " new"))
                     {
                         tw.Close();
+                        log.Close();
                         File.Delete(webService.folder + "\\booking-" + ID + ".txt");
                         g.WriteLog("cm-get::UPDATE247 Error booking already downloaded", -32, false);
                         return new ResvData("ERROR", "ERROR", "", "", "");
@@ -385,6 +390,8 @@ namespace Update247
                 catch (Exception ex)
                 {
                     g.WriteLog("cm-get::UPDATE247 Error extracting total", -33, false);
+                    tw.Close();
+                    log.Close();
                     return new ResvData("ERROR", "ERROR", "", "", "");
                 }
                 obj = singleLine(x.arrivaltime);
@@ -398,10 +405,10 @@ namespace Update247
                     if (x.guestaddress.Length != 0)
                     {
                         bookingsBookingGuestaddress[] ga = x.guestaddress;
-                        if (ga[0].address.Length > 0) tw.WriteLine("address 1=" + singleLine(System.Web.HttpUtility.HtmlDecode(ga[0].address)));
-                        if (ga[0].city.Length > 0) tw.WriteLine("suburb=" + singleLine(ga[0].city));
-                        if (ga[0].state.Length > 0) tw.WriteLine("state=" + singleLine(ga[0].state));
-                        if (ga[0].postcode.Length > 0) tw.WriteLine("postcode=" + singleLine(ga[0].postcode));
+                        if (!string.IsNullOrEmpty(ga[0].address)) tw.WriteLine("address 1=" + singleLine(System.Web.HttpUtility.HtmlDecode(ga[0].address)));
+                        if (!string.IsNullOrEmpty(ga[0].city)) tw.WriteLine("suburb=" + singleLine(ga[0].city));
+                        if (!string.IsNullOrEmpty(ga[0].state)) tw.WriteLine("state=" + singleLine(ga[0].state));
+                        if (!string.IsNullOrEmpty(ga[0].postcode)) tw.WriteLine("postcode=" + singleLine(ga[0].postcode));
                     }
                 if (x.creditcard != null)
                     if (x.creditcard.Length != 0)
@@ -597,6 +604,7 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
+                                r.Close();
                                 return 1;
                             }
                             req.rooms[a].avail[c].FinishDate = req.rooms[a].avail[c].StartDate;
@@ -607,6 +615,7 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
+                                r.Close();
                                 return 1;
                             }
                             break;
@@ -616,6 +625,7 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
+                                r.Close();
                                 return 1;
                             }
                             break;
@@ -699,6 +709,7 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
+                                r.Close();
                                 return 1;
                             }
                             break;
@@ -707,6 +718,7 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
+                                r.Close();
                                 return 1;
                             }
                             break;
@@ -716,6 +728,7 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
+                                r.Close();
                                 return 1;
                             }
                             req.rooms[a].avail[c].FinishDate = req.rooms[a].avail[c].StartDate;
@@ -768,6 +781,7 @@ namespace Update247
                 string[] parameters = new string[7];
                 credentials = g.getCredentials();
                 XmlDocument xmldoc = null;
+                bool sent = true;
                 parameters[3] = g.getConfigValue("hotel");
                 for (int i = 0; i < roomCount; i++)
                 {
@@ -825,6 +839,7 @@ namespace Update247
                 if (xmldoc == null)
                 {
                     g.WriteLog("UPDATE247 Error setting rates "+rooms[i].InvCode, -17, false);
+                    sent = false;
                     continue;
                 }
 
@@ -836,11 +851,12 @@ namespace Update247
                 if (r.status == "failed")
                 {
                     g.WriteLog("UPDATE247 remote server reports error: " + r.description[0].error + " room " + rooms[i].InvCode, -19, false);
+                    sent = false;
                 }
-                g.WriteLog("UPDATE247 successfully uploaded availability "+rooms[i].InvCode);
+                else g.WriteLog("UPDATE247 successfully uploaded availability "+rooms[i].InvCode);
                 }
 
-                return true;
+                return sent;
             }
     }
 
@@ -1048,16 +1064,18 @@ namespace Update247
                     FinishDate = dt;
                     return;
                 }
-                for (int c = 0; dt.CompareTo(((dateItem)a[c]).dt) < 0; c++)
+                for (int c = 0; c < a.Count; c++)
                 {
                     if (dt.CompareTo(((dateItem)a[c]).dt) == 0)
                     {
                         ((dateItem)a[c]).dt = dt;
                         ((dateItem)a[c]).iVal = count;
+                        return;
                     }
-                    else if (dt.CompareTo(((dateItem)a[c]).dt) > 0)
+                    else if (dt.CompareTo(((dateItem)a[c]).dt) < 0)
                     {
                         a.Insert(c, i);
+                        return;
                     }
                 }
             }

@@ -286,9 +286,9 @@ namespace UseROSS
                     if (xReply2 != null)
                     {
                         xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-getDetailsInner.xml";
-                        // the inner string contains the original (unmodified) payload
+                        // the inner string contains the original payload, its card data encoded
                         string xml = xReply2.InnerXml;
-                        System.IO.File.WriteAllText(webServices.g.filepath + xmlFile, xml);
+                        System.IO.File.WriteAllText(webServices.g.filepath + xmlFile, webServices.g.encodeCreditCardInfo(xml));
 
                         XmlNamespaceManager xnm2 = new XmlNamespaceManager(xReply2.NameTable);
                         xnm2.AddNamespace("a", nameSpace);
@@ -432,6 +432,8 @@ namespace UseROSS
             catch(Exception)
             {
                 webServices.g.WriteLog("cm-get::USEROSS Error extracting total", -33, false);
+                w.Close();
+                resvLog.Close();
                 return ("ERROR");
             }
             string address = "";
@@ -550,7 +552,7 @@ namespace UseROSS
             w.WriteLine("payment method=" + GetNode(x, "//a:PaymentType", xnm));
 
             // See if there is more data
-            string groupId = x.SelectSingleNode("//group_id").InnerText;
+            string groupId = GetNode(x, "//a:group_id", xnm);
 
             if (groupId != "")
                 getCreditCardDetails(groupId, w);
@@ -593,8 +595,8 @@ namespace UseROSS
         {
             strXML = strXML.Replace("HHHHHH", parameters[0]);
             strXML = strXML.Replace("VVVVVV", "YOUR_VENDOR_ID");
-            strXML = strXML.Replace("UUUUUU", parameters[1]);
-            strXML = strXML.Replace("PPPPPP", parameters[2]);
+            strXML = strXML.Replace("UUUUUU", System.Security.SecurityElement.Escape(parameters[1]));
+            strXML = strXML.Replace("PPPPPP", System.Security.SecurityElement.Escape(parameters[2]));
             strXML = strXML.Replace("BBBBBB", parameters[3]);
             strXML = strXML.Replace("RRRRRR", parameters[4]);
             strXML = strXML.Replace("SSSSSS", parameters[5]);
@@ -893,6 +895,7 @@ namespace UseROSS
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                fIn.Close();
                                 return 1;
                             }
                             break;
@@ -903,6 +906,7 @@ namespace UseROSS
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                fIn.Close();
                                 return 1;
                             }
                             break;
@@ -913,6 +917,7 @@ namespace UseROSS
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
+                                fIn.Close();
                                 return 1;
                             }
                             r.rooms[room].avail[now].FinishDate = r.rooms[room].avail[now].StartDate;
@@ -1019,6 +1024,7 @@ namespace UseROSS
 
             string result = "";
             bool status = DbPost("", xmlNode, ref result);
+            if (!status) return;
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result);
@@ -1028,12 +1034,13 @@ namespace UseROSS
                 string Details = xmlDoc.SelectSingleNode("Card/Details").InnerText;
 
                 string decoded = Decrypt(Details, @".\", "YOUR_KEY_PASSWORD");
+                if (decoded == null) return;
 
                 // decript
                 XmlDocument decdoc = new XmlDocument();
                 decdoc.LoadXml(decoded);
 
-                stream.WriteLine("card #=" + decdoc.SelectSingleNode("//Number").InnerText);
+                stream.WriteLine("card #=" + webServices.g.encode(decdoc.SelectSingleNode("//Number").InnerText));
                 stream.WriteLine("card expiry date=" + decdoc.SelectSingleNode("//ExpiryDate").InnerText);
                 stream.WriteLine("cardholder name=" +decdoc.SelectSingleNode("//Name").InnerText);
             }
@@ -1122,6 +1129,7 @@ namespace UseROSS
 
 
                 AsymmetricCipherKeyPair keys = (AsymmetricCipherKeyPair)pem.ReadObject();
+                sr.Close();
                 OaepEncoding eng = new OaepEncoding(new RsaEngine());
                 eng.Init(false, keys.Private);
 
@@ -1141,7 +1149,8 @@ namespace UseROSS
             }
             catch (Exception ex)
             {
-                return ex.Message;
+                webServices.g.WriteLog("Error decrypting card details " + ex.Message);
+                return null;
             }
         }
         public class PasswordFinder : IPasswordFinder

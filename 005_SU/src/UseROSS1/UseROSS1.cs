@@ -203,7 +203,7 @@ namespace UseROSS1
                             {
                                     try
                                     {
-                                        resv.Add(btrData.Substring(30, 30).Trim(), "x");
+                                        resv[btrData.Substring(30, 30).Trim()] = "x";
                                     }
                                     catch (Exception e)
                                     {
@@ -351,7 +351,7 @@ namespace UseROSS1
                     if (r2 != null)
                     {
                         xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-getDetailsInner.xml";
-                        r2.Save(webServices.g.filepath + xmlFile);
+                        File.WriteAllText(webServices.g.filepath + xmlFile, webServices.g.encodeCreditCardInfo(r2.InnerXml));
 
                         XmlNode x = r2.SelectSingleNode("//result");
                         string uniqueID = outputReservation(x);
@@ -513,6 +513,8 @@ namespace UseROSS1
             catch (Exception e)
             {
                 webServices.g.WriteLog("cm-get::USEROSS Error extracting total", -33);
+                tw.Close();
+                sw1.Close();
                 return "ERROR";
             }
 
@@ -755,8 +757,8 @@ namespace UseROSS1
             "</SOAP-ENV:Envelope> ";
 
             strXML = strXML.Replace("VVVVVV", "VENDOR_ID");
-            strXML = strXML.Replace("UUUUUU", parameters[1]);
-            strXML = strXML.Replace("PPPPPP", parameters[2]);
+            strXML = strXML.Replace("UUUUUU", System.Security.SecurityElement.Escape(parameters[1]));
+            strXML = strXML.Replace("PPPPPP", System.Security.SecurityElement.Escape(parameters[2]));
             strXML = strXML.Replace("BBBBBB", parameters[3]);
             strXML = strXML.Replace("RRRRRR", parameters[4]);
 
@@ -1045,6 +1047,7 @@ namespace UseROSS1
                                 {
                                     webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
                                     webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
+                                    sr.Close();
                                     return 1;
                                 }
                                 break;
@@ -1056,6 +1059,7 @@ namespace UseROSS1
                                 {
                                     webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
                                     webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
+                                    sr.Close();
                                     return 1;
                                 }
                                 break;
@@ -1069,6 +1073,7 @@ namespace UseROSS1
                                 {
                                     webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
                                     webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
+                                    sr.Close();
                                     return 1;
                                 }
 
@@ -1278,6 +1283,7 @@ namespace UseROSS1
 
             string strResp = "";
             bool isSuccess = DbPost("", postData, ref strResp);
+            if (!isSuccess) return;
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(strResp);
             if (strResp.IndexOf("error") == -1)
@@ -1286,6 +1292,7 @@ namespace UseROSS1
                 string encryptedCardDetails = doc.SelectSingleNode("Card/Details").InnerText;
 
                 string card = Decrypt(encryptedCardDetails, ".\\", "KEY_PASSWORD");
+                if (card == null) return;
 
                 XmlDocument doc2 = new XmlDocument();
                 card = card.Replace("&", "&amp;");
@@ -1324,6 +1331,7 @@ namespace UseROSS1
                     pemReader = new PemReader(reader, new PasswordFinder(password));
                 }
                 AsymmetricCipherKeyPair keyPair = (AsymmetricCipherKeyPair)pemReader.ReadObject();
+                reader.Close();
 
                 OaepEncoding engine = new OaepEncoding(new RsaEngine());
 
@@ -1345,7 +1353,8 @@ namespace UseROSS1
             }
             catch (Exception ex)
             {
-                return ex.Message;
+                webServices.g.WriteLog("Error decrypting card details " + ex.Message);
+                return null;
             }
         }
 

@@ -76,14 +76,16 @@ using System.Text;
                 reqStream.Write(data, 0, data.Length);
                 reqStream.Close();
 
-                // If GetResponse throws, httpWResp stays null and reading its stream below throws,
-                // so the outer catch logs the error and returns 1.
                 try
                 {
                     httpWResp = (HttpWebResponse)httpWReq.GetResponse();
                 }
-                catch (Exception ex)
+                catch (WebException ex)
                 {
+                    // An error status still brings the server's reply; without one the real
+                    // error goes on to the outer catch.
+                    httpWResp = (HttpWebResponse)ex.Response;
+                    if (httpWResp == null) throw;
                 }
 
 
@@ -156,10 +158,13 @@ using System.Text;
                 try
                 {
                     httpWResp = (HttpWebResponse)httpWReq.GetResponse();
-
                 }
-                catch (Exception ex)
+                catch (WebException ex)
                 {
+                    // An error status still brings the server's reply; without one the real
+                    // error goes on to the outer catch.
+                    httpWResp = (HttpWebResponse)ex.Response;
+                    if (httpWResp == null) throw;
                 }
 
 

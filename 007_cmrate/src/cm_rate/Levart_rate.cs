@@ -19,7 +19,7 @@ namespace cm_rate
             string mypass = Common.CM_G.decode(d["getpw"]);
 
             string encoding = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
-            encoding += "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchemainstance\" xsi:schemaLocation=\"http://www.opentravel.org/OTA/2003/05 https://secure.levartdistributionsystems.com.au/html/schema/OTA/2015B/OTA_HotelRateAmountNotifRQ.xsd\" Version=\"1.0\" > ";
+            encoding += "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.opentravel.org/OTA/2003/05 https://secure.levartdistributionsystems.com.au/html/schema/OTA/2015B/OTA_HotelRateAmountNotifRQ.xsd\" Version=\"1.0\" > ";
 
 
             // The hotel code and hotel name attributes both take d["getid"], the same value passed

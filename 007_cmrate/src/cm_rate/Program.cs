@@ -229,6 +229,8 @@ namespace cm_rate
                 {
                     g.WriteLog("Process still going after 10 minutes - aborting", -1);
                     threadWait.Abort();
+                    // The new style's run thread goes with it.
+                    if (execute != null) execute.Abort();
 
                 }
             }

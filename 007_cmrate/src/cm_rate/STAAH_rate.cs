@@ -19,14 +19,14 @@ namespace cm_rate
                 // The TimeStamp attribute is taken from the local clock when the body is built.
                 string encoding = "<THS_RateAmountNotifRQ>" +
                     "   <Authentication>" +
-                    "       <Username>" + d["getid"] + "</Username>" +
-                    "       <Password>" + mypass + "</Password>" +
+                    "       <Username>" + System.Security.SecurityElement.Escape(d["getid"]) + "</Username>" +
+                    "       <Password>" + System.Security.SecurityElement.Escape(mypass) + "</Password>" +
                     "   </Authentication>" +
-                    "   <OTA_HotelRateAmountNotifRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"https://www.w3.org/2001/XMLSchemainstance\"  " +
-                                                   "xsi:schemaLocation=\"https://www.opentravel.org/OTA/2003/05/OTA_HotelRateAmountNotifRQ.xsd\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss")+ "\" Target=\"Production\" Version=\"1.000\">" +
-                    "       <RateAmountMessages HotelCode=\"" + d["hotel"] + "\">" +
+                    "   <OTA_HotelRateAmountNotifRQ xmlns=\"https://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"  " +
+                                                   "xsi:schemaLocation=\"https://www.opentravel.org/OTA/2003/05/OTA_HotelRateAmountNotifRQ.xsd\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")+ "\" Target=\"Production\" Version=\"1.000\">" +
+                    "       <RateAmountMessages HotelCode=\"" + System.Security.SecurityElement.Escape(d["hotel"]) + "\">" +
                     "           <RateAmountMessage>" +
-                    "               <StatusApplicationControl InvCodeApplication=\"InvCode\" InvTypeCode=\"" + room + "\" RatePlanCode=\"\" />" +
+                    "               <StatusApplicationControl InvCodeApplication=\"InvCode\" InvTypeCode=\"" + System.Security.SecurityElement.Escape(room) + "\" RatePlanCode=\"\" />" +
                     "               <Rates>";
 
                // Day ranges are written in list order and never merged, so two ranges produce two

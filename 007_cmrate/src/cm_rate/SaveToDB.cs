@@ -72,8 +72,8 @@ namespace cm_rate
                         }
 
 
-                        // When type is present, its value is copied into rate plan.
-                        if (o.ContainsKey("type"))
+                        // When rate plan is absent, type's value is copied into it.
+                        if (!o.ContainsKey("rate plan"))
                             o.Add("rate plan", o["type"]);
 
                         // Optional fields get their defaults here: min stay becomes 1, and single
@@ -103,6 +103,11 @@ namespace cm_rate
             catch (Exception e)
             {
                 CM_G.WriteLog("Error parsing file " + e.Message);
+                // Closing the connection rolls the transaction back; the file stays for the next
+                // pass.
+                sr.Close();
+                db.Close();
+                return;
             }
 
             sr.Close();
@@ -123,8 +128,7 @@ namespace cm_rate
 
             db.Close();
 
-            // The file is archived even when parsing failed, replacing any archived file of the
-            // same name.
+            // The file is archived once loaded, replacing any archived file of the same name.
             FileInfo fInfo = new FileInfo(Filename);
             string fName = fInfo.Name;
             string dirName = fInfo.DirectoryName;

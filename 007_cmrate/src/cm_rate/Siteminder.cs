@@ -22,7 +22,7 @@ namespace cm_rate
 
                 string mypass = Common.CM_G.decode(d["getpw"]);
 
-            string encoding = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + d["getid"] + "</wsse:Username>  <wsse:Password Type=\"http://dcs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + mypass + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> ";
+            string encoding = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + System.Security.SecurityElement.Escape(d["getid"]) + "</wsse:Username>  <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + System.Security.SecurityElement.Escape(mypass) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> ";
             // EchoToken joins the upload token and the room, so token 123456 and room DBL give
             // 123456-DBL.
             encoding = encoding + "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" EchoToken=\"" + Upload_rates.token + "-" + room + "\" Version=\"1.0\" TimeStamp=\"2005-08-01T09:30:47-05:00\">";
