@@ -187,14 +187,14 @@ namespace Backend.Tests
         }
 
         /// <summary>
-        /// The card number of a booking or a cancellation is on disk only encoded: in the booking
-        /// files and in the saved inner reply (UseROSS's arrives TripleDES-encrypted); the reply
-        /// copied into the booking file keeps its lines.
+        /// The card number and CVV of a booking or a cancellation are on disk only encoded: in the
+        /// booking files, the saved inner replies and UseROSS's saved replies (its card data arrives
+        /// TripleDES-encrypted); the reply copied into the booking file keeps its lines.
         /// </summary>
         [Theory]
-        [InlineData("USEROSS", "HR8c2C1/xA3ab9YqZ8AI0UmUkIlZGemq")]
-        [InlineData("USEROSS1", "4111111111111111")]
-        public void G3_G4_CardNumbersAreEncodedOnDisk(string cm, string received)
+        [InlineData("USEROSS", "HR8c2C1/xA3ab9YqZ8AI0UmUkIlZGemq", "LM93VvSX1eM=")]
+        [InlineData("USEROSS1", "4111111111111111", "<cc_cvv>123<")]
+        public void G3_G4_CardNumbersAreEncodedOnDisk(string cm, string received, string cvv)
         {
             using (new Standin())
             using (Work work = new Work(Section(cm)))
@@ -203,9 +203,11 @@ namespace Backend.Tests
                 Assert.Equal(Expected(cm), Actions(work));
                 string[] inner = work.Files("tx", "*-getDetailsInner.xml");
                 Assert.Equal(3, inner.Length);
-                Assert.All(inner.Select(File.ReadAllText), t => Assert.DoesNotContain(received, t));
+                // UseROSS1's replies carry the booking as an escaped string: its inner copies are checked.
+                string[] saved = cm == "USEROSS" ? work.Files("tx", "*.xml") : inner;
+                Assert.All(saved.Select(File.ReadAllText), t => { Assert.DoesNotContain(received, t); Assert.DoesNotContain(cvv, t); });
                 string[] files = work.Files("output", "booking-*.txt").Select(File.ReadAllText).ToArray();
-                Assert.All(files, t => Assert.DoesNotContain("4111111111111111", t));
+                Assert.All(files, t => { Assert.DoesNotContain("4111111111111111", t); Assert.DoesNotContain(cvv, t); });
                 Assert.StartsWith("[", Value(Bookings(work)[0], "card #"));
                 if (cm == "USEROSS") Assert.Contains("</CardNumber>\n<ExpireDate", files[0]);
             }
@@ -327,6 +329,7 @@ namespace Backend.Tests
                     Assert.Contains(Value(b, "id"), File.ReadAllText(Path.Combine(work.Dir, Value(b, "tx file name").Replace('\\', '/'))));
                     if (b.Contains("card #=")) Assert.StartsWith("[", Value(b, "card #"));
                 }
+                Assert.All(work.Files("tx", "*.xml").Select(File.ReadAllText), t => Assert.DoesNotContain("4111111111111111", t));
                 Assert.Equal(10, Bookings(work).Count(b => b.Contains("card #=")));
                 string put = work.Log("cm-put.txt");
                 Assert.Matches(@"valrovan-cm-put-new\.exe path=\S+ cm=1\n", put);

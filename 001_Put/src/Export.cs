@@ -56,8 +56,8 @@ namespace Put
         }
 
         /// <summary>
-        /// Reads the export to its end and closes it. A date that does not parse throws a
-        /// FormatException whose message names it.
+        /// Reads the export to its end and closes it, also when a date or a count that does not
+        /// parse throws a FormatException (a date's message names it).
         /// </summary>
         public static List<roomTypes> Read(StreamReader fIn)
         {
@@ -65,6 +65,7 @@ namespace Put
             roomTypes room = null;
             availability now = null;
 
+            using (fIn)
             while (!fIn.EndOfStream)
             {
                 string[] p = fIn.ReadLine().Split(',');
@@ -109,7 +110,6 @@ namespace Put
                     }
                 }
             }
-            fIn.Close();
             return rooms;
         }
     }

@@ -63,6 +63,7 @@ namespace Put
             string[] items;
             string[] values;
 
+            using (infile)
             while (!infile.EndOfStream)
             {
                 data = infile.ReadLine();

@@ -469,7 +469,7 @@ namespace webServices
             string replacedXML = XML;
 
             string[] attributeFields = { "CardNumber=" };
-            string[] valueFields = { "CardNumber", "cc_number", "cc_cvv", "cardnumber" };
+            string[] valueFields = { "CardNumber", "cc_number", "cc_cvv", "cardnumber", "CVV" };
             if (XML == null)
                 return null;
 
@@ -956,11 +956,18 @@ namespace webServices
                 // Loop through each subkey
                 foreach (string SubVersionName in SubVersionNames)
                 {
-                    GetDotNetVersion(Root.OpenSubKey(SubVersionName),SubVersionName, Versions);
-                    GetDotNetVersion(Root.OpenSubKey(SubVersionName).OpenSubKey("Client"), SubVersionName, Versions);
-                    GetDotNetVersion(Root.OpenSubKey(SubVersionName).OpenSubKey("Full"), SubVersionName, Versions);
+                    // Each key opened here is closed again once read.
+                    using (RegistryKey SubKey = Root.OpenSubKey(SubVersionName))
+                    using (RegistryKey ClientKey = SubKey.OpenSubKey("Client"))
+                    using (RegistryKey FullKey = SubKey.OpenSubKey("Full"))
+                    {
+                        GetDotNetVersion(SubKey, SubVersionName, Versions);
+                        GetDotNetVersion(ClientKey, SubVersionName, Versions);
+                        GetDotNetVersion(FullKey, SubVersionName, Versions);
+                    }
 
                 }
+                Root.Close();
 
             
 

@@ -84,8 +84,9 @@ namespace webServices
 
         /// <summary>
         /// Posts strXML to url and returns the parsed reply, even when it carries error elements.
-        /// The body and the reply are kept under tx; a failed first try is retried once. With no
-        /// usable reply the result is &lt;Errors&gt;&lt;Error ShortText="why"/&gt;&lt;/Errors&gt;.
+        /// The body and the reply, its card data encoded, are kept under tx; a failed first try is
+        /// retried once. With no usable reply the result is
+        /// &lt;Errors&gt;&lt;Error ShortText="why"/&gt;&lt;/Errors&gt;.
         /// </summary>
         public static XmlDocument request(string strXML, string username, string password, string url, string action, int retry = 0)
         {
@@ -153,8 +154,9 @@ namespace webServices
                 return errorDocument("reply is not XML: " + ex.Message);
             }
 
+            // The copy has its card data encoded, as the booking files have; Source picks the fields.
             xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + ".xml";
-            x.Save(g.filepath + xmlFile);
+            File.WriteAllText(g.filepath + xmlFile, g.encodeCreditCardInfo(Source + " " + x.OuterXml).Substring(Source.Length + 1));
             return x;
         }
 

@@ -115,6 +115,8 @@ namespace Library
                 else if (strXML.Contains("GetStaticData")) req.Headers.Add("SOAPAction", "http://cm.schema.com/direct/2.0/ContentService/GetStaticData");
             }
 
+            // Registered once: a handler added by an earlier call is taken off first.
+            ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
             ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
 
             // For these sources credentials are set on the request and also sent as a ready-made
@@ -210,9 +212,11 @@ namespace Library
 
             // If saving under this name throws, a second name ending in _1 is tried, but xmlFile
             // still holds the first name.
+            // The copy has its card data encoded, as the booking files have; Source picks the fields.
             xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + ".xml";
-            try { x.Save(CM_G.path + xmlFile); }
-            catch { x.Save(CM_G.path + "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + "_1.xml"); }
+            string saved = webServices.g.encodeCreditCardInfo(Source + " " + x.OuterXml).Substring(Source.Length + 1);
+            try { File.WriteAllText(CM_G.path + xmlFile, saved); }
+            catch { File.WriteAllText(CM_G.path + "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + "_1.xml", saved); }
 
             // The checks run in this order. The first kind found logs every matching element and
             // returns null, so a warning counts as a failure just like an error.

@@ -59,7 +59,6 @@ namespace Library
             {
                 byte[] responseArray = client.UploadFile(file_URL+"?site=" + Uri.EscapeDataString(folder), Filename);
                 string tmp = System.Text.Encoding.Default.GetString(responseArray);
-                client.Dispose();
                 return 0;
             }
             catch (WebException webex)
@@ -78,6 +77,10 @@ namespace Library
                 tmpStr2 = rd2.ReadToEnd();
                 errRsp.Close();
                 return -1;
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 

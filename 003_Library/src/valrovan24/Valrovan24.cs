@@ -458,6 +458,9 @@ namespace valrovan24
                 CM_G.WriteLog("cm-get::VALROVAN24 Error opening booking file", -32, false);
                 return;
             }
+            // The files of the booking and of the summary line below are released however this
+            // method ends; what a booking that fails half-way has not yet written is dropped.
+            using Stream bookingStream = ((StreamWriter)tw).BaseStream;
 
             tw.WriteLine("channel manager=VALROVAN24");
             tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
@@ -466,6 +469,7 @@ namespace valrovan24
             // The summary line is built piecemeal across the method (time, reference, status,
             // booking time, ID, surname and arrival) and is ended by WriteLine near the end.
             StreamWriter wr = new StreamWriter(File.Open(CM_G.path + @"log\cm-resv.txt", FileMode.Append));
+            using Stream resvStream = wr.BaseStream;
             wr.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + bookingRef + " " + resv + " ");
             wr.Write(" " + x.bookingTime);
             if (x.bookingTime.CompareTo(lastDate) > 0)
@@ -560,7 +564,7 @@ namespace valrovan24
                 return;
             }
 
-            tmp = x.arrival;
+            tmp = x.arrivalTime;
             if (tmp != null)
                 tw.WriteLine("arrival time=" + tmp);
             tmp = x.phone;

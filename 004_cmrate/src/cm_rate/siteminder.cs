@@ -60,6 +60,7 @@ namespace cm_rate
             DateTime RequestToDate = DateTime.Today;
             DateTime RequestFromDate = DateTime.Today;
 
+            using (reader)
             while (!reader.EndOfStream)
             {
                 line = reader.ReadLine();

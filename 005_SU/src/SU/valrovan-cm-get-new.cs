@@ -732,12 +732,14 @@ namespace Get
                             // In file mode the scan starts at index 0 and loads the first file, in
                             // directory listing order, whose extension is exactly .xml; the
                             // comparison is case-sensitive, so a .XML file is passed over.
+                            // With none, the pass ends with an error naming the folder.
                             var files = System.IO.Directory.GetFiles(filefolder);
                             System.IO.FileInfo fileInfo = null;
                             int i = -1;
                             do
                             {
                                 i++;
+                                if (i == files.Length) throw new System.IO.FileNotFoundException("no .xml file in " + filefolder);
                                 fileInfo = new System.IO.FileInfo(files[i]);
                             } while (fileInfo.Extension != ".xml");
                             xhr = new XmlDocument();
@@ -786,6 +788,7 @@ namespace Get
                             do
                             {
                                 i++;
+                                if (i == files.Length) throw new System.IO.FileNotFoundException("no .xml file in " + filefolder);
                                 fileInfo = new System.IO.FileInfo(files[i]);
                             } while (fileInfo.Extension != ".xml");
                             xhr = new XmlDocument();

@@ -574,6 +574,7 @@ namespace Update247
             string[] pair;
             DateTime sDate=DateTime.Today;
             DateTime fDate=DateTime.Today;
+            using (r)
             while (!r.EndOfStream)
             {
                 line = r.ReadLine();
@@ -604,7 +605,6 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
-                                r.Close();
                                 return 1;
                             }
                             req.rooms[a].avail[c].FinishDate = req.rooms[a].avail[c].StartDate;
@@ -615,7 +615,6 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
-                                r.Close();
                                 return 1;
                             }
                             break;
@@ -625,7 +624,6 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
-                                r.Close();
                                 return 1;
                             }
                             break;
@@ -681,6 +679,7 @@ namespace Update247
             string[] pair;
             DateTime sDate=DateTime.Today;
             DateTime fDate=DateTime.Today;
+            using (r)
             while (!r.EndOfStream)
             {
                 line = r.ReadLine();
@@ -709,7 +708,6 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
-                                r.Close();
                                 return 1;
                             }
                             break;
@@ -718,7 +716,6 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
-                                r.Close();
                                 return 1;
                             }
                             break;
@@ -728,7 +725,6 @@ namespace Update247
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
-                                r.Close();
                                 return 1;
                             }
                             req.rooms[a].avail[c].FinishDate = req.rooms[a].avail[c].StartDate;

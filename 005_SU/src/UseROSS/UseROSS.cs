@@ -861,6 +861,7 @@ namespace UseROSS
 
             int room = 0, now = 0;
 
+            using (fIn)
             while (!fIn.EndOfStream)
             {
                 string line = fIn.ReadLine();
@@ -895,7 +896,6 @@ namespace UseROSS
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                fIn.Close();
                                 return 1;
                             }
                             break;
@@ -906,7 +906,6 @@ namespace UseROSS
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                fIn.Close();
                                 return 1;
                             }
                             break;
@@ -917,7 +916,6 @@ namespace UseROSS
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
-                                fIn.Close();
                                 return 1;
                             }
                             r.rooms[room].avail[now].FinishDate = r.rooms[room].avail[now].StartDate;

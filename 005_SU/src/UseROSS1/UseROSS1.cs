@@ -998,6 +998,7 @@ namespace UseROSS1
             DateTime sat = System.DateTime.Today;
             DateTime sud = System.DateTime.Today;
 
+            using (sr)
             while (!(sr.EndOfStream))
             {
                 sourceStark = sr.ReadLine();
@@ -1047,7 +1048,6 @@ namespace UseROSS1
                                 {
                                     webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
                                     webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
-                                    sr.Close();
                                     return 1;
                                 }
                                 break;
@@ -1059,7 +1059,6 @@ namespace UseROSS1
                                 {
                                     webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
                                     webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
-                                    sr.Close();
                                     return 1;
                                 }
                                 break;
@@ -1073,7 +1072,6 @@ namespace UseROSS1
                                 {
                                     webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
                                     webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
-                                    sr.Close();
                                     return 1;
                                 }
 
