@@ -500,6 +500,15 @@ namespace webServices
 
         }
 
+        /// <summary>
+        /// A channel's XML with its card data encoded, the fields picked by source as the booking
+        /// files' "source xml" lines pick them, without the source in front.
+        /// </summary>
+        public static string encodeCreditCardInfo(string source, string XML)
+        {
+            return encodeCreditCardInfo(source + " " + XML).Substring(source.Length + 1);
+        }
+
         private static string replaceAttribute(string field, string XML)
         {
             string encodedXML = XML;

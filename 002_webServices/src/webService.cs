@@ -154,9 +154,8 @@ namespace webServices
                 return errorDocument("reply is not XML: " + ex.Message);
             }
 
-            // The copy has its card data encoded, as the booking files have; Source picks the fields.
             xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + ".xml";
-            File.WriteAllText(g.filepath + xmlFile, g.encodeCreditCardInfo(Source + " " + x.OuterXml).Substring(Source.Length + 1));
+            File.WriteAllText(g.filepath + xmlFile, g.encodeCreditCardInfo(Source, x.OuterXml));
             return x;
         }
 

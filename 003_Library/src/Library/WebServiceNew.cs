@@ -212,9 +212,9 @@ namespace Library
 
             // If saving under this name throws, a second name ending in _1 is tried, but xmlFile
             // still holds the first name.
-            // The copy has its card data encoded, as the booking files have; Source picks the fields.
+            // The copy has its card data encoded, as the booking files have.
             xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + ".xml";
-            string saved = webServices.g.encodeCreditCardInfo(Source + " " + x.OuterXml).Substring(Source.Length + 1);
+            string saved = webServices.g.encodeCreditCardInfo(Source, x.OuterXml);
             try { File.WriteAllText(CM_G.path + xmlFile, saved); }
             catch { File.WriteAllText(CM_G.path + "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-" + action + "_1.xml", saved); }
 

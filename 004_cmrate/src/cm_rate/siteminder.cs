@@ -117,7 +117,6 @@ namespace cm_rate
                     }
                 }
             }
-            reader.Close();
             // ------------------------------        
             // compress Dates where price the same       
             // ------------------------------        

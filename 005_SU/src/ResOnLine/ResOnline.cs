@@ -115,7 +115,8 @@ namespace ResOnLine
 
             webService.writeNotes(tw, value(x, "a:Comments", xnm));
             g.XMLgetValue(x, "a:Payment/@CardType", tw, "payment method", xnm);
-            if (value(x, "a:Payment/a:CardNumber", xnm) != "") tw.WriteLine("card #=" + g.encode(value(x, "a:Payment/a:CardNumber", xnm)));
+            string card = value(x, "a:Payment/a:CardNumber", xnm);
+            if (card != "") tw.WriteLine("card #=" + g.encode(card));
             g.XMLgetValue(x, "a:Payment/@ExpiryDate", tw, "card expiry date", xnm);
             g.XMLgetValue(x, "a:Payment/@CardHolder", tw, "cardholder name", xnm);
 

@@ -133,7 +133,8 @@ public class STAAH
 
         webService.writeNotes(tw, value(x, "Comments"));
         g.XMLgetValue(x, "PaymentCard/@CardType", tw, "payment method");
-        if (value(x, "PaymentCard/@CardNumber") != "") tw.WriteLine("card #=" + g.encode(value(x, "PaymentCard/@CardNumber")));
+        string card = value(x, "PaymentCard/@CardNumber");
+        if (card != "") tw.WriteLine("card #=" + g.encode(card));
         g.XMLgetValue(x, "PaymentCard/@ExpireDate", tw, "card expiry date");
         g.XMLgetValue(x, "PaymentCard/@CardHolderName", tw, "cardholder name");
 
