@@ -1,4 +1,4 @@
-# Stand-in for the Beds24-style REST API (base /api/v2/) of 003_Library/src/valrovan24/Valrovan24.cs:
+# Stand-in for the Beds24-style REST API (base /api/v2/) of src/valrovan24/Valrovan24.cs:
 # GET authentication/setup (header code = invite code) hands out the refresh token,
 # GET authentication/token (header refreshToken) an access token, GET bookings?...&modifiedFrom=
 # serves the seeded bookings modified after that time, PAGE_SIZE a page (page=N, nextPageExists

@@ -1,5 +1,5 @@
 # Stand-in for the SU server (fixed http://localhost:3000/upload/data/...) of
-# 007_cmrate/src/SU/SU.cs (Rate_Send, Put_Send) and 005_SU/src/SU/valrovan-cm-get-new.cs
+# src/SU/SU.cs (Rate_Send, Put_Send) and src/Get/valrovan-cm-get-new.cs
 # (SU.downloadBookings): text/plain JSON bodies with a hotelid. rates and availability are
 # recorded per day and answered {"Status":"Success"}; reservation answers {"reservations":[...]}
 # (no Status key: the program takes any Status as failure) with the seeded reservations, which are

@@ -1,5 +1,5 @@
-# Stand-in for the UPDATE247 XML service of 005_SU/src/Update247/Update247.cs (and set_rate.php of
-# 007_cmrate/src/cm_rate/Update247_rate.cs): get_bookings.php, acknowledge_booking.php,
+# Stand-in for the UPDATE247 XML service of src/Update247/Update247.cs (and set_rate.php of
+# src/cm_rate/Update247_rate.cs): get_bookings.php, acknowledge_booking.php,
 # set_allotment.php, set_rate.php, get_roomtypes.php, get_sites.php. Checks the usertoken (pmsid,
 # pmspassword, hotelid) against accounts.ini; errors are <response><status>failed</status>
 # <description><error>...</error></description></response>. Serves the seeded <booking> elements

@@ -1,4 +1,4 @@
-# Stand-in for the USEROSS document SOAP service of 005_SU/src/UseROSS/UseROSS.cs. The operation
+# Stand-in for the USEROSS document SOAP service of src/UseROSS/UseROSS.cs. The operation
 # is the last path segment (GetHotelReservationList, GetHotelReservationDetails, getChannelList,
 # GetRoomList, setAllotmentsReturn); every reply carries <OperationRS xmlns=NS> in a SOAP envelope.
 # Checks Basic auth, login/password and PropertyID; records setAllotments availability per day;

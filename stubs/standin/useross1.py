@@ -1,4 +1,4 @@
-# Stand-in for the USEROSS1 rpc SOAP service of 005_SU/src/UseROSS1/UseROSS1.cs: one URL, the
+# Stand-in for the USEROSS1 rpc SOAP service of src/UseROSS1/UseROSS1.cs: one URL, the
 # operation is the first element of the SOAP body (getMotelId, getRooms, getBookings,
 # getCancellations, getBookingDetails, getChannels, setAllotments). The reply holds an unqualified
 # <operation>Return element whose text is an escaped XML document <result><error><code/>
