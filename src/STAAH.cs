@@ -160,9 +160,9 @@ public class STAAH
     /// </summary>
     private static string errorText(XmlDocument doc)
     {
-        XmlNodeList e = doc.GetElementsByTagName("Error");
-        if (e.Count == 0) return null;
-        return e[0].Attributes["ShortText"] != null ? e[0].Attributes["ShortText"].Value : e[0].InnerText;
+        XmlNodeList errors = doc.GetElementsByTagName("Error");
+        if (errors.Count == 0) return null;
+        return errors[0].Attributes["ShortText"] != null ? errors[0].Attributes["ShortText"].Value : errors[0].InnerText;
     }
 
     private static string wrap(string root, string[] cred, string message)

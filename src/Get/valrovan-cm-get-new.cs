@@ -268,23 +268,22 @@ namespace SU
                 Stream stream = resp.GetResponseStream();
                 StreamReader reader = new StreamReader(stream, Encoding.GetEncoding("utf-8"));
 
-                string retval = "";
-                retval = reader.ReadToEnd();
+                string replyJson = reader.ReadToEnd();
                 reader.Close();
                 // Errors stays null unless the reply carries an Errors object, and reservations
                 // stays null unless it carries that array.
-                global::Resp ret = JsonConvert.DeserializeObject<global::Resp>(retval);
+                global::Resp reply = JsonConvert.DeserializeObject<global::Resp>(replyJson);
 
                 // Any non-null Status, whatever its text, is taken as failure; only a reply
                 // without Status goes on to the reservation list.
-                if (ret.Status != null)
+                if (reply.Status != null)
                 {
-                    webServices.g.WriteLog("Error Uploading " + ret.Errors.ShortText);
+                    webServices.g.WriteLog("Error Uploading " + reply.Errors.ShortText);
                     return;
                 }
 
                 bool written = false;
-                foreach (Reservation x in ret.reservations)
+                foreach (Reservation x in reply.reservations)
                 {
                     if (outputReservation(x))
                         written = true;
@@ -436,7 +435,7 @@ namespace Get
                 webServices.webService.process = "cm-get-new";
                 // Upper bound in seconds for the random start delay; 0 starts at once.
                 var delay = "0";
-                bool provoke = false; 
+                bool configGiven = false; 
 
                 for (int i = 0; i < args.Length; i++)
                 {
@@ -464,7 +463,7 @@ namespace Get
                     else if (ss[0] == "config")
                     {
                         config = ss[1];
-                        provoke = true;
+                        configGiven = true;
                     }
                     else if (ss[0] == "delay")
                     {
@@ -496,15 +495,15 @@ namespace Get
                 // is at most 29 seconds; a value that is not a number, or is 0, skips the wait.
                 if (delay != "0")
                 {
-                    int dl = 0;
-                    if (Int32.TryParse(delay, out dl))
+                    int maxDelay = 0;
+                    if (Int32.TryParse(delay, out maxDelay))
                     {
-                        if (dl != 0)
+                        if (maxDelay != 0)
                         {
-                            Random r2 = new Random();
-                            int rInt = r2.Next(0, dl);
-                            webServices.g.WriteLog("program delayed for " + rInt.ToString() + " seconds");
-                            System.Threading.Thread.Sleep(rInt * 1000);
+                            Random random = new Random();
+                            int delaySeconds = random.Next(0, maxDelay);
+                            webServices.g.WriteLog("program delayed for " + delaySeconds.ToString() + " seconds");
+                            System.Threading.Thread.Sleep(delaySeconds * 1000);
 
                         }
                     }
@@ -535,7 +534,7 @@ namespace Get
                     // When config= was given, Main polls every 2 seconds until the first pass
                     // ends, then re-initialises with the default cm-config.xml and runs a second
                     // pass on this thread, so the two files are handled in turn.
-                    if (provoke)
+                    if (configGiven)
                     {
                         while (t.IsAlive)
                             Thread.Sleep(2 * 1000);
@@ -726,7 +725,7 @@ namespace Get
                         // cred[0] and cred[1] become the second and third arguments of OTA_ReadRQ,
                         // after the hotel config value.
                         cred = webServices.g.getCredentials();
-                        XmlDocument xhr = null;
+                        XmlDocument reply = null;
                         if (fromfile == true)
                         {
                             // In file mode the scan starts at index 0 and loads the first file, in
@@ -742,13 +741,13 @@ namespace Get
                                 if (i == files.Length) throw new System.IO.FileNotFoundException("no .xml file in " + filefolder);
                                 fileInfo = new System.IO.FileInfo(files[i]);
                             } while (fileInfo.Extension != ".xml");
-                            xhr = new XmlDocument();
-                            xhr.Load(files[i]);
+                            reply = new XmlDocument();
+                            reply.Load(files[i]);
                         }
                         else
                         {
                             webServices.g.WriteLog("cm-get:reading data cm = " + SourceCM, 1, false);
-                            xhr = webServices.webService.OTA_ReadRQ(webServices.g.getConfigValue("hotel"), cred[0], cred[1], webServices.g.getConfigValue("getep"));
+                            reply = webServices.webService.OTA_ReadRQ(webServices.g.getConfigValue("hotel"), cred[0], cred[1], webServices.g.getConfigValue("getep"));
                             webServices.g.WriteLog("cm-get:finished reading data cm = " + SourceCM, 1, false);
                         }
 
@@ -758,7 +757,7 @@ namespace Get
                         webServices.webService.xmlMainFile = webServices.webService.xmlFile;
                         // A false result is only logged with -7; the pass does not return and
                         // still reaches the counter reset.
-                        if (webServices.webService.OTA_ResRetrieveRS(xhr,doReply) == false)
+                        if (webServices.webService.OTA_ResRetrieveRS(reply,doReply) == false)
                             webServices.g.WriteLog("cm-get::Error retrieving SITEMINDER reservations", -7, false);
 
                     }
@@ -776,7 +775,7 @@ namespace Get
                         webServices.webService.Source = "LEVART";
                         string[] cred = new string[2];
                         cred = webServices.g.getCredentials();
-                        XmlDocument xhr = null;
+                        XmlDocument reply = null;
                         // Same folder scan as the branch above; a false result from
                         // OTA_ResRetrieveRS is logged with -9 and the pass still reaches the
                         // counter reset.
@@ -791,12 +790,12 @@ namespace Get
                                 if (i == files.Length) throw new System.IO.FileNotFoundException("no .xml file in " + filefolder);
                                 fileInfo = new System.IO.FileInfo(files[i]);
                             } while (fileInfo.Extension != ".xml");
-                            xhr = new XmlDocument();
-                            xhr.Load(files[i]);
+                            reply = new XmlDocument();
+                            reply.Load(files[i]);
                         }
                         else
-                            xhr = webServices.webService.OTA_ReadRQ(cred[0], cred[0], cred[1], webServices.g.getConfigValue("getep"));
-                        if (webServices.webService.OTA_ResRetrieveRS(xhr,doReply) == false)
+                            reply = webServices.webService.OTA_ReadRQ(cred[0], cred[0], cred[1], webServices.g.getConfigValue("getep"));
+                        if (webServices.webService.OTA_ResRetrieveRS(reply,doReply) == false)
                             webServices.g.WriteLog("cm-get::Error retrieving Levart reservations", -9, false);
 
                     }
@@ -833,7 +832,7 @@ namespace Get
                     // constructs the download class.
                     webServices.webService.init("cm-get.txt", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(), webServices.g.cm_config);
 
-                    Update247.Update247 uFs = new Update247.Update247();
+                    Update247.Update247 update247 = new Update247.Update247();
 
                     if (fromfile)
                     {
@@ -841,10 +840,10 @@ namespace Get
                         // e.g. c:\in\ becomes c:\in; null is passed when not reading from files.
                         if (filefolder.EndsWith("\\"))
                             filefolder = filefolder.Substring(0, filefolder.Length - 1);
-                        uFs.downloadBookings(filefolder, doReply);
+                        update247.downloadBookings(filefolder, doReply);
                     }
                     else
-                        uFs.downloadBookings(null, doReply);
+                        update247.downloadBookings(null, doReply);
                 }
                 else if (SourceCM == "STAAH")
                 {

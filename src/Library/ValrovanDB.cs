@@ -111,8 +111,7 @@ namespace Library
                 m_dbConnection.Open();
 
                 SQLiteCommand cmd = new SQLiteCommand("select version from version;", m_dbConnection);
-                object obj = cmd.ExecuteScalar();
-                m_version = (Int64)obj;
+                m_version = (Int64)cmd.ExecuteScalar();
             }
         }
 
@@ -201,7 +200,7 @@ namespace Library
 
         public void Close()
         {
-            m_dbConnection.Close(); ;
+            m_dbConnection.Close();
 
         }
     }

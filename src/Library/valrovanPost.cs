@@ -70,11 +70,11 @@ namespace Library
                 if (errRsp == null)
                     return -1;
 
-                Stream dataStream2 = errRsp.GetResponseStream();
+                Stream errStream = errRsp.GetResponseStream();
 
-                StreamReader rd2 = new StreamReader(dataStream2, Encoding.GetEncoding("utf-8"));
-                string tmpStr2 = "";
-                tmpStr2 = rd2.ReadToEnd();
+                StreamReader errReader = new StreamReader(errStream, Encoding.GetEncoding("utf-8"));
+                string errText = "";
+                errText = errReader.ReadToEnd();
                 errRsp.Close();
                 return -1;
             }
@@ -92,10 +92,10 @@ namespace Library
             sw.WriteLine("CREATE TABLE IF NOT EXISTS  `" + nvc["record_type"] + "`(");
             sw.WriteLine("`id` int(11) NOT NULL AUTO_INCREMENT,");
             // record_type and action are left out of the column and Java sections.
-            foreach (string t in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (t != "record_type" && t != "action")
-                    sw.WriteLine("`" + t + "` varchar(32) NOT NULL,");
+                if (key != "record_type" && key != "action")
+                    sw.WriteLine("`" + key + "` varchar(32) NOT NULL,");
             }
             sw.WriteLine("`changed` timestamp NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,");
             sw.WriteLine("PRIMARY KEY (`id`)");
@@ -105,22 +105,22 @@ namespace Library
             sw.WriteLine("/*****/");
             sw.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
             string separator = "";
-            foreach (string t in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (t !="record_type" && t != "action")
+                if (key !="record_type" && key != "action")
                 {
-                    sw.Write(separator + "`" + t + "`");
+                    sw.Write(separator + "`" + key + "`");
                     separator = ",";
                 }
             }
             sw.WriteLine(") ");
             sw.Write("VALUES (\"");
             separator = "";
-            foreach (string t in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (t != "record_type" && t != "action")
+                if (key != "record_type" && key != "action")
                 {
-                    sw.Write(separator + "'\".$_POST[\"" + t + "\"].\"'");
+                    sw.Write(separator + "'\".$_POST[\"" + key + "\"].\"'");
                     separator = ",";
                 }
             }
@@ -131,45 +131,45 @@ namespace Library
 
             sw.WriteLine("\"CREATE TABLE IF NOT EXISTS " + nvc["record_type"] + "(_id integer primary key autoincrement,\"");
             sw.WriteLine("+ \"id integer NULL, \"");
-            foreach (string u in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (u != "record_type" && u != "action")
-                    sw.WriteLine("   + \""+u+" text NULL, \"");
+                if (key != "record_type" && key != "action")
+                    sw.WriteLine("   + \""+key+" text NULL, \"");
             }
             sw.WriteLine("+ \"changed text NULL) \";");
             sw.WriteLine("/*****/");
-            foreach (string y in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (y!="record_type" && y!="action")
-                    sw.WriteLine("   public String " + y + ";");
+                if (key!="record_type" && key!="action")
+                    sw.WriteLine("   public String " + key + ";");
             }
             sw.WriteLine("/*****/");
-            foreach (string z in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (z != "record_type" && z != "action")
-                    sw.WriteLine("   String " + z + ",");
-            }
-            sw.WriteLine("/*****/");
-
-            foreach (string ag in nvc.AllKeys)
-            {
-                if (ag != "record_type" && ag != "action")
-                    sw.WriteLine("   this." + ag + " = " + ag + ";");
+                if (key != "record_type" && key != "action")
+                    sw.WriteLine("   String " + key + ",");
             }
             sw.WriteLine("/*****/");
 
-            foreach (string ah in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (ah != "record_type" && ah != "action") 
-                    sw.WriteLine("   this." + ah + " = " + ah + ";");            
+                if (key != "record_type" && key != "action")
+                    sw.WriteLine("   this." + key + " = " + key + ";");
+            }
+            sw.WriteLine("/*****/");
+
+            foreach (string key in nvc.AllKeys)
+            {
+                if (key != "record_type" && key != "action") 
+                    sw.WriteLine("   this." + key + " = " + key + ";");            
             }
 
             sw.WriteLine("/*****/");
-            foreach (string ak in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
-                if (ak != "record_type" && ak != "action")
+                if (key != "record_type" && key != "action")
                 {
-                    sw.WriteLine("c.getString(c.getColumnIndex(\"" + ak + "\")),");
+                    sw.WriteLine("c.getString(c.getColumnIndex(\"" + key + "\")),");
                 }
             }
 
@@ -179,17 +179,17 @@ namespace Library
 
             // The layout rows and the setText lines below include every key, record_type and
             // action among them; underscores in a key become spaces in its label.
-            foreach (string ao in nvc.AllKeys)
+            foreach (string key in nvc.AllKeys)
             {
                 sw.WriteLine("<TableRow>");
                 sw.WriteLine("<TextView");
                 sw.WriteLine("    android:padding=\"3dip\"");
-                sw.WriteLine("   android:text=\"" + ao.Replace("_", " ") + "\"");
+                sw.WriteLine("   android:text=\"" + key.Replace("_", " ") + "\"");
                 sw.WriteLine("    android:textColor=\"@drawable/green\"");
                 sw.WriteLine("    android:textStyle=\"bold\" />");
 
                 sw.WriteLine("<TextView");
-                sw.WriteLine("    android:id=\"@+id/" + nvc["record_type"] + "_" + ao + "\"");
+                sw.WriteLine("    android:id=\"@+id/" + nvc["record_type"] + "_" + key + "\"");
                 sw.WriteLine("    android:gravity=\"right\"");
                 sw.WriteLine("    android:padding=\"3dip\"");
                 sw.WriteLine("    android:text=\" \"");
@@ -199,8 +199,8 @@ namespace Library
                 }
             sw.WriteLine("/*****/");
 
-            foreach (string ar in nvc.AllKeys )
-                sw.WriteLine("((TextView)rootView.findViewById(R.id." + nvc["record_type"] + "_" + ar + ")).setText(mItem." + ar + ");");
+            foreach (string key in nvc.AllKeys )
+                sw.WriteLine("((TextView)rootView.findViewById(R.id." + nvc["record_type"] + "_" + key + ")).setText(mItem." + key + ");");
 
             sw.Close();
 

@@ -63,7 +63,7 @@ namespace Put
         {
             List<roomTypes> rooms = new List<roomTypes>();
             roomTypes room = null;
-            availability now = null;
+            availability range = null;
 
             using (fIn)
             while (!fIn.EndOfStream)
@@ -84,27 +84,27 @@ namespace Put
 
                         case "FromDate":
                         case "Date":
-                            now = new availability();
-                            room.avail.Add(now);
-                            if (!DateTime.TryParse(q[1], out now.StartDate))
+                            range = new availability();
+                            room.avail.Add(range);
+                            if (!DateTime.TryParse(q[1], out range.StartDate))
                                 throw new FormatException("PUT::Bad input Date: " + q[1]);
-                            if (q[0] == "Date") now.FinishDate = now.StartDate;
+                            if (q[0] == "Date") range.FinishDate = range.StartDate;
                             break;
 
                         case "ToDate":
-                            if (!DateTime.TryParse(q[1], out now.FinishDate))
+                            if (!DateTime.TryParse(q[1], out range.FinishDate))
                                 throw new FormatException("PUT::Bad input Date: " + q[1]);
                             break;
 
                         case "Count":
-                            now.Count = Convert.ToInt32(q[1]);
+                            range.Count = Convert.ToInt32(q[1]);
                             // A range that follows the previous one with the same count extends it.
                             int last = room.avail.Count - 1;
-                            if (last > 0 && room.avail[last - 1].Count == now.Count && room.avail[last - 1].FinishDate.AddDays(1) == now.StartDate)
+                            if (last > 0 && room.avail[last - 1].Count == range.Count && room.avail[last - 1].FinishDate.AddDays(1) == range.StartDate)
                             {
-                                room.avail[last - 1].FinishDate = now.FinishDate;
+                                room.avail[last - 1].FinishDate = range.FinishDate;
                                 room.avail.RemoveAt(last);
-                                now = room.avail[last - 1];
+                                range = room.avail[last - 1];
                             }
                             break;
                     }

@@ -91,7 +91,7 @@ namespace Put
                         // index of the room type just added.
                         case "RoomTypeID":
                             roomindex = wsrequest.roomCount;
-                            roomTypes roomtype = wsrequest.roomadd(values[1]);
+                            wsrequest.roomadd(values[1]);
                             break;
                         // These count keys carry nothing the request needs, because room and range
                         // arrays are filled one entry at a time as pairs arrive.
@@ -171,8 +171,8 @@ namespace Put
                 // Every warning is logged, but only the first goes into the interface file. The
                 // method still returns 0 and leaves the success status unchanged.
                 for (int i = 0; i < errors.Count; i++)
-                    g.WriteLog("PUT::Server returned warnings returned: " + errors[i].Attributes["Text"].Value.ToString(), -19, false);
-                Program.writeInfile("error", "warnings returned -" + errors[0].Attributes["Text"].Value.ToString(), "000");
+                    g.WriteLog("PUT::Server returned warnings returned: " + errors[i].Attributes["Text"].Value, -19, false);
+                Program.writeInfile("error", "warnings returned -" + errors[0].Attributes["Text"].Value, "000");
                 return (0);
             }
 
@@ -186,7 +186,7 @@ namespace Put
                     // text.
                     try
                     {
-                        g.WriteLog("PUT::Server returned warnings returned: " + errors[i].Attributes["Text"].Value.ToString(), -19, false);
+                        g.WriteLog("PUT::Server returned warnings returned: " + errors[i].Attributes["Text"].Value, -19, false);
                     }
                     catch (Exception)
                     {
@@ -253,11 +253,11 @@ namespace Put
                 {
                     for (int j = 0; j < rooms[i].Count; j++)
                     {
-                        data += "" + "<Inventory>" +
+                        data += "<Inventory>" +
                                      "<StatusApplicationControl  InvTypeCode=\"" + System.Security.SecurityElement.Escape(rooms[i].InvCode) + "\" Start=\"" + rooms[i].avail[j].StartDate.ToString("yyyy-MM-dd") + "\" End=\"" + rooms[i].avail[j].FinishDate.ToString("yyyy-MM-dd") + "\">  ";
-                        data += "" + "</StatusApplicationControl>" + "  " + "<InvCounts>" + " ";
-                        data += "" + "<InvCount CountType=\"1\" Count=\"" + rooms[i].avail[j].Count.ToString() + "\" />  ";
-                        data += "" + "</InvCounts>" + "  " + "</Inventory>" + " ";
+                        data += "</StatusApplicationControl>" + "  " + "<InvCounts>" + " ";
+                        data += "<InvCount CountType=\"1\" Count=\"" + rooms[i].avail[j].Count.ToString() + "\" />  ";
+                        data += "</InvCounts>" + "  " + "</Inventory>" + " ";
 
                     }
 

@@ -246,7 +246,7 @@ namespace Put
                 string config = "cm-config.xml";
                 string filepath = g.getExecutablePath();
                 bool doProvoke = false;
-                int i;
+                int instances;
 
                 for (int j = 0; j < args.Length; j++)
                 {
@@ -277,12 +277,12 @@ namespace Put
                 // Any result other than 1 makes a run without an export file stop at once. A run
                 // that carries a file instead waits 120 seconds times the result before going on,
                 // so a result of 2 waits 240 seconds.
-                i = g.PriorProcess();
-                if (i != 1)
+                instances = g.PriorProcess();
+                if (instances != 1)
                 {
                     if (availabilityfile == "") return;
-                    g.WriteLog("Another instance of the app is already running [" + i.ToString() + "]", 0, false);
-                    Thread.Sleep(120000 * i);
+                    g.WriteLog("Another instance of the app is already running [" + instances.ToString() + "]", 0, false);
+                    Thread.Sleep(120000 * instances);
                 }
 
               
@@ -342,10 +342,10 @@ namespace Put
                     if (availabilityfile.Contains("cm-put-data.txt"))
                     {
                         string value = g.getConfigValue("put_value");
-                        int num = 0;
-                        int.TryParse(value, out num);
-                        num++;
-                        value = num.ToString("000000");
+                        int putNumber = 0;
+                        int.TryParse(value, out putNumber);
+                        putNumber++;
+                        value = putNumber.ToString("000000");
                         g.setConfigValue("put_value", value);
                         File.Copy(availabilityfile, filepath + "put-" + destination + "\\cm-put-" + value + ".txt", true);
                     }
@@ -371,9 +371,8 @@ namespace Put
                         FileInfo fi = new FileInfo(filename);
                         // Uses the creation time of the queued copy. A copy made at 09:00 is
                         // discarded by any run after 09:00 the next day.
-                        DateTime now = DateTime.Now;
                         // If older than 1 day - discard
-                        if (now.CompareTo(fi.CreationTime.AddDays(1)) > 0)
+                        if (DateTime.Now.CompareTo(fi.CreationTime.AddDays(1)) > 0)
                         {
                             fi.Delete();
                             continue;

@@ -92,16 +92,15 @@ using System.Text;
                 Stream respStream = httpWResp.GetResponseStream();
 
                 StreamReader sr = new StreamReader(respStream, Encoding.GetEncoding("utf-8"));
-                string html_respond = "";
-                html_respond = sr.ReadToEnd();
+                string replyJson = sr.ReadToEnd();
                 sr.Close();
 
                 // Newtonsoft fills Resp's public fields by name; only a Status of exactly "Fail"
                 // counts as a failure, and any other status returns 0.
-                Resp resps = Newtonsoft.Json.JsonConvert.DeserializeObject<Resp>(html_respond);
-                if (resps.Status == "Fail")
+                Resp reply = Newtonsoft.Json.JsonConvert.DeserializeObject<Resp>(replyJson);
+                if (reply.Status == "Fail")
                 {
-                    Common.CM_G.WriteLog("Error Uploading " + resps.Errors.ShortText);
+                    Common.CM_G.WriteLog("Error Uploading " + reply.Errors.ShortText);
                     return 1;
                 }
 
@@ -171,15 +170,14 @@ using System.Text;
                 Stream respStream = httpWResp.GetResponseStream();
 
                 StreamReader sr = new StreamReader(respStream, Encoding.GetEncoding("utf-8"));
-                string html_respond = "";
-                html_respond = sr.ReadToEnd();
+                string replyJson = sr.ReadToEnd();
                 sr.Close();
 
 
-                Resp resps = Newtonsoft.Json.JsonConvert.DeserializeObject<Resp>(html_respond);
-                if (resps.Status == "Fail")
+                Resp reply = Newtonsoft.Json.JsonConvert.DeserializeObject<Resp>(replyJson);
+                if (reply.Status == "Fail")
                 {
-                    Common.CM_G.WriteLog("Error Uploading " + resps.Errors.ShortText);
+                    Common.CM_G.WriteLog("Error Uploading " + reply.Errors.ShortText);
                     return 1;
                 }
 

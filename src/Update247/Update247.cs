@@ -83,19 +83,19 @@ namespace Update247
             webService.Source = "UPDATE247";
             string[] parameters = new string[7];
             parameters[3] = g.getConfigValue("hotel");
-            XmlDocument o = sendMessage(getChannels, parameters, "get_sites.php");
-            if (o == null)
+            XmlDocument reply = sendMessage(getChannels, parameters, "get_sites.php");
+            if (reply == null)
             {
                 g.WriteLog("UPDATE247 Error retrieving channels", -17, false);
                 return;
             }
             XmlSerializer mySerializer = null;
             XmlReader reader = null;
-            if (o.DocumentElement.Name == "response")
+            if (reply.DocumentElement.Name == "response")
             {
                 mySerializer = new XmlSerializer(typeof(response));
 
-                reader = XmlReader.Create(new StringReader(o.OuterXml));
+                reader = XmlReader.Create(new StringReader(reply.OuterXml));
                 response r = (response)mySerializer.Deserialize(reader);
                 g.WriteLog("UPDATE247 remote server reports error: " + r.description[0].error, -18, false);
                 return;
@@ -103,17 +103,16 @@ namespace Update247
             else
             {
                 mySerializer = new XmlSerializer(typeof(sites));
-                reader = XmlReader.Create(new StringReader(o.OuterXml));
-                sites c = (sites)mySerializer.Deserialize(reader);
+                reader = XmlReader.Create(new StringReader(reply.OuterXml));
+                sites siteList = (sites)mySerializer.Deserialize(reader);
                 FileInfo fi = new FileInfo(webService.folder + "\\cm-get-codes.csv");
                 TextWriter tw = fi.CreateText();
                 StreamWriter swChannel = new StreamWriter(new FileStream(g.filepath + "channels.csv", FileMode.Create));
-                foreach (var room in c.site)
+                foreach (var site in siteList.site)
                 {
-                    string id = room.siteid;
-                    string name = room.sitename;
-                    string description = name;
-                    swChannel.WriteLine(id + ",\"" + name + "\",\"" + description + "\"");
+                    string id = site.siteid;
+                    string name = site.sitename;
+                    swChannel.WriteLine(id + ",\"" + name + "\",\"" + name + "\"");
                 }
                 swChannel.Close();
                 tw.Close();
@@ -125,18 +124,18 @@ namespace Update247
             webService.Source = "UPDATE247";
             string[] parameters = new string[7];
             parameters[3] = g.getConfigValue("hotel");
-            XmlDocument o = sendMessage(getrooms, parameters, "get_roomtypes.php");
-            if (o == null)
+            XmlDocument reply = sendMessage(getrooms, parameters, "get_roomtypes.php");
+            if (reply == null)
             {
                 g.WriteLog("UPDATE247 Error retrieving rooms", -17, false);
                 return;
             }
             XmlSerializer mySerializer = null;
             XmlReader reader = null;
-            if (o.DocumentElement.Name == "response")
+            if (reply.DocumentElement.Name == "response")
             {
                 mySerializer = new XmlSerializer(typeof(response));
-                reader = XmlReader.Create(new StringReader(o.OuterXml));
+                reader = XmlReader.Create(new StringReader(reply.OuterXml));
                 response r = (response)mySerializer.Deserialize(reader);
                 g.WriteLog("UPDATE247 remote server reports error: " + r.description[0].error, -18, false);
                 return;
@@ -144,7 +143,7 @@ namespace Update247
             else
             {
                 mySerializer = new XmlSerializer(typeof(roomtypes));
-                reader = XmlReader.Create(new StringReader(o.OuterXml));
+                reader = XmlReader.Create(new StringReader(reply.OuterXml));
                 roomtypes rt = (roomtypes)mySerializer.Deserialize(reader);
                 FileInfo fi = new FileInfo(output);
                 TextWriter tw = fi.CreateText();
@@ -182,11 +181,11 @@ namespace Update247
             parameters[5] = DateTime.Now.AddHours(12).ToString("yyyy-MM-dd HH:mm:ss");
             g.WriteLog("Checking " + lastDate + " to " + DateTime.Now.AddHours(12).ToString("yyyy-MM-dd HH:mm:ss"));
 
-            XmlDocument o = new XmlDocument();
+            XmlDocument reply = new XmlDocument();
             if (filename == null)
             {
-                o = sendMessage(getbookings, parameters, "get_bookings.php");
-                if (o == null)
+                reply = sendMessage(getbookings, parameters, "get_bookings.php");
+                if (reply == null)
                 {
                     g.WriteLog("UPDATE247 Error retrieving reservation list", -17, false);
                     return;
@@ -194,15 +193,15 @@ namespace Update247
             } else
             {
                 // from=<folder> hands over the folder: its saved reply is read.
-                o.Load(Directory.Exists(filename) ? Directory.GetFiles(filename, "*.xml")[0] : filename);
+                reply.Load(Directory.Exists(filename) ? Directory.GetFiles(filename, "*.xml")[0] : filename);
             }
 
             XmlSerializer mySerializer = null;
             XmlReader reader = null;
-            if (o.DocumentElement.Name == "response")
+            if (reply.DocumentElement.Name == "response")
             {
                 mySerializer = new XmlSerializer(typeof(response));
-                reader = XmlReader.Create(new StringReader(o.OuterXml));
+                reader = XmlReader.Create(new StringReader(reply.OuterXml));
                 response r = (response)mySerializer.Deserialize(reader);
                 g.WriteLog("UPDATE247 remote server reports error: " + r.description[0].error, -20, false);
                 return;
@@ -210,7 +209,7 @@ namespace Update247
             else
             {
                 mySerializer = new XmlSerializer(typeof(bookings));
-                reader = XmlReader.Create(new StringReader(o.OuterXml));
+                reader = XmlReader.Create(new StringReader(reply.OuterXml));
                 bookings bl = (bookings)mySerializer.Deserialize(reader);
                 XMLfilename = webService.xmlFile;
                 bool doAck = false;
@@ -221,16 +220,16 @@ namespace Update247
                 {
                     foreach (var booking in bl.booking)
                     {
-                        resvData=outputReservation(booking, o);
+                        resvData=outputReservation(booking, reply);
                         // A written booking gets the in-cm-get record, acknowledged or not.
                         if (resvData.bookingID != "ERROR") doAck = true;
                         if (resvData.bookingID != "ERROR" && doReply)
                         {
-                            XmlDocument o2 = sendMessage(acknowledgeBooking, parameters, "acknowledge_booking.php");
-                            if (o2 != null) {
-                                if (o2.DocumentElement.InnerText != "successful")
-                                    g.WriteLog("Update247 error sending ack: " + o2.DocumentElement.InnerText, -101, false);
-                                else g.WriteLog("Update247 booking ackd: " + o2.DocumentElement.InnerText);
+                            XmlDocument ackReply = sendMessage(acknowledgeBooking, parameters, "acknowledge_booking.php");
+                            if (ackReply != null) {
+                                if (ackReply.DocumentElement.InnerText != "successful")
+                                    g.WriteLog("Update247 error sending ack: " + ackReply.DocumentElement.InnerText, -101, false);
+                                else g.WriteLog("Update247 booking ackd: " + ackReply.DocumentElement.InnerText);
                             }
                         }
                     }
@@ -315,8 +314,7 @@ namespace Update247
             tw.WriteLine("tx file name=" + XMLfilename);
             logDictionary.Add("XMLFileName", XMLfilename);
             tw.WriteLine("reference=" + singleLine(reference));
-            string valrovanID = "valrovan" + ID;
-            tw.WriteLine("pms reference=" + valrovanID);
+            tw.WriteLine("pms reference=valrovan" + ID);
             logDictionary.Add("valrovan", ID);
             logDictionary.Add("bookingid", bookingID);
             if (status == "Cancelled")
@@ -329,8 +327,7 @@ namespace Update247
                 log.Close();
                 g.UploadFile(webService.folder + "\\booking-" + ID + ".txt");
                 bh.Write(logDictionary["id"] + " " + logDictionary["action"], logDictionary);
-                string cxlID = x.bookingid;
-                return new ResvData(reference, cxlID, ID, "", x.cancelledid);
+                return new ResvData(reference, x.bookingid, ID, "", x.cancelledid);
             }
             else
             {
@@ -365,8 +362,7 @@ namespace Update247
                     g.WriteLog("cm-get::UPDATE247 Error extracting source", -35, false);
                 }
 
-                var obj = new object();
-                obj = null;
+                string value = null;
                 log.Write(" " + reference);
                 try
                 {
@@ -394,13 +390,13 @@ namespace Update247
                     log.Close();
                     return new ResvData("ERROR", "ERROR", "", "", "");
                 }
-                obj = singleLine(x.arrivaltime);
-                if (obj != null) tw.WriteLine("arrival time=" + obj);
+                value = singleLine(x.arrivaltime);
+                if (value != null) tw.WriteLine("arrival time=" + value);
 
-                obj = singleLine(x.guestphone);
-                if (obj != null) tw.WriteLine("home phone #=" + obj);
-                obj = singleLine(x.guestemail);
-                if (obj != null) tw.WriteLine("email=" + obj);
+                value = singleLine(x.guestphone);
+                if (value != null) tw.WriteLine("home phone #=" + value);
+                value = singleLine(x.guestemail);
+                if (value != null) tw.WriteLine("email=" + value);
                 if (x.guestaddress != null)
                     if (x.guestaddress.Length != 0)
                     {
@@ -525,7 +521,7 @@ namespace Update247
             return value.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
         }
 
-        public static XmlDocument sendMessage(string strXML, string[] parameters, string returnName)
+        public static XmlDocument sendMessage(string strXML, string[] parameters, string scriptName)
         {
             strXML = strXML.Replace("BBBBBB", resvData.bookingID);
             strXML = strXML.Replace("CCCCCC", resvData.cancelID);
@@ -535,10 +531,10 @@ namespace Update247
             strXML = strXML.Replace("HHHHHH", parameters[3]);
             strXML = strXML.Replace("SSSSSS", parameters[4]);
             strXML = strXML.Replace("FFFFFF", parameters[5]);
-            XmlDocument o = webService.request(strXML, parameters[1], parameters[2], g.getConfigValue("getep") + returnName, returnName, 0);
+            XmlDocument reply = webService.request(strXML, parameters[1], parameters[2], g.getConfigValue("getep") + scriptName, scriptName, 0);
 
-            if (o.DocumentElement.Name == "Errors") return null;
-            return o;
+            if (reply.DocumentElement.Name == "Errors") return null;
+            return reply;
         }
 
         public int sendRate(string availabilityfile)
@@ -567,8 +563,8 @@ namespace Update247
             requestRate req = new requestRate();
             req.username = credentials[0];
             req.password = credentials[1];
-            int c = 0;
-            int a=0;
+            int availIndex = 0;
+            int roomIndex=0;
             string line;
             string[] fields;
             string[] pair;
@@ -588,8 +584,8 @@ namespace Update247
                         case "RoomTypeCount":
                             break;
                         case "RoomTypeID":
-                            a = req.roomCount;
-                            roomTypes rin = req.roomadd(pair[1]);
+                            roomIndex = req.roomCount;
+                            req.roomadd(pair[1]);
                             break;
                         case "AvailabilityCount":
                             break;
@@ -597,21 +593,21 @@ namespace Update247
                             break;
                         case "MinStay":
                             int minstay = Convert.ToInt32(pair[1]);
-                            req.rooms[a].avail[c].MinStay = minstay;
+                            req.rooms[roomIndex].avail[availIndex].MinStay = minstay;
                             break;
                         case "Date":
-                            c = req.rooms[a].add();
-                            if (DateTime.TryParse(pair[1], out req.rooms[a].avail[c].StartDate) == false)
+                            availIndex = req.rooms[roomIndex].add();
+                            if (DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].StartDate) == false)
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
                                 return 1;
                             }
-                            req.rooms[a].avail[c].FinishDate = req.rooms[a].avail[c].StartDate;
+                            req.rooms[roomIndex].avail[availIndex].FinishDate = req.rooms[roomIndex].avail[availIndex].StartDate;
                             break;
                         case "FromDate":
-                            c = req.rooms[a].add();
-                            if (DateTime.TryParse(pair[1], out req.rooms[a].avail[c].StartDate) == false)
+                            availIndex = req.rooms[roomIndex].add();
+                            if (DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].StartDate) == false)
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
@@ -620,7 +616,7 @@ namespace Update247
                             break;
                         case "ToDate":
 
-                            if (DateTime.TryParse(pair[1], out req.rooms[a].avail[c].FinishDate) == false)
+                            if (DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].FinishDate) == false)
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
@@ -629,15 +625,14 @@ namespace Update247
                             break;
                         case "Rate":
                             int rate = Convert.ToInt32(pair[1]);
-                            req.rooms[a].avail[c].Count = rate;
+                            req.rooms[roomIndex].avail[availIndex].Count = rate;
                             break;
                     }
                 }
             }
             r.Close();
 
-            bool p = req.toXML();
-            if (p) g.writeInfile("report", "rate data send successfully");
+            if (req.toXML()) g.writeInfile("report", "rate data send successfully");
             else
             {
                 g.programStatus = false;
@@ -672,8 +667,8 @@ namespace Update247
             request req = new request();
             req.username = credentials[0];
             req.password = credentials[1];
-            int c = 0;
-            int a=0;
+            int availIndex = 0;
+            int roomIndex=0;
             string line;
             string[] fields;
             string[] pair;
@@ -693,8 +688,8 @@ namespace Update247
                         case "RoomTypeCount":
                             break;
                         case "RoomTypeID":
-                            a = req.roomCount;
-                            roomTypes rin = req.roomadd(pair[1]);
+                            roomIndex = req.roomCount;
+                            req.roomadd(pair[1]);
                             break;
                         case "AvailabilityCount":
                             break;
@@ -703,8 +698,8 @@ namespace Update247
                         case "MinStayCount":
                             break;
                         case "FromDate":
-                            c = req.rooms[a].add();
-                            if (DateTime.TryParse(pair[1], out req.rooms[a].avail[c].StartDate) == false)
+                            availIndex = req.rooms[roomIndex].add();
+                            if (DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].StartDate) == false)
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
@@ -712,7 +707,7 @@ namespace Update247
                             }
                             break;
                         case "ToDate":
-                            if (DateTime.TryParse(pair[1], out req.rooms[a].avail[c].FinishDate) == false)
+                            if (DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].FinishDate) == false)
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
@@ -720,26 +715,25 @@ namespace Update247
                             }
                             break;
                         case "Date":
-                            c = req.rooms[a].add();
-                            if (DateTime.TryParse(pair[1], out req.rooms[a].avail[c].StartDate) == false)
+                            availIndex = req.rooms[roomIndex].add();
+                            if (DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].StartDate) == false)
                             {
                                 g.WriteLog("PUT::Bad input Date: " + pair[1], -25, false);
                                 g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
                                 return 1;
                             }
-                            req.rooms[a].avail[c].FinishDate = req.rooms[a].avail[c].StartDate;
+                            req.rooms[roomIndex].avail[availIndex].FinishDate = req.rooms[roomIndex].avail[availIndex].StartDate;
                             break;
                         case "Count":
-                            int rate = Convert.ToInt32(pair[1]);
-                            req.rooms[a].avail[c].Count = rate;
+                            int count = Convert.ToInt32(pair[1]);
+                            req.rooms[roomIndex].avail[availIndex].Count = count;
                             break;
                     }
                 }
             }
             r.Close();
 
-            bool p = req.toXML();
-            if (p) g.writeInfile("report", "availability data send successfully");
+            if (req.toXML()) g.writeInfile("report", "availability data send successfully");
             else
             {
                 g.programStatus = false;
@@ -1141,13 +1135,13 @@ namespace Update247
                 {
                     return double.Parse(totalcost);
                 }
-                public Addon(string addonname, string date, string addonquantity, string price, string totalprice)
+                public Addon(string addonname, string date, string addonquantity, string price, string totalcost)
                 {
                     this.addonname = addonname;
                     this.date = date;
                     this.addonquantity = addonquantity;
                     this.price = price;
-                    this.totalcost = totalprice;
+                    this.totalcost = totalcost;
                 }
             }
         }

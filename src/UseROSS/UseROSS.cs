@@ -116,10 +116,9 @@ namespace UseROSS
 
             foreach (XmlNode x in xn)
             {
-                string n = x.Attributes["ChannelID"].Value;
+                string channelId = x.Attributes["ChannelID"].Value;
                 string name = x.Attributes["ChannelName"].Value;
-                string id = name;
-                w.WriteLine(n + ",\"" + name+"\",\"" + id+ "\"");
+                w.WriteLine(channelId + ",\"" + name+"\",\"" + name+ "\"");
             }
             w.Close();
         }
@@ -154,8 +153,8 @@ namespace UseROSS
             XmlNodeList xn = xReply.SelectNodes("//a:RoomName", xnm);
 
             // write output file
-            FileInfo inputfile = new FileInfo(output);
-            TextWriter w = inputfile.CreateText();
+            FileInfo outputFile = new FileInfo(output);
+            TextWriter w = outputFile.CreateText();
             w.WriteLine("#-hotel-id," + xReply.SelectSingleNode("//a:PropertyId", xnm).InnerText);
 
             foreach (XmlNode x in xn)
@@ -320,18 +319,17 @@ namespace UseROSS
             string ID = webServices.g.GetNextID();
             TextWriter w = null;
 
-            string Id = "";
+            string urid = "";
 
             try
             {
-                Id = x.Attributes["URID"].Value;
+                urid = x.Attributes["URID"].Value;
             }
             catch
             {
                 webServices.g.WriteLog("Get USEROSS Error extracting ID", -31, false);
                 return ("ERROR");
             }
-            string exID = Id;
 
             XmlNamespaceManager xnm = new XmlNamespaceManager(x.OwnerDocument.NameTable);
             xnm.AddNamespace("a", nameSpace);
@@ -354,31 +352,31 @@ namespace UseROSS
 
 
             StreamWriter resvLog = new StreamWriter(new FileStream(webServices.g.filepath + @"log\cm-resv.txt", FileMode.Append));
-            resvLog.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + exID + " " + statusText);
-            webServices.g.WriteLog("booking: " + exID + " " + statusText + " " + GetNode(x, "//a:BookingCreatedDate", xnm), 0, true); 
+            resvLog.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + urid + " " + statusText);
+            webServices.g.WriteLog("booking: " + urid + " " + statusText + " " + GetNode(x, "//a:BookingCreatedDate", xnm), 0, true); 
             resvLog.Write(" "+GetNode(x, "//a:BookingCreatedDate", xnm));
 
 
-            w.WriteLine("id=" + exID);
+            w.WriteLine("id=" + urid);
             if (statusText == "Cancel")
             {
                 w.WriteLine("action=cancel");
-                webServices.g.WriteLog("Cancelled booking " + ID + " ID = " + Id);
+                webServices.g.WriteLog("Cancelled booking " + ID + " ID = " + urid);
             }
             else if (statusText == "Modify")
             {
                 w.WriteLine("action=modify");
-                webServices.g.WriteLog("Modified booking " + ID + " ID = " + Id);
+                webServices.g.WriteLog("Modified booking " + ID + " ID = " + urid);
             }
             else
             {
                 w.WriteLine("action=new");
-                webServices.g.WriteLog("New booking " + ID + " ID = " + Id);
+                webServices.g.WriteLog("New booking " + ID + " ID = " + urid);
             }
             w.WriteLine("cm-get version=" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
             w.WriteLine("tx file name="+webServices.webService.xmlFile);
 
-            resvLog.Write(" "+Id);
+            resvLog.Write(" "+urid);
 
             /*
             BOOKING INFORMATION: CONTACT
@@ -415,9 +413,8 @@ namespace UseROSS
                 webServices.g.WriteLog("cm-get::USEROSS Error getting booking name", -31, false);
             }
 
-            w.WriteLine("reference=" + Id);
-            string valrovan_id = "valrovan"+ID;
-            w.WriteLine("pms reference=" + valrovan_id);
+            w.WriteLine("reference=" + urid);
+            w.WriteLine("pms reference=valrovan" + ID);
 
             w.WriteLine("booking source=" + GetNode(x, "//a:ChannelName", xnm));
             w.WriteLine("channel code=" + GetNode(x, "//a:ChannelID", xnm));
@@ -572,7 +569,7 @@ namespace UseROSS
             w.WriteLine();
 
             // the unmodified xml needs to be appended to the file
-            string cardsXML = "";
+            string reservationXml = "";
             using (StringWriter stringWriter = new StringWriter())
             {
                 using (XmlTextWriter xmlTextWriter = new XmlTextWriter(stringWriter))
@@ -581,14 +578,14 @@ namespace UseROSS
                     xmlTextWriter.Indentation = 4;
                     x.WriteContentTo(xmlTextWriter);
                 }
-                cardsXML = webServices.g.encodeCreditCardInfo(stringWriter.ToString());
+                reservationXml = webServices.g.encodeCreditCardInfo(stringWriter.ToString());
             }
 
-            w.WriteLine(cardsXML);
+            w.WriteLine(reservationXml);
             
             w.Close();
             webServices.g.UploadFile(webServices.webService.folder + @"\booking-" + ID + ".txt");
-            return (Id);
+            return (urid);
         }
 
         public XmlDocument sendROSSMessage(string strXML, string[] parameters, string returnName)
@@ -607,19 +604,19 @@ namespace UseROSS
 
 
 
-            XmlNode Err = null;
+            XmlNode responseNode = null;
             XmlNamespaceManager xnm = null;
 
             try
             {
                 xnm = new XmlNamespaceManager(xReply.NameTable);
                 xnm.AddNamespace("a", nameSpace);
-                Err = xReply.SelectSingleNode("//a:" + returnName + "RS", xnm);
+                responseNode = xReply.SelectSingleNode("//a:" + returnName + "RS", xnm);
             }
             catch (Exception) { }
 
 
-            if (Err != null)
+            if (responseNode != null)
             {
 
                 
@@ -764,7 +761,7 @@ namespace UseROSS
                             }
                             catch
                             {
-                                d = dt1 - dt1;
+                                d = TimeSpan.Zero;
                             }
                         } while (d.TotalDays == end - current);
                         end--;
@@ -859,7 +856,7 @@ namespace UseROSS
             r.username = pms_credentials[0];
             r.password = pms_credentials[1];
 
-            int room = 0, now = 0;
+            int room = 0, availIndex = 0;
 
             using (fIn)
             while (!fIn.EndOfStream)
@@ -891,8 +888,8 @@ namespace UseROSS
                             break;
 
                         case "FromDate":
-                            now = r.rooms[room].add();
-                            if (!DateTime.TryParse(q[1], out r.rooms[room].avail[now].StartDate))
+                            availIndex = r.rooms[room].add();
+                            if (!DateTime.TryParse(q[1], out r.rooms[room].avail[availIndex].StartDate))
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
@@ -902,7 +899,7 @@ namespace UseROSS
 
 
                         case "ToDate":
-                            if (!DateTime.TryParse(q[1], out r.rooms[room].avail[now].FinishDate))
+                            if (!DateTime.TryParse(q[1], out r.rooms[room].avail[availIndex].FinishDate))
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
@@ -911,19 +908,19 @@ namespace UseROSS
                             break;
 
                         case "Date":
-                             now = r.rooms[room].add();
-                            if (!DateTime.TryParse(q[1], out r.rooms[room].avail[now].StartDate))
+                             availIndex = r.rooms[room].add();
+                            if (!DateTime.TryParse(q[1], out r.rooms[room].avail[availIndex].StartDate))
                             {
                                 webServices.g.WriteLog("PUT::Bad input Date: " + q[1], -25, false);
                                 webServices.g.writeInfile("error", "PUT::Bad input Date:: " + q[1]);
                                 return 1;
                             }
-                            r.rooms[room].avail[now].FinishDate = r.rooms[room].avail[now].StartDate;
+                            r.rooms[room].avail[availIndex].FinishDate = r.rooms[room].avail[availIndex].StartDate;
                             break;
 
                         case "Count":
                             int rooms = Convert.ToInt32(q[1]);
-                            r.rooms[room].avail[now].Count = rooms;
+                            r.rooms[room].avail[availIndex].Count = rooms;
                             break;
                     }
                 }
@@ -984,9 +981,9 @@ namespace UseROSS
         }
 
 
-        private void getCreditCardDetails(string TxnRef, TextWriter stream)
+        private void getCreditCardDetails(string groupId, TextWriter w)
         {
-            if (TxnRef == "")
+            if (groupId == "")
                 return;
 
             SHA1Managed sha1 = new SHA1Managed();
@@ -1001,28 +998,27 @@ namespace UseROSS
             string fingerprint = BitConverter.ToString(sig).Replace("-", "").ToLower();
 
 
-            string xmlNode =
+            string requestXml =
             @"<?xml version=""1.0"" encoding=""UTF-8""?>";
 
-            xmlNode += "<CardRequest><Authentication>";
-            xmlNode += "<UserID>" + shared_key + "</UserID>";
-            xmlNode += "<Fingerprint>" + fingerprint + "</Fingerprint>";
-            xmlNode += "</Authentication>";
-            xmlNode += "<MessageInfo><MessageID>" + messageId + "</MessageID>";
-            xmlNode += "<MessageTimestamp>" + timestamp + "</MessageTimestamp>";
-            xmlNode += "<TimeoutValue>60</TimeoutValue>";
-            xmlNode += "<ApiVersion>1.0</ApiVersion>";
-            xmlNode += "</MessageInfo>";
+            requestXml += "<CardRequest><Authentication>";
+            requestXml += "<UserID>" + shared_key + "</UserID>";
+            requestXml += "<Fingerprint>" + fingerprint + "</Fingerprint>";
+            requestXml += "</Authentication>";
+            requestXml += "<MessageInfo><MessageID>" + messageId + "</MessageID>";
+            requestXml += "<MessageTimestamp>" + timestamp + "</MessageTimestamp>";
+            requestXml += "<TimeoutValue>60</TimeoutValue>";
+            requestXml += "<ApiVersion>1.0</ApiVersion>";
+            requestXml += "</MessageInfo>";
 
 
-            xmlNode += "<BookingId>";
-            xmlNode += "<id>" + TxnRef + "</id>";
-            xmlNode += "</BookingId></CardRequest>";
+            requestXml += "<BookingId>";
+            requestXml += "<id>" + groupId + "</id>";
+            requestXml += "</BookingId></CardRequest>";
 
 
             string result = "";
-            bool status = DbPost("", xmlNode, ref result);
-            if (!status) return;
+            if (!PostCardRequest("", requestXml, ref result)) return;
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result);
@@ -1038,14 +1034,14 @@ namespace UseROSS
                 XmlDocument decdoc = new XmlDocument();
                 decdoc.LoadXml(decoded);
 
-                stream.WriteLine("card #=" + webServices.g.encode(decdoc.SelectSingleNode("//Number").InnerText));
-                stream.WriteLine("card expiry date=" + decdoc.SelectSingleNode("//ExpiryDate").InnerText);
-                stream.WriteLine("cardholder name=" +decdoc.SelectSingleNode("//Name").InnerText);
+                w.WriteLine("card #=" + webServices.g.encode(decdoc.SelectSingleNode("//Number").InnerText));
+                w.WriteLine("card expiry date=" + decdoc.SelectSingleNode("//ExpiryDate").InnerText);
+                w.WriteLine("cardholder name=" +decdoc.SelectSingleNode("//Name").InnerText);
             }
 
         }
 
-        public bool DbPost(string postScript, string postData, ref string xmlResponse)
+        public bool PostCardRequest(string postScript, string postData, ref string xmlResponse)
         {
             string exString = "";
 
@@ -1064,12 +1060,12 @@ namespace UseROSS
                 wr.Method = "POST";
                 wr.KeepAlive = false;
 
-                byte[] poster = Encoding.UTF8.GetBytes(postData);
-                wr.ContentLength = poster.Length;
+                byte[] postBytes = Encoding.UTF8.GetBytes(postData);
+                wr.ContentLength = postBytes.Length;
                 wr.Proxy = null;
 
                 System.IO.Stream sw = wr.GetRequestStream();
-                sw.Write(poster, 0, poster.Length);
+                sw.Write(postBytes, 0, postBytes.Length);
                 sw.Close();
 
                 WebResponse wrsp = wr.GetResponse();
@@ -1105,14 +1101,14 @@ namespace UseROSS
             }
         }
 
-        static string Decrypt(string cipherText, string keyFilePath, string password)
+        static string Decrypt(string cipherText, string keyFolder, string password)
         {
 
             try
             {
-                var base64CipherText = System.Convert.FromBase64String(cipherText);
+                var cipherBytes = System.Convert.FromBase64String(cipherText);
 
-                var sr = System.IO.File.OpenText(keyFilePath + "\\private_key.pem");
+                var sr = System.IO.File.OpenText(keyFolder + "\\private_key.pem");
                 PemReader pem;
 
                 if (password == "")
@@ -1131,13 +1127,13 @@ namespace UseROSS
                 OaepEncoding eng = new OaepEncoding(new RsaEngine());
                 eng.Init(false, keys.Private);
 
-                int length = base64CipherText.Length;
+                int length = cipherBytes.Length;
                 int blockSize = eng.GetInputBlockSize();
                 List<byte> plainTextBytes = new List<byte>();
                 for (int chunkPosition = 0; chunkPosition < length; chunkPosition += blockSize)
                 {
                     int chunkSize = Math.Min(blockSize, length - chunkPosition);
-                    plainTextBytes.AddRange(eng.ProcessBlock(base64CipherText, chunkPosition, chunkSize));
+                    plainTextBytes.AddRange(eng.ProcessBlock(cipherBytes, chunkPosition, chunkSize));
                 }
 
                 string text = Encoding.UTF8.GetString(plainTextBytes.ToArray());

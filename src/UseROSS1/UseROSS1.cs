@@ -49,7 +49,7 @@ namespace UseROSS1
 
         public string xmlFile;
 
-        private Dictionary<int, roomDescription> d;
+        private Dictionary<int, roomDescription> roomDetails;
 
         private bool useReservationList = false;
 
@@ -85,16 +85,15 @@ namespace UseROSS1
 
                 string id = list[i].SelectSingleNode("channel_id").InnerText;
                 string name = list[i].SelectSingleNode("name").InnerText;
-                string name1 = name;
 
-                sw.WriteLine(id + ",\"" + name + "\",\"" + name1 + "\"");
+                sw.WriteLine(id + ",\"" + name + "\",\"" + name + "\"");
             }
             sw.Close ();
         }
 
         public Dictionary<int, roomDescription> getRoomDetails()
         {
-            Dictionary<int, roomDescription> thisD = new Dictionary<int, roomDescription>();
+            Dictionary<int, roomDescription> rooms = new Dictionary<int, roomDescription>();
             webServices.webService.Source = "USEROSS";
 
             string[] credentials = new string[2];
@@ -108,7 +107,7 @@ namespace UseROSS1
             if (r == null)
             {
                 webServices.g.WriteLog("USEROSS Error retrieving motelid", -17);
-                return thisD;
+                return rooms;
             }
             XmlNode motel = r.SelectSingleNode("//data");
 
@@ -116,24 +115,24 @@ namespace UseROSS1
             if (r == null)
             {
                 webServices.g.WriteLog("USEROSS Error retrieving room types", -17);
-                return thisD;
+                return rooms;
             }
 
             XmlNodeList list = r.SelectNodes("result/data/item");
             for (int i = 0; i < list.Count; i++)
             {
                 XmlNode n = list[i];
-                int id = int.Parse(n.SelectSingleNode("room_id").InnerText.ToString());
-                string name = n.SelectSingleNode("name").InnerText.ToString();
+                int id = int.Parse(n.SelectSingleNode("room_id").InnerText);
+                string name = n.SelectSingleNode("name").InnerText;
                 int baseNumber = id;
-                if ((n.SelectSingleNode("is_derived").InnerText.ToString() == "1"))
+                if ((n.SelectSingleNode("is_derived").InnerText == "1"))
                 {
-                    baseNumber = int.Parse(n.SelectSingleNode("derived_rooms/item/room_id").InnerText.ToString());
+                    baseNumber = int.Parse(n.SelectSingleNode("derived_rooms/item/room_id").InnerText);
                 }
-                thisD.Add(id, new roomDescription(id, name, baseNumber));
+                rooms.Add(id, new roomDescription(id, name, baseNumber));
             }
 
-            return thisD;
+            return rooms;
         }
 
         public void getRoomCodes(string output)
@@ -168,13 +167,13 @@ namespace UseROSS1
 
             FileInfo file = new FileInfo(output);
             TextWriter stream = file.CreateText();
-            stream.WriteLine("#-hotel-id," + motel.InnerText.ToString());
+            stream.WriteLine("#-hotel-id," + motel.InnerText);
 
             for (int i = 0; i < list.Count; i++)
             {
                 motel = list[i].SelectSingleNode("is_derived");
                 if (motel.InnerXml != "1")
-                    stream.WriteLine(list[i].SelectSingleNode("room_id").InnerText.ToString() + "," + list[i].SelectSingleNode("name").InnerText.ToString());
+                    stream.WriteLine(list[i].SelectSingleNode("room_id").InnerText + "," + list[i].SelectSingleNode("name").InnerText);
             }
             stream.Close();
         }
@@ -182,9 +181,9 @@ namespace UseROSS1
         public void downloadBookings()
         {
             webServices.g.WriteLog("Retrieving Rooms");
-            d = getRoomDetails();
+            roomDetails = getRoomDetails();
 
-            if (d.Count == 0 ) {
+            if (roomDetails.Count == 0 ) {
                 webServices.g.WriteLog("Error Retrieving Rooms,-17");
                 return;
             }
@@ -197,9 +196,9 @@ namespace UseROSS1
                         string btrData = "";
                         if (remoteBTR.GetBTRFirstRec(ref btrData))
                         { 
-                            int x = 0;
+                            int btrStatus = 0;
                                 useReservationList = true;
-                            while (x == 0)
+                            while (btrStatus == 0)
                             {
                                     try
                                     {
@@ -209,7 +208,7 @@ namespace UseROSS1
                                     {
                                         break;
                                     }
-                            x=remoteBTR.GetBTRNextRec(ref btrData);
+                            btrStatus=remoteBTR.GetBTRNextRec(ref btrData);
                             }
                         }
                     }
@@ -253,14 +252,14 @@ namespace UseROSS1
 
             XmlNodeList list = r.SelectNodes("//item");
             
-            SortedList<int,string> sl=new SortedList <int,string>(); 
+            SortedList<int,string> bookingIds=new SortedList <int,string>(); 
                       
             for (int i = 0; i < list.Count; i++)
             {
-                sl.Add(Convert.ToInt32(list[i].InnerText), list[i].InnerText);
+                bookingIds.Add(Convert.ToInt32(list[i].InnerText), list[i].InnerText);
             }
             webServices.g.WriteLog("USEROSS " + list.Count.ToString() + " reservations at USEROSS");
-            foreach (KeyValuePair<int, string> kvp in sl)
+            foreach (KeyValuePair<int, string> kvp in bookingIds)
             {
                 if (resv.ContainsKey(kvp.Value))
                 {
@@ -278,8 +277,7 @@ namespace UseROSS1
                     if (r2 != null)
                     {
                         xmlFile = "tx\\tx" + DateTime.Now.ToString("yyMMdd-HHmmss-fffff") + "-getDetailsInner.xml";
-                        string r111 = r2.InnerXml;
-                        File.WriteAllText(webServices.g.filepath + xmlFile, webServices.g.encodeCreditCardInfo(r111));
+                        File.WriteAllText(webServices.g.filepath + xmlFile, webServices.g.encodeCreditCardInfo(r2.InnerXml));
 
                         XmlNode x = r2.SelectSingleNode("//result");
                         string uniqueID = outputReservation(x);
@@ -320,29 +318,29 @@ namespace UseROSS1
             fileWritten = false;
 
             list = r.SelectNodes("//item");
-            sl = new SortedList<int, string>();
+            bookingIds = new SortedList<int, string>();
 
             for (int i = 0; i < list.Count; i++)
             {
-                sl.Add(Convert.ToInt32(list[i].InnerText), list[i].InnerText);
+                bookingIds.Add(Convert.ToInt32(list[i].InnerText), list[i].InnerText);
             }
 
             XmlDocument cancellations = new XmlDocument();
-            Dictionary<int, string> c1 = new Dictionary<int, string>();
+            Dictionary<int, string> savedCancellationIds = new Dictionary<int, string>();
             try
             {
                 cancellations.Load("cancellations_" + webServices.g.currentCM.ToString() + ".xml");
                 foreach (XmlNode n in cancellations.SelectNodes("//id"))
                 {
-                    c1.Add(Convert.ToInt32(n.InnerText), n.InnerText);
+                    savedCancellationIds.Add(Convert.ToInt32(n.InnerText), n.InnerText);
                 }
             }
             catch
             { }
 
-            foreach (KeyValuePair<int, string> kvp in sl)
+            foreach (KeyValuePair<int, string> kvp in bookingIds)
             {
-                if (!c1.ContainsKey(kvp.Key))
+                if (!savedCancellationIds.ContainsKey(kvp.Key))
                 {
                     useReservationList = false;
                     parameters[3] = kvp.Value;
@@ -386,14 +384,14 @@ namespace UseROSS1
 
             }
 
-            TextWriter tw1 = new StreamWriter("cancellations_" + webServices.g.currentCM.ToString() + ".xml");
-            tw1.WriteLine("<ids>");
-            foreach (KeyValuePair<int, string> kvp in sl)
+            TextWriter cancellationsWriter = new StreamWriter("cancellations_" + webServices.g.currentCM.ToString() + ".xml");
+            cancellationsWriter.WriteLine("<ids>");
+            foreach (KeyValuePair<int, string> kvp in bookingIds)
             {
-                tw1.WriteLine("<id>" + kvp.Value + "</id>");
+                cancellationsWriter.WriteLine("<id>" + kvp.Value + "</id>");
             }
-            tw1.WriteLine("</ids>");
-            tw1.Close();
+            cancellationsWriter.WriteLine("</ids>");
+            cancellationsWriter.Close();
 
             webServices.g.WriteLog("USEROSS Completed");
         }
@@ -459,10 +457,10 @@ namespace UseROSS1
             tw.WriteLine("file create date=" + DateTime.Now.ToString("yyyy-MM-dd"));
             tw.WriteLine("file create time=" + DateTime.Now.ToString("HH:mm:ss"));
 
-            StreamWriter sw1 = new StreamWriter(File.Open(webServices.g.filepath + "log\\cm-resv.txt", FileMode.Append));
-            sw1.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + uid + " " + status + " " + modify.ToString());
+            StreamWriter resvLog = new StreamWriter(File.Open(webServices.g.filepath + "log\\cm-resv.txt", FileMode.Append));
+            resvLog.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + uid + " " + status + " " + modify.ToString());
             webServices.g.WriteLog("booking: " + uid + " " + status + " " + modify.ToString() + " " + x.SelectSingleNode("//created").InnerText , 0, true);
-            sw1.Write(" " + x.SelectSingleNode("//created").InnerText);
+            resvLog.Write(" " + x.SelectSingleNode("//created").InnerText);
 
             tw.WriteLine("id=" + uid);
             if (status == "cancelled")
@@ -484,17 +482,17 @@ namespace UseROSS1
             tw.WriteLine("cm-get version=" + Assembly.GetExecutingAssembly().GetName().Version.ToString());
             tw.WriteLine("tx file name=" + webServices.webService.xmlFile);
 
-            XmlNode i2 = null;
+            XmlNode node = null;
 
-            sw1.Write(" " + uniqueID);
+            resvLog.Write(" " + uniqueID);
 
             try
             {
-                i2 = x.SelectSingleNode("//first_name");
-                tw.WriteLine("first name=" + i2.InnerText);
-                i2 = x.SelectSingleNode("//last_name");
-                tw.WriteLine("surname=" + i2.InnerText);
-                sw1.Write(" " + i2.InnerText);
+                node = x.SelectSingleNode("//first_name");
+                tw.WriteLine("first name=" + node.InnerText);
+                node = x.SelectSingleNode("//last_name");
+                tw.WriteLine("surname=" + node.InnerText);
+                resvLog.Write(" " + node.InnerText);
             }
             catch (Exception e)
             {
@@ -514,7 +512,7 @@ namespace UseROSS1
             {
                 webServices.g.WriteLog("cm-get::USEROSS Error extracting total", -33);
                 tw.Close();
-                sw1.Close();
+                resvLog.Close();
                 return "ERROR";
             }
 
@@ -522,7 +520,7 @@ namespace UseROSS1
             try
             {
                 strAddr = x.SelectSingleNode("//address").InnerText;
-                sw1.Write(" " + strAddr + " ");
+                resvLog.Write(" " + strAddr + " ");
             }
             catch (Exception e)
             {
@@ -560,15 +558,15 @@ namespace UseROSS1
                     tw.WriteLine("address 1=" + strAddr);
             }
 
-            i2 = x.SelectSingleNode("//arrival_time");
-            if (i2 != null)
-                tw.WriteLine("arrival time=" + i2.InnerText);
-            i2 = x.SelectSingleNode("//phone");
-            if (i2 != null)
-                tw.WriteLine("home phone #=" + i2.InnerText);
-            i2 = x.SelectSingleNode("//email");
-            if (i2 != null)
-                tw.WriteLine("email=" + i2.InnerText);
+            node = x.SelectSingleNode("//arrival_time");
+            if (node != null)
+                tw.WriteLine("arrival time=" + node.InnerText);
+            node = x.SelectSingleNode("//phone");
+            if (node != null)
+                tw.WriteLine("home phone #=" + node.InnerText);
+            node = x.SelectSingleNode("//email");
+            if (node != null)
+                tw.WriteLine("email=" + node.InnerText);
 
             string[] sRates = null;
             List<double> rates = new List<double>();
@@ -620,13 +618,13 @@ namespace UseROSS1
             var children = 0;
             try
             {
-                i2 = item.SelectSingleNode("adults");
-                if (i2 != null)
-                    adults += Convert.ToInt32(i2.InnerText);
+                node = item.SelectSingleNode("adults");
+                if (node != null)
+                    adults += Convert.ToInt32(node.InnerText);
 
-                i2 = item.SelectSingleNode("children");
-                if (i2 != null)
-                    children += Convert.ToInt32(i2.InnerText);
+                node = item.SelectSingleNode("children");
+                if (node != null)
+                    children += Convert.ToInt32(node.InnerText);
 
             }
             catch (Exception e)
@@ -663,7 +661,7 @@ namespace UseROSS1
                 {
                     sd = DateTime.Parse(x.SelectSingleNode("//start_date").InnerText);
                     tw.WriteLine("arrive=" + sd.ToString("yyyy-MM-dd")); //2012-05-23
-                    sw1.Write(" " + sd.ToString("yyyy-MM-dd"));
+                    resvLog.Write(" " + sd.ToString("yyyy-MM-dd"));
                 }
                 catch (Exception e)
                 {
@@ -682,15 +680,14 @@ namespace UseROSS1
                 {
                     webServices.g.WriteLog("cm-get::USEROSS Error extracting depature date", -37);
                 }
-                DateTime ofd = fd;
-                TimeSpan Difference = ofd.Subtract(osd);
+                TimeSpan Difference = fd.Subtract(osd);
                 Double days = Difference.Days;
-                Double val1 = dTot / days / roomCount;
+                Double nightlyRate = dTot / days / roomCount;
 
                 try
                 {
                     tw.WriteLine("room type=" + x.SelectSingleNode("//room_id").InnerText);
-                    tw.WriteLine("base type=" + d[int.Parse(x.SelectSingleNode("//room_id").InnerText.ToString())].baseID.ToString());
+                    tw.WriteLine("base type=" + roomDetails[int.Parse(x.SelectSingleNode("//room_id").InnerText)].baseID.ToString());
                 }
                 catch (Exception ex)
                 {
@@ -703,7 +700,7 @@ namespace UseROSS1
                     if (rates.Count > 0)
                         tw.WriteLine("rate amount " + sd.ToString("yyyy-MM-dd") + "=" + rates[irateindex].ToString());
                     else
-                        tw.WriteLine("rate amount " + sd.ToString("yyyy-MM-dd") + "=" + val1.ToString());
+                        tw.WriteLine("rate amount " + sd.ToString("yyyy-MM-dd") + "=" + nightlyRate.ToString());
                     sd = sd.AddDays(1);
                     if (irateindex + 1 < rates.Count)
                         irateindex++;
@@ -711,17 +708,17 @@ namespace UseROSS1
                 tw.WriteLine("adults=" + pRoomAdults[i].ToString());
                 tw.WriteLine("children=" + pRoomChildren[i].ToString());
             }
-            sw1.WriteLine();
-            sw1.Close();
+            resvLog.WriteLine();
+            resvLog.Close();
 
             webServices.webService.writeNotes(tw, x.SelectSingleNode("//comments").InnerText);
 
             if (x.SelectSingleNode("//payment_details/title") != null)
                 tw.WriteLine("payment method=" + x.SelectSingleNode("//payment_details/title").InnerText);
 
-            string TxnRef = x.SelectSingleNode("//group_id").InnerText;
-            if (TxnRef != "")
-                getCreditCardDetails(TxnRef, tw);
+            string groupId = x.SelectSingleNode("//group_id").InnerText;
+            if (groupId != "")
+                getCreditCardDetails(groupId, tw);
             else
             {
                 webServices.g.XMLgetValue(x, "//cc_number", tw, "card #");
@@ -768,15 +765,15 @@ namespace UseROSS1
             XmlDocument rd = new XmlDocument();
             if (returnNode != null)
             {
-                string s1 = returnNode.InnerText;
-                if (s1.Contains("&#"))
+                string returnText = returnNode.InnerText;
+                if (returnText.Contains("&#"))
                 {
-                    string encCode = s1.Substring(s1.IndexOf("&#") + 2, s1.IndexOf(';', s1.IndexOf("&#") + 2) - s1.IndexOf("&#") + 2);
-                    int semi = s1.IndexOf(';');
+                    string encCode = returnText.Substring(returnText.IndexOf("&#") + 2, returnText.IndexOf(';', returnText.IndexOf("&#") + 2) - returnText.IndexOf("&#") + 2);
+                    int semi = returnText.IndexOf(';');
                 }
-                s1 = HttpUtility.HtmlDecode(s1);
-                s1 = s1.Replace("&", "and");
-                rd.LoadXml(s1);
+                returnText = HttpUtility.HtmlDecode(returnText);
+                returnText = returnText.Replace("&", "and");
+                rd.LoadXml(returnText);
                 XmlNodeList dList1 = rd.GetElementsByTagName("error");
                 if (dList1.Count != 0)
                 {
@@ -798,7 +795,7 @@ namespace UseROSS1
                     int ii = 0;
                     while (ii < dList1.Count)
                     {
-                        webServices.g.WriteLog(webServices.webService.Source + ":: Error sending availability: USEROSS returned: " + dList1[ii].Attributes["ShortText"].Value.ToString(), -1800);
+                        webServices.g.WriteLog(webServices.webService.Source + ":: Error sending availability: USEROSS returned: " + dList1[ii].Attributes["ShortText"].Value, -1800);
 
                         return null;
                     }
@@ -885,7 +882,7 @@ namespace UseROSS1
                             }
                             catch
                             {
-                                diff = startdt - startdt;
+                                diff = TimeSpan.Zero;
                             }
                         } while (diff.TotalDays == (ed - st));
                         ed = ed - 1;
@@ -910,8 +907,7 @@ namespace UseROSS1
 
 
 
-                        UseROSS1 j = new UseROSS1();
-                        r = j.sendROSSMessage(setroomstmp, parameters, "setAllotmentsReturn");
+                        r = new UseROSS1().sendROSSMessage(setroomstmp, parameters, "setAllotmentsReturn");
 
                         if (r == null)
                             return null;
@@ -991,9 +987,9 @@ namespace UseROSS1
 
             int roomIndex = 0;
             int availIndex = 0;
-            string sourceStark;
-            string[] otainodes;
-            string[] otaattr;
+            string line;
+            string[] fields;
+            string[] pair;
 
             DateTime sat = System.DateTime.Today;
             DateTime sud = System.DateTime.Today;
@@ -1001,15 +997,15 @@ namespace UseROSS1
             using (sr)
             while (!(sr.EndOfStream))
             {
-                sourceStark = sr.ReadLine();
-                otainodes = sourceStark.Split(new char[] { ',' });
+                line = sr.ReadLine();
+                fields = line.Split(new char[] { ',' });
 
-                for (int i = 0; i <= otainodes.GetUpperBound(0); i++)
+                for (int i = 0; i <= fields.GetUpperBound(0); i++)
                 {
-                    otaattr = otainodes[i].Split(new char[] { '=' });
-                    if (otaattr.GetUpperBound(0) > 0)
-                        otaattr[1] = otaattr[1].Trim(new char[] { '"', ' ' });
-                    switch (otaattr[0])
+                    pair = fields[i].Split(new char[] { '=' });
+                    if (pair.GetUpperBound(0) > 0)
+                        pair[1] = pair[1].Trim(new char[] { '"', ' ' });
+                    switch (pair[0])
                     {
 
                         case "RoomTypeCount":
@@ -1021,7 +1017,7 @@ namespace UseROSS1
                         case "RoomTypeID":
                             {
                                 roomIndex = req.roomCount;
-                                req.roomadd(otaattr[1]);
+                                req.roomadd(pair[1]);
                                 break;
                             }
 
@@ -1044,10 +1040,10 @@ namespace UseROSS1
                             {
                                 availIndex = req.rooms[roomIndex].add();
 
-                                if (!System.DateTime.TryParse(otaattr[1], out req.rooms[roomIndex].avail[availIndex].StartDate))
+                                if (!System.DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].StartDate))
                                 {
-                                    webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
-                                    webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
+                                    webServices.g.WriteLog("PUT::Bad input Date: " + pair[1], -25);
+                                    webServices.g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
                                     return 1;
                                 }
                                 break;
@@ -1055,10 +1051,10 @@ namespace UseROSS1
 
                         case "ToDate":
                             {
-                                if (!System.DateTime.TryParse(otaattr[1], out req.rooms[roomIndex].avail[availIndex].FinishDate))
+                                if (!System.DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].FinishDate))
                                 {
-                                    webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
-                                    webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
+                                    webServices.g.WriteLog("PUT::Bad input Date: " + pair[1], -25);
+                                    webServices.g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
                                     return 1;
                                 }
                                 break;
@@ -1068,10 +1064,10 @@ namespace UseROSS1
                             {
                                 availIndex = req.rooms[roomIndex].add();
 
-                                if (!System.DateTime.TryParse(otaattr[1], out req.rooms[roomIndex].avail[availIndex].StartDate))
+                                if (!System.DateTime.TryParse(pair[1], out req.rooms[roomIndex].avail[availIndex].StartDate))
                                 {
-                                    webServices.g.WriteLog("PUT::Bad input Date: " + otaattr[1], -25);
-                                    webServices.g.writeInfile("error", "PUT::Bad input Date:: " + otaattr[1]);
+                                    webServices.g.WriteLog("PUT::Bad input Date: " + pair[1], -25);
+                                    webServices.g.writeInfile("error", "PUT::Bad input Date:: " + pair[1]);
                                     return 1;
                                 }
 
@@ -1082,7 +1078,7 @@ namespace UseROSS1
 
                         case "Count":
                             {
-                                int Avail = Convert.ToInt32(otaattr[1]);
+                                int Avail = Convert.ToInt32(pair[1]);
                                 req.rooms[roomIndex].avail[availIndex].Count = Avail;
                                 break;
                             }
@@ -1247,9 +1243,9 @@ namespace UseROSS1
             }
         }
 		
-		private void getCreditCardDetails(string TxnRef, TextWriter stream)
+		private void getCreditCardDetails(string groupId, TextWriter stream)
         {
-            if (TxnRef == "") return;
+            if (groupId == "") return;
             SHA1Managed sha1 = new SHA1Managed();
 
             string username = "CARD_USER_ID";
@@ -1276,11 +1272,11 @@ namespace UseROSS1
             postData += "</MessageInfo>";
 
             postData += "<BookingId>";
-            postData += "<id>" + TxnRef + "</id>";
+            postData += "<id>" + groupId + "</id>";
             postData += "</BookingId></CardRequest>";
 
             string strResp = "";
-            bool isSuccess = DbPost("", postData, ref strResp);
+            bool isSuccess = PostCardRequest("", postData, ref strResp);
             if (!isSuccess) return;
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(strResp);
@@ -1292,13 +1288,13 @@ namespace UseROSS1
                 string card = Decrypt(encryptedCardDetails, ".\\", "KEY_PASSWORD");
                 if (card == null) return;
 
-                XmlDocument doc2 = new XmlDocument();
+                XmlDocument cardDoc = new XmlDocument();
                 card = card.Replace("&", "&amp;");
-                doc2.LoadXml(card);
+                cardDoc.LoadXml(card);
 
-                stream.WriteLine("card #=" + webServices.g.encode(doc2.SelectSingleNode("//Number").InnerText));
-                stream.WriteLine("card expiry date=" + webServices.g.encode(doc2.SelectSingleNode("//ExpiryDate").InnerText));
-                stream.WriteLine("cardholder name=" + webServices.g.encode(doc2.SelectSingleNode("//Name").InnerText));
+                stream.WriteLine("card #=" + webServices.g.encode(cardDoc.SelectSingleNode("//Number").InnerText));
+                stream.WriteLine("card expiry date=" + webServices.g.encode(cardDoc.SelectSingleNode("//ExpiryDate").InnerText));
+                stream.WriteLine("cardholder name=" + webServices.g.encode(cardDoc.SelectSingleNode("//Name").InnerText));
             }
         }
 
@@ -1312,12 +1308,12 @@ namespace UseROSS1
             return BitConverter.ToInt32(buffer, 0) & int.MaxValue;
         }
 
-        private static string Decrypt(string cipherText, string keyFilePath, string password)
+        private static string Decrypt(string cipherText, string keyFolder, string password)
         {
             try
             {
                 byte[] cipherbytes = Convert.FromBase64String(cipherText);
-                StreamReader reader = File.OpenText(keyFilePath + "\\private_key.pem");
+                StreamReader reader = File.OpenText(keyFolder + "\\private_key.pem");
                 PemReader pemReader;
                 if (password == "")
                 {
@@ -1371,7 +1367,7 @@ namespace UseROSS1
             }
         }
 
-        public bool DbPost(string postScript, string postData, ref string xmlResponse)
+        public bool PostCardRequest(string postScript, string postData, ref string xmlResponse)
         {
             string errorMsg = "";
             try

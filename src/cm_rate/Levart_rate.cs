@@ -18,28 +18,28 @@ namespace cm_rate
 
             string mypass = Common.CM_G.decode(d["getpw"]);
 
-            string encoding = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
-            encoding += "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.opentravel.org/OTA/2003/05 https://secure.levartdistributionsystems.com.au/html/schema/OTA/2015B/OTA_HotelRateAmountNotifRQ.xsd\" Version=\"1.0\" > ";
+            string requestXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
+            requestXml += "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.opentravel.org/OTA/2003/05 https://secure.levartdistributionsystems.com.au/html/schema/OTA/2015B/OTA_HotelRateAmountNotifRQ.xsd\" Version=\"1.0\" > ";
 
 
             // The hotel code and hotel name attributes both take d["getid"], the same value passed
             // below as the login id.
-            encoding = encoding + "<RateAmountMessages  HotelCode=\"" + d["getid"] + "\" HotelName= \"" + d["getid"] + "\" > ";
-            encoding = encoding + "<RateAmountMessage> \n<StatusApplicationControl  InvTypeCode=\"" + room + "\" /> \n<Rates> \n";
+            requestXml = requestXml + "<RateAmountMessages  HotelCode=\"" + d["getid"] + "\" HotelName= \"" + d["getid"] + "\" > ";
+            requestXml = requestXml + "<RateAmountMessage> \n<StatusApplicationControl  InvTypeCode=\"" + room + "\" /> \n<Rates> \n";
 
             for( int i=0;i<rooms.days.Count;i++)
             {
-                encoding = encoding+"<Rate Start=\"" + rooms.days[i].start_date + "\" End=\"" + rooms.days[i].finish_date + "\" > \n    <BaseByGuestAmts> \n        <BaseByGuestAmt AmountAfterTax=\"" + rooms.days[i].rate.ToString() + "\" >         </BaseByGuestAmt> \n    </BaseByGuestAmts> \n </Rate> \n";
+                requestXml = requestXml+"<Rate Start=\"" + rooms.days[i].start_date + "\" End=\"" + rooms.days[i].finish_date + "\" > \n    <BaseByGuestAmts> \n        <BaseByGuestAmt AmountAfterTax=\"" + rooms.days[i].rate.ToString() + "\" >         </BaseByGuestAmt> \n    </BaseByGuestAmts> \n </Rate> \n";
 
             }
 
-            encoding += "</Rates> \n</RateAmountMessage> \n";
+            requestXml += "</Rates> \n</RateAmountMessage> \n";
 
-            encoding += "</RateAmountMessages></OTA_HotelRateAmountNotifRQ>";
+            requestXml += "</RateAmountMessages></OTA_HotelRateAmountNotifRQ>";
 
             // d must contain getid, getpw, putep and cm; a missing key throws to the caller rather
             // than returning 1.
-            System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(encoding, d["getid"], mypass, d["putep"], "put", d["cm"].ToUpper());
+            System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(requestXml, d["getid"], mypass, d["putep"], "put", d["cm"].ToUpper());
 
             if ( returnXml==null)
                 return 1;

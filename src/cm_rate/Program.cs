@@ -367,7 +367,7 @@ namespace cm_rate
                 }
 
                 // The old style needs a file argument; without one nothing is sent.
-                if ((object)availabilityfile == null)
+                if (availabilityfile == null)
                 {
                     g.WriteLog("Missing rate filename", -15);
                     return;

@@ -17,7 +17,7 @@ namespace cm_rate
 
                 string mypass = Common.CM_G.decode(d["getpw"]);
                 // The TimeStamp attribute is taken from the local clock when the body is built.
-                string encoding = "<THS_RateAmountNotifRQ>" +
+                string requestXml = "<THS_RateAmountNotifRQ>" +
                     "   <Authentication>" +
                     "       <Username>" + System.Security.SecurityElement.Escape(d["getid"]) + "</Username>" +
                     "       <Password>" + System.Security.SecurityElement.Escape(mypass) + "</Password>" +
@@ -33,13 +33,13 @@ namespace cm_rate
                // Rate elements even when they touch.
                foreach(Days oD in rooms.days)
                     {
-                    encoding = encoding+"<Rate Start=\"" + oD.start_date + "\" End=\"" + oD.finish_date + "\" >" +
+                    requestXml = requestXml+"<Rate Start=\"" + oD.start_date + "\" End=\"" + oD.finish_date + "\" >" +
                     "      <BaseByGuestAmt AmountAfterTax=\"" + oD.rate.ToString() + "\"  ></BaseByGuestAmt>" +
                       "</Rate>";
                     } 
 
 
-               encoding += "             </Rates>" +
+               requestXml += "             </Rates>" +
                     "           </RateAmountMessage>" +
                     "       </RateAmountMessages>" +
                     "     </OTA_HotelRateAmountNotifRQ>" +
@@ -47,7 +47,7 @@ namespace cm_rate
 
                 // d must hold getid, getpw, hotel and cm; a missing key throws to the caller
                 // instead of returning 1.
-                System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(encoding, d["getid"], d["getpw"], d.ContainsKey("rateep") ? d["rateep"] : "https://secure.staah.net/common-cgi/valrovan/Rate.pl", "rate", d["cm"].ToUpper());
+                System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(requestXml, d["getid"], d["getpw"], d.ContainsKey("rateep") ? d["rateep"] : "https://secure.staah.net/common-cgi/valrovan/Rate.pl", "rate", d["cm"].ToUpper());
 
                 if (returnXml == null)
                     return 1;

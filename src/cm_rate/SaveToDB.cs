@@ -41,7 +41,7 @@ namespace cm_rate
                         // '='. An empty value becomes "0", and a part without exactly one '=' is
                         // logged and dropped.
                         string[] cmds = line.Split('|');
-                        Dictionary<string, string> o = new Dictionary<string, string>();
+                        Dictionary<string, string> values = new Dictionary<string, string>();
                         foreach (string s in cmds)
                         {
                             if (s != "")
@@ -52,20 +52,20 @@ namespace cm_rate
                                     // A key repeated within one line makes Add throw, which ends
                                     // the loop in the catch below before Commit.
                                     if (cmd[1]=="")
-                                        o.Add(cmd[0], "0");
+                                        values.Add(cmd[0], "0");
                                     else // we make rates zero if they are not specifiec.
-                                        o.Add(cmd[0], cmd[1]);
+                                        values.Add(cmd[0], cmd[1]);
                                 }
                                 else
                                     CM_G.WriteLog("SaveToDB.Save Cannot process command " + s +" from file " + Filename,-100);
                             }
                         }
 
-                        if (!o.ContainsKey("cm") ||
-                            !o.ContainsKey("type") ||
-                            !o.ContainsKey("date") ||
-                            !o.ContainsKey("rate") || 
-                            (!o.ContainsKey("rate plan")  && !o.ContainsKey("type")))
+                        if (!values.ContainsKey("cm") ||
+                            !values.ContainsKey("type") ||
+                            !values.ContainsKey("date") ||
+                            !values.ContainsKey("rate") || 
+                            (!values.ContainsKey("rate plan")  && !values.ContainsKey("type")))
                         {
                             CM_G.WriteLog("SaveToDB.Save Cannot process line " + line + " from file " + Filename, -100);
                             continue;
@@ -73,27 +73,27 @@ namespace cm_rate
 
 
                         // When rate plan is absent, type's value is copied into it.
-                        if (!o.ContainsKey("rate plan"))
-                            o.Add("rate plan", o["type"]);
+                        if (!values.ContainsKey("rate plan"))
+                            values.Add("rate plan", values["type"]);
 
                         // Optional fields get their defaults here: min stay becomes 1, and single
                         // and the extra rates become 0.
-                        if (!o.ContainsKey("min stay"))
-                            o.Add("min stay", "1");
+                        if (!values.ContainsKey("min stay"))
+                            values.Add("min stay", "1");
 
-                        if (!o.ContainsKey("single"))
-                            o.Add("single", "0");
+                        if (!values.ContainsKey("single"))
+                            values.Add("single", "0");
 
-                        if (!o.ContainsKey("extra adult"))
-                            o.Add("extra adult", "0");
+                        if (!values.ContainsKey("extra adult"))
+                            values.Add("extra adult", "0");
 
-                        if (!o.ContainsKey("extra child"))
-                            o.Add("extra child", "0");
+                        if (!values.ContainsKey("extra child"))
+                            values.Add("extra child", "0");
 
                         // Every value goes through Quote. replace into on the key cm, room, day
                         // overwrites an existing row for that room and day, resetting uploaded to
                         // 0 and, through its default, changedate.
-                        string insQuery = "replace into rates(token,cm,room,day,rate_plan,rate,single,extra_adult,extra_child,min_stay,uploaded) values(" + Quote(token) + "," + Quote(o["cm"]) + "," + Quote(o["type"]) + "," + Quote(o["date"]) + "," + Quote(o["rate plan"]) + "," + Quote(o["rate"]) + "," + Quote(o["single"]) + "," + Quote(o["extra adult"]) + "," + Quote(o["extra child"]) + "," + Quote(o["min stay"]) + ",0)";
+                        string insQuery = "replace into rates(token,cm,room,day,rate_plan,rate,single,extra_adult,extra_child,min_stay,uploaded) values(" + Quote(token) + "," + Quote(values["cm"]) + "," + Quote(values["type"]) + "," + Quote(values["date"]) + "," + Quote(values["rate plan"]) + "," + Quote(values["rate"]) + "," + Quote(values["single"]) + "," + Quote(values["extra adult"]) + "," + Quote(values["extra child"]) + "," + Quote(values["min stay"]) + ",0)";
                         db.ExecNonQuery(insQuery);
                     }
                 }

@@ -50,10 +50,10 @@ namespace cm_rate
             sm_req.password = credentials[1];
             sm_req.HotelCode = webServices.g.getConfigValue("hotel");
 
-            // roomCounter and roomDate carry across lines: each field applies to the most recently
+            // roomIndex and availIndex carry across lines: each field applies to the most recently
             // added room type and period, wherever the line breaks fall.
-            int roomDate=0;
-            int roomCounter=0;
+            int availIndex=0;
+            int roomIndex=0;
             string line;
             string[] fields;
             string[] pair;
@@ -73,7 +73,7 @@ namespace cm_rate
                 {
                     pair = fields[i].Split('=');
                     // Double quotes and spaces are stripped from both ends of the value only.
-                    if (pair.GetUpperBound(0) > 0) pair[1] = pair[1].Trim(new char[] { '"', ' ' }); ;
+                    if (pair.GetUpperBound(0) > 0) pair[1] = pair[1].Trim(new char[] { '"', ' ' });
                     switch (pair[0])
                     {
                         case "Hotel Id":
@@ -86,8 +86,8 @@ namespace cm_rate
                         case "RoomTypeID":
                             // Read before roomadd increments roomCount, so it indexes the room
                             // type just added.
-                            roomCounter = sm_req.roomCount;
-                            roomTypes room = sm_req.roomadd(pair[1]);
+                            roomIndex = sm_req.roomCount;
+                            sm_req.roomadd(pair[1]);
                             break;
                         case "RateCount":
                             break;
@@ -96,22 +96,22 @@ namespace cm_rate
                         case "FromDate":
                             // FromDate opens a new period that ToDate then closes; Date opens a
                             // one-day period. A later Rate overwrites the current period's rate.
-                            roomDate = sm_req.rooms[roomCounter].add();
-                            sm_req.rooms[roomCounter].avail[roomDate].StartDate = Convert.ToDateTime(pair[1]);
+                            availIndex = sm_req.rooms[roomIndex].add();
+                            sm_req.rooms[roomIndex].avail[availIndex].StartDate = Convert.ToDateTime(pair[1]);
                             break;
                         case "ToDate":
-                            sm_req.rooms[roomCounter].avail[roomDate].FinishDate = Convert.ToDateTime(pair[1]);
+                            sm_req.rooms[roomIndex].avail[availIndex].FinishDate = Convert.ToDateTime(pair[1]);
                             break;
                         case "Date":
-                            roomDate = sm_req.rooms[roomCounter].add();
-                            sm_req.rooms[roomCounter].avail[roomDate].StartDate = Convert.ToDateTime(pair[1]);
-                            sm_req.rooms[roomCounter].avail[roomDate].FinishDate = Convert.ToDateTime(pair[1]);
+                            availIndex = sm_req.rooms[roomIndex].add();
+                            sm_req.rooms[roomIndex].avail[availIndex].StartDate = Convert.ToDateTime(pair[1]);
+                            sm_req.rooms[roomIndex].avail[availIndex].FinishDate = Convert.ToDateTime(pair[1]);
                             break;
                         case "Rate":
                             double temp = Convert.ToDouble(pair[1]);
                              
                             
-                            sm_req.rooms[roomCounter].avail[roomDate].Rate = temp;
+                            sm_req.rooms[roomIndex].avail[availIndex].Rate = temp;
 
                             break;
                     }

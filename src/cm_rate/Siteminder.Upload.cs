@@ -22,12 +22,12 @@ namespace cm_rate
 
                 string mypass = Common.CM_G.decode(d["getpw"]);
 
-            string encoding = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + System.Security.SecurityElement.Escape(d["getid"]) + "</wsse:Username>  <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + System.Security.SecurityElement.Escape(mypass) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> ";
+            string requestXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + System.Security.SecurityElement.Escape(d["getid"]) + "</wsse:Username>  <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + System.Security.SecurityElement.Escape(mypass) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> ";
             // EchoToken joins the upload token and the room, so token 123456 and room DBL give
             // 123456-DBL.
-            encoding = encoding + "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" EchoToken=\"" + Upload_rates.token + "-" + room + "\" Version=\"1.0\" TimeStamp=\"2005-08-01T09:30:47-05:00\">";
+            requestXml = requestXml + "<OTA_HotelRateAmountNotifRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" EchoToken=\"" + Upload_rates.token + "-" + room + "\" Version=\"1.0\" TimeStamp=\"2005-08-01T09:30:47-05:00\">";
 
-            encoding = encoding + @"     <POS> 
+            requestXml = requestXml + @"     <POS> 
        <Source> 
          <RequestorID Type=""22"" ID=""REQUESTOR_ID_PLACEHOLDER"" > 
           </RequestorID> 
@@ -37,20 +37,20 @@ namespace cm_rate
 
             // The hotel code comes from d["hotel"], while the login uses d["getid"], so d must
             // hold both along with getpw, putep and cm.
-            encoding = encoding + "<RateAmountMessages HotelCode=\"" + d["hotel"] + "\">";
-            encoding = encoding + "<RateAmountMessage> \n<StatusApplicationControl  InvTypeCode=\"" + room + "\" /> \n<Rates> \n";
+            requestXml = requestXml + "<RateAmountMessages HotelCode=\"" + d["hotel"] + "\">";
+            requestXml = requestXml + "<RateAmountMessage> \n<StatusApplicationControl  InvTypeCode=\"" + room + "\" /> \n<Rates> \n";
 
             for( int i=0;i<rooms.days.Count;i++)
             {
-                encoding = encoding+"<Rate Start=\"" + rooms.days[i].start_date + "\" End=\"" + rooms.days[i].finish_date + "\" Mon=\"1\" Tue=\"1\" Weds=\"1\" Thur=\"1\" Fri=\"1\" Sat=\"1\" Sun=\"1\" CurrencyCode=\"AUD\"> \n    <BaseByGuestAmts> \n        <BaseByGuestAmt AmountAfterTax=\"" + rooms.days[i].rate.ToString() + "\" >         </BaseByGuestAmt> \n    </BaseByGuestAmts> \n </Rate> \n";
+                requestXml = requestXml+"<Rate Start=\"" + rooms.days[i].start_date + "\" End=\"" + rooms.days[i].finish_date + "\" Mon=\"1\" Tue=\"1\" Weds=\"1\" Thur=\"1\" Fri=\"1\" Sat=\"1\" Sun=\"1\" CurrencyCode=\"AUD\"> \n    <BaseByGuestAmts> \n        <BaseByGuestAmt AmountAfterTax=\"" + rooms.days[i].rate.ToString() + "\" >         </BaseByGuestAmt> \n    </BaseByGuestAmts> \n </Rate> \n";
 
             }
 
-            encoding += "</Rates> \n</RateAmountMessage> \n";
+            requestXml += "</Rates> \n</RateAmountMessage> \n";
 
-            encoding += "</RateAmountMessages></OTA_HotelRateAmountNotifRQ></soap:Body></soap:Envelope>";
+            requestXml += "</RateAmountMessages></OTA_HotelRateAmountNotifRQ></soap:Body></soap:Envelope>";
 
-            System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(encoding, d["getid"], mypass, d["putep"], "put", d["cm"].ToUpper());
+            System.Xml.XmlDocument returnXml = Library.WebServiceNew.Request(requestXml, d["getid"], mypass, d["putep"], "put", d["cm"].ToUpper());
 
             if ( returnXml==null)
                 return 1;

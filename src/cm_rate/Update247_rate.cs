@@ -21,7 +21,7 @@ namespace cm_rate
             {
 
 
-                string encoding =
+                string requestXml =
                     "<setrate> \n" +
                     "   <usertoken> \n" +
                     "      <pmsid>PMS_ID_PLACEHOLDER</pmsid> \n" +
@@ -33,26 +33,26 @@ namespace cm_rate
 
                 for (int i = 0; i < rooms.days.Count; i++)
                 {
-                    encoding = encoding + "<rate> \n<roomtypeid>" + room + "</roomtypeid>                 \n";
-                    encoding = encoding + "<ratedate>" + rooms.days[i].start_date + "</ratedate>    \n";
+                    requestXml = requestXml + "<rate> \n<roomtypeid>" + room + "</roomtypeid>                 \n";
+                    requestXml = requestXml + "<ratedate>" + rooms.days[i].start_date + "</ratedate>    \n";
                     // rateenddate is added only when finish_date differs from start_date, so a
                     // single-day range sends ratedate alone.
                     if (rooms.days[i].start_date.CompareTo(rooms.days[i].finish_date) != 0)
-                        encoding = encoding + "<rateenddate>" + rooms.days[i].finish_date + "</rateenddate>    \n";
-                    encoding = encoding + "<roomrate>" + rooms.days[i].rate.ToString() + "</roomrate>  \n" +
+                        requestXml = requestXml + "<rateenddate>" + rooms.days[i].finish_date + "</rateenddate>    \n";
+                    requestXml = requestXml + "<roomrate>" + rooms.days[i].rate.ToString() + "</roomrate>  \n" +
                                         "<minimumnightstay>" + rooms.days[i].minstay.ToString() + "</minimumnightstay>        \n" +
                                         "</rate> \n";
 
 
                 }
 
-                encoding += "</setrate>";
+                requestXml += "</setrate>";
 
 
                 // The endpoint is d["getep"] with set_rate.php appended directly, so getep must
                 // already end with a separator.
-                XmlDocument fltsXml = Library.WebServiceNew.Request(encoding, d["getid"], d["getpw"], d["getep"] + "set_rate.php", "rate", d["cm"].ToUpper());
-                if (fltsXml == null)
+                XmlDocument replyXml = Library.WebServiceNew.Request(requestXml, d["getid"], d["getpw"], d["getep"] + "set_rate.php", "rate", d["cm"].ToUpper());
+                if (replyXml == null)
                 {
                     Common.CM_G.WriteLog("UPDATE247 Error setting rates " + room, -17);
                     return 1;
@@ -62,7 +62,7 @@ namespace cm_rate
                 x = new XmlSerializer(typeof(response));
                 // The reply is read again from its OuterXml so that XmlSerializer can bind it to
                 // response by element name.
-                reader = XmlReader.Create(new StringReader(fltsXml.OuterXml));
+                reader = XmlReader.Create(new StringReader(replyXml.OuterXml));
                 response resp = (response)x.Deserialize(reader);
                 if (resp.status == "failed")
                 {

@@ -72,7 +72,7 @@ namespace valrovan24
             try
             {
                 var client = new RestClient(ApiBase() + "authentication/setup");
-                client.Timeout = -1;
+                client.Timeout = System.Threading.Timeout.Infinite;
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "application/json");
                 request.AddHeader("deviceName", "test");
@@ -215,7 +215,7 @@ namespace valrovan24
         //identify the time of expiry of the token
 
             var client = new RestClient(ApiBase() + "authentication/token");
-            client.Timeout = -1;
+            client.Timeout = System.Threading.Timeout.Infinite;
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "application/json");
             request.AddHeader("refreshToken", refreshToken);
@@ -286,10 +286,10 @@ namespace valrovan24
                 lastDate = DateTime.Now.AddDays(-4).ToString("yyyy-MM-dd HH:mm:ss");
             }
             // The status parameter repeats once for each booking state to be included.
-            string tmp = ApiBase() + "bookings?&includeInfoItems=true&includeStripeCharges=true&status=confirmed&status=request&status=new&status=cancelled&status=black&modifiedFrom=" + lastDate;
+            string bookingsUrl = ApiBase() + "bookings?&includeInfoItems=true&includeStripeCharges=true&status=confirmed&status=request&status=new&status=cancelled&status=black&modifiedFrom=" + lastDate;
 
-            var client = new RestClient(tmp);
-            client.Timeout = -1;
+            var client = new RestClient(bookingsUrl);
+            client.Timeout = System.Threading.Timeout.Infinite;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", authToken);
             request.AddHeader("accept", "application/json");
@@ -306,7 +306,7 @@ namespace valrovan24
             // the first page's.
             for (int page = 2; reservations.pages != null && reservations.pages.nextPageExists; page++)
             {
-                Reservations next = JsonConvert.DeserializeObject<Reservations>(new RestClient(tmp + "&page=" + page).Execute(request).Content, settings);
+                Reservations next = JsonConvert.DeserializeObject<Reservations>(new RestClient(bookingsUrl + "&page=" + page).Execute(request).Content, settings);
                 reservations.data.AddRange(next.data);
                 reservations.count += next.count;
                 reservations.pages = next.pages;
@@ -333,7 +333,7 @@ namespace valrovan24
             string authToken = AuthToken("get");
 
             var client = new RestClient(ApiBase() + "inventory/calendar");
-            client.Timeout = -1;
+            client.Timeout = System.Threading.Timeout.Infinite;
             var request = new RestRequest(Method.POST);
             request.AddHeader("token", authToken);
             request.AddHeader("accept", "application/json");
@@ -428,10 +428,10 @@ namespace valrovan24
 
             // Confirmed is only a starting value, since x.status replaces it even when null; only
             // the exact value cancelled selects the cancel action below.
-            string resv = "Confirmed";
+            string status = "Confirmed";
             try
             {
-                resv = x.status;
+                status = x.status;
             }
             catch
             {
@@ -470,7 +470,7 @@ namespace valrovan24
             // booking time, ID, surname and arrival) and is ended by WriteLine near the end.
             StreamWriter wr = new StreamWriter(File.Open(CM_G.path + @"log\cm-resv.txt", FileMode.Append));
             using Stream resvStream = wr.BaseStream;
-            wr.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + bookingRef + " " + resv + " ");
+            wr.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + bookingRef + " " + status + " ");
             wr.Write(" " + x.bookingTime);
             if (x.bookingTime.CompareTo(lastDate) > 0)
                 lastDate = x.bookingTime;
@@ -494,7 +494,7 @@ namespace valrovan24
             d.Add("valrovan", valrovanNumber);
             d.Add("bookingid", bookingRef);
 
-            if (resv == "cancelled")
+            if (status == "cancelled")
             {
                 tw.WriteLine("action=cancel");
                 d.Add("action", "cancel");
@@ -520,7 +520,7 @@ namespace valrovan24
             }
 
             string tmp = null;
-            double tmp_amount = 0;
+            double totalPrice = 0;
 
             try
             {
@@ -550,13 +550,13 @@ namespace valrovan24
                 CM_G.WriteLog("cm-get::VALROVAN24 Error getting booking name", -31, false);
             }
 
-            tmp_amount = 0;
+            totalPrice = 0;
             try
             {
                 tw.WriteLine("total=" + x.price.ToString());
-                // tmp_amount holds the price for the whole stay, which is split into nightly rates
+                // totalPrice holds the price for the whole stay, which is split into nightly rates
                 // further down.
-                tmp_amount = x.price;
+                totalPrice = x.price;
             }
             catch (Exception e)
             {
@@ -607,10 +607,10 @@ namespace valrovan24
             // The stay length is counted in whole days between the two parsed dates.
             TimeSpan ts = departDate.Subtract(arrivalDate);
 
-            double numDays = (double)ts.Days;
+            double numDays = ts.Days;
             // The nightly rate is the total split across nights and rooms; for example, price 600
             // over 3 nights and 2 rooms gives 100.
-            double rate = tmp_amount / (double)numDays / (double)x.roomQty;
+            double rate = totalPrice / numDays / x.roomQty;
 
             // Writes one line per night, from arrival up to but not including departure, so a
             // three-night stay writes three lines. When arrival equals departure, no rate lines
@@ -650,11 +650,11 @@ namespace valrovan24
 
             foreach(Library.Days day in rooms.days)
             {
-                Calendar c2 = new Calendar();
-                c2.from = day.start_date;
-                c2.to = day.finish_date;
-                c2.numAvail = day.availability;
-                c.calendar.Add(c2);
+                Calendar range = new Calendar();
+                range.from = day.start_date;
+                range.to = day.finish_date;
+                range.numAvail = day.availability;
+                c.calendar.Add(range);
             }
 
             cs.Add(c);

@@ -29,7 +29,7 @@ namespace webServices
         [DllImport(@"valrovan102.DLL", CharSet = CharSet.Ansi)]
         private static extern IntPtr encode(IntPtr cleartext);
         [DllImport("valrovan102.DLL", EntryPoint = "decode", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        private static extern System.IntPtr decode(IntPtr cleartext);
+        private static extern System.IntPtr decode(IntPtr encoded);
 
 
         private static bool checkFile(string filename)
@@ -42,25 +42,25 @@ namespace webServices
 
                     string host = @"portal.vendor.example";
 
-                    WebClient proxy = new System.Net.WebClient();
+                    WebClient client = new System.Net.WebClient();
 
                     Uri uri = new Uri("https://portal.vendor.example");
-                    Uri proxyUri = proxy.Proxy.GetProxy(uri);
+                    Uri proxyUri = client.Proxy.GetProxy(uri);
                     if (proxyUri.Host != "portal.vendor.example")
                     {
 
-                        proxy.Proxy = new System.Net.WebProxy(proxyUri, true);
-                        proxy.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                        client.Proxy = new System.Net.WebProxy(proxyUri, true);
+                        client.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
                     }
 
                     if (File.Exists(filename)) File.Delete(filename);
 
-                    string foldername = filename;
-                    if (filename.EndsWith("exe")) foldername = filename.Replace("exe", "txt");
+                    string remoteName = filename;
+                    if (filename.EndsWith("exe")) remoteName = filename.Replace("exe", "txt");
 
 
-                    proxy.DownloadFile("https://" + host + "/services/download.php?download_file=" + foldername, filename);
+                    client.DownloadFile("https://" + host + "/services/download.php?download_file=" + remoteName, filename);
 
 
                     FileInfo newfile = new FileInfo(filename);
@@ -103,9 +103,9 @@ namespace webServices
                     try
                     {
                         ProcessStartInfo PortalInfo = new ProcessStartInfo("valrovan-watch.exe");
-                        Process ValrovanPortal = Process.Start(PortalInfo);
+                        Process watch = Process.Start(PortalInfo);
                         System.Threading.Thread.Sleep(5000);
-                        if (ValrovanPortal.HasExited) restart = true;
+                        if (watch.HasExited) restart = true;
                     }
                     catch (Exception ex)
                     {
@@ -142,11 +142,11 @@ namespace webServices
                     line = line.TrimStart();
                     if (!line.StartsWith(";"))
                     {
-                        string[] sections = line.Split(new []  { '=' });
-                        if (sections[0].Trim() == "/[MAGIC_LOGICAL_NAMES]valrovan")
+                        string[] parts = line.Split(new []  { '=' });
+                        if (parts[0].Trim() == "/[MAGIC_LOGICAL_NAMES]valrovan")
                         {
                             reader.Close();
-                            string home = sections[1].Trim().Replace("\\\\","\\");
+                            string home = parts[1].Trim().Replace("\\\\","\\");
                             if (!home.EndsWith("\\")) home += "\\";
                             return home;
                             
@@ -185,16 +185,16 @@ namespace webServices
 
                 writer = new StreamWriter(File.Open(filepath + "log.tmp", FileMode.Create));
                 reader = new StreamReader(File.Open(Filename, FileMode.Open));
-                int toltallines = 0;
+                int totalLines = 0;
                 int removed = 0;
 
-                bool firstline = false;
+                bool pastCutOff = false;
 
                 while (!reader.EndOfStream)
                 {
-                    toltallines++;
+                    totalLines++;
                     string line = reader.ReadLine();
-                    if (firstline)
+                    if (pastCutOff)
                     {
                         if (line.Trim().Length != 0)
                             writer.WriteLine(line);
@@ -212,7 +212,7 @@ namespace webServices
                             {
                                 if (caldate > DateCutOff)
                                 {
-                                    firstline = true;
+                                    pastCutOff = true;
                                     writer.WriteLine(line);
                                 }
                                 else
@@ -226,7 +226,7 @@ namespace webServices
                 reader.Close();
                 writer.Close();
 
-                if (firstline)
+                if (pastCutOff)
                 {
                     File.Delete(Filename);
                     File.Move(filepath + "log.tmp", Filename);
@@ -324,10 +324,10 @@ namespace webServices
             {
 
                 DateTime logdatetime = DateTime.Now;
-                string md = logdatetime.ToString("yyyy-MM-dd HH:mm:ss");
-                string message1 = message;
-                if (message1.Length > 240) message1 = message1.Substring(0, 240);
-                string msg = md + " " + webService.process + "! [" + ErrorLevel.ToString() + "] " + message1;
+                string stamp = logdatetime.ToString("yyyy-MM-dd HH:mm:ss");
+                string shortMessage = message;
+                if (shortMessage.Length > 240) shortMessage = shortMessage.Substring(0, 240);
+                string msg = stamp + " " + webService.process + "! [" + ErrorLevel.ToString() + "] " + shortMessage;
                 lastrun = new StreamWriter(File.Open(filepath + "log\\" + webService.process + "-last.txt", FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
                 writer = new StreamWriter(File.Open(filepath + "log\\" + webService.logFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
                
@@ -370,7 +370,7 @@ namespace webServices
                             if (webService.process == "cm-put")  poster.postfile(webService.availabilityfile, (string)sitedata["site name"], false);
 
                            
-                                ValrovanUtilities.setConfigValue("LastError", md);
+                                ValrovanUtilities.setConfigValue("LastError", stamp);
                             poster.postfile(filepath + "log\\" + webService.logFileName, (string)sitedata["site name"], false);
                         }
                     }
@@ -390,7 +390,7 @@ namespace webServices
                     logdatetime = logdatetime.AddHours(-1);
                     if (logdatetime.CompareTo(LastDateTime) > 0)
                     {
-                        ValrovanUtilities.setConfigValue("LastError", md);
+                        ValrovanUtilities.setConfigValue("LastError", stamp);
                     }
                 }
 
@@ -434,23 +434,23 @@ namespace webServices
         public static string checkMD5(string filename)
         {
 
-            StreamReader reader1 = new StreamReader(filename);
+            StreamReader reader = new StreamReader(filename);
             if (File.Exists(@"tmp\crc.tmp")) File.Delete(@"tmp\crc.tmp");
 
-            StreamWriter writer1 = new StreamWriter(@"tmp\crc.tmp");
-            while (!reader1.EndOfStream)
+            StreamWriter writer = new StreamWriter(@"tmp\crc.tmp");
+            while (!reader.EndOfStream)
             {
-                string line1 = reader1.ReadLine();
-                string[] sections1 = line1.Split(new[] { '=' });
-                if ((sections1[0] != "file create date") & (sections1[0] != "file create time") & (sections1[0] != "tx file name") & (sections1[0] != "pms reference"))
+                string line = reader.ReadLine();
+                string[] parts = line.Split(new[] { '=' });
+                if ((parts[0] != "file create date") & (parts[0] != "file create time") & (parts[0] != "tx file name") & (parts[0] != "pms reference"))
                 {
 
-                    writer1.WriteLine(line1);
+                    writer.WriteLine(line);
                 }
 
             }
-            writer1.Close();
-            reader1.Close();
+            writer.Close();
+            reader.Close();
 
             using (var md5 = MD5.Create())
             {
@@ -667,10 +667,10 @@ namespace webServices
                             string pw = cmIni[currentCM][Field];
                             IntPtr h = Marshal.StringToHGlobalAnsi(pw);
                             IntPtr p = decode(h);
-                            string landlordPassword = Marshal.PtrToStringAnsi(p);
+                            string decoded = Marshal.PtrToStringAnsi(p);
                             Marshal.FreeHGlobal(h);
 
-                            return landlordPassword;
+                            return decoded;
                         }
                         else
                         {
@@ -702,13 +702,13 @@ namespace webServices
             view.Sort = "FieldName";
             view1.Sort = "FieldName";
 
-            string[] findselect = { Field };
-            int rowno = view.Find(findselect);
+            string[] key = { Field };
+            int rowno = view.Find(key);
             if (rowno != -1)
                 retstr = view[rowno]["FieldValue"].ToString();
             else
             {
-                rowno = view1.Find(findselect);
+                rowno = view1.Find(key);
                 if (rowno != -1)
                     retstr = view1[rowno]["FieldValue"].ToString();
                 else
@@ -756,8 +756,7 @@ namespace webServices
 
             if (Field == "getpw")
             {
-                TripleDESStringEncryptor e3 = new TripleDESStringEncryptor();
-                fieldValue = e3.EncryptString(Value);
+                fieldValue = new TripleDESStringEncryptor().EncryptString(Value);
             }
             else if (Field == "pmsid")
             {
@@ -771,8 +770,8 @@ namespace webServices
                 System.Data.DataTable dt = ds.Tables["settings"];
                 System.Data.DataView view = new System.Data.DataView(dt);
                 view.Sort = "fieldName";
-                string[] findselect = { Field };
-                int rowno = view.Find(findselect);
+                string[] key = { Field };
+                int rowno = view.Find(key);
 
                 if (rowno != -1)
                 {
@@ -795,9 +794,9 @@ namespace webServices
 
                     dt.AcceptChanges();
                 }
-                bool writeresult = false;
+                bool done = false;
                 int tries = 0;
-                while (!writeresult)
+                while (!done)
                 {
 
                     try
@@ -806,7 +805,7 @@ namespace webServices
                         // reading it at the same moment never finds it half written.
                         ds.WriteXml(filepath + Config + ".tmp");
                         File.Replace(filepath + Config + ".tmp", filepath + Config, null);
-                        writeresult = true;
+                        done = true;
                     }
                     catch (Exception exerr)
                     {
@@ -816,7 +815,7 @@ namespace webServices
                         if (tries > 10)
                         {
                             WriteLog("failed after 10 reties " + exerr.Message, -6, false);
-                            writeresult = true;
+                            done = true;
                         }
                     }
                 }
@@ -839,7 +838,7 @@ namespace webServices
             inLine += Status.PadRight(10, ' ').Substring(0, 10);
             inLine += Message.Length.ToString("000       ");
             string hdr = " ";
-            for (int hola = 0; hola < 39; hola++) hdr += " ";
+            for (int i = 0; i < 39; i++) hdr += " ";
             hdr.PadRight(40, ' ');
             inLine += hdr;
 
@@ -860,8 +859,8 @@ namespace webServices
         public static bool ProcessRunning(string name)
         {
             
-            Process[] pname = Process.GetProcessesByName(name);
-            if (pname.Length == 0)
+            Process[] processes = Process.GetProcessesByName(name);
+            if (processes.Length == 0)
                 return false;
             else
                 return true;
@@ -885,7 +884,7 @@ namespace webServices
             }
         }
 
-        internal static int cleanOldProcesses(int v)
+        internal static int cleanOldProcesses(int maxAgeSeconds)
         {
             
             try
@@ -898,7 +897,7 @@ namespace webServices
                 foreach (Process process in procs)
                 {
                     TimeSpan diff = DateTime.Now.Subtract( process.StartTime);
-                    if (diff.TotalSeconds > v)
+                    if (diff.TotalSeconds > maxAgeSeconds)
                     { 
                         process.Kill();
                         removed++;
@@ -918,7 +917,7 @@ namespace webServices
         {
             StreamReader reader = null;
             string filename = filepath + @"External\valrovan-site-id.txt";
-            if (!File.Exists(filepath + @"External\valrovan-site-id.txt")) filename = @".\valrovan-site-id.txt";
+            if (!File.Exists(filename)) filename = @".\valrovan-site-id.txt";
             try
             {
 
@@ -926,8 +925,8 @@ namespace webServices
                 while (!reader.EndOfStream)
                 {
                     string line = reader.ReadLine();
-                    string[] sections = line.Split(new[] { '=' });
-                    if (sections.Length > 1) sitedata.Add(sections[0].Trim(), sections[1].Trim());
+                    string[] parts = line.Split(new[] { '=' });
+                    if (parts.Length > 1) sitedata.Add(parts[0].Trim(), parts[1].Trim());
                 }
                 reader.Close();
                 sitedata.Add("terminal", System.Environment.MachineName);
@@ -1004,26 +1003,26 @@ namespace webServices
                 if (Install == "1")
                 {
                     // Version SZ = e.g., 2.0.50727.4016
-                    string Version = Convert.ToString(ParentKey.GetValue("Version"));
+                    string versionText = Convert.ToString(ParentKey.GetValue("Version"));
 
 
 
-                    if (string.IsNullOrEmpty(Version))
+                    if (string.IsNullOrEmpty(versionText))
                     {
                         // No 'Version' -- use entry name
                         if (SubVersionName.StartsWith("v"))
-                            Version = SubVersionName.Substring(1, 3);
+                            versionText = SubVersionName.Substring(1, 3);
                         else
-                            Version = SubVersionName.Substring(0, 3);
+                            versionText = SubVersionName.Substring(0, 3);
 
                     }
                     else
                     {
 
-                        Version = Version.Substring(0, 3);
+                        versionText = versionText.Substring(0, 3);
 
                     }
-                    Version CurrVersion = new Version(Version);
+                    Version CurrVersion = new Version(versionText);
                   
                         if (!versions.Contains(CurrVersion)) versions.Add(CurrVersion);
                     
@@ -1096,7 +1095,7 @@ namespace webServices
             s.WorkingDirectory = getExecutablePath();
             try
             {
-                Process xk = Process.Start(s);
+                Process.Start(s);
 
             }
             catch
