@@ -178,13 +178,8 @@ namespace webServices
         {
             string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
             if (Source.ToUpper() != "SITEMINDER") return xml + body;
-            return xml + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + SecurityElementEscape(username) + "</wsse:Username>  <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + SecurityElementEscape(password) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> "
+            return xml + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"> <soap:Header> <wsse:Security soap:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"> <wsse:UsernameToken> <wsse:Username>" + System.Security.SecurityElement.Escape(username) + "</wsse:Username>  <wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + System.Security.SecurityElement.Escape(password) + "</wsse:Password> </wsse:UsernameToken> </wsse:Security> </soap:Header> <soap:Body> "
                 + body + "</soap:Body></soap:Envelope>";
-        }
-
-        private static string SecurityElementEscape(string value)
-        {
-            return System.Security.SecurityElement.Escape(value ?? "");
         }
 
         /// <summary>
@@ -194,7 +189,7 @@ namespace webServices
         {
             string body = "<OTA_ReadRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" Version=\"1.0\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\">"
                 + "<POS><Source><RequestorID Type=\"22\" ID=\"VALROVAN\"/></Source></POS>"
-                + "<ReadRequests><HotelReadRequest HotelCode=\"" + SecurityElementEscape(hotel) + "\">"
+                + "<ReadRequests><HotelReadRequest HotelCode=\"" + System.Security.SecurityElement.Escape(hotel) + "\">"
                 + "<SelectionCriteria SelectionType=\"Undelivered\"/>"
                 + "</HotelReadRequest></ReadRequests></OTA_ReadRQ>";
             return request(wrap(body, username, password), username, password, url, "get");
@@ -248,7 +243,7 @@ namespace webServices
                 string[] cred = g.getCredentials();
                 string body = "<OTA_NotifReportRQ xmlns=\"http://www.opentravel.org/OTA/2003/05\" Version=\"1.0\" TimeStamp=\"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\"><Success/><NotifDetails><HotelNotifReport><HotelReservations>";
                 foreach (string[] ids in written)
-                    body += "<HotelReservation ResStatus=\"" + ids[1] + "\"><UniqueID Type=\"14\" ID=\"" + SecurityElementEscape(ids[0]) + "\"/><ResGlobalInfo><HotelReservationIDs><HotelReservationID ResID_Type=\"10\" ResID_Value=\"" + ids[2] + "\"/></HotelReservationIDs></ResGlobalInfo></HotelReservation>";
+                    body += "<HotelReservation ResStatus=\"" + ids[1] + "\"><UniqueID Type=\"14\" ID=\"" + System.Security.SecurityElement.Escape(ids[0]) + "\"/><ResGlobalInfo><HotelReservationIDs><HotelReservationID ResID_Type=\"10\" ResID_Value=\"" + ids[2] + "\"/></HotelReservationIDs></ResGlobalInfo></HotelReservation>";
                 body += "</HotelReservations></HotelNotifReport></NotifDetails></OTA_NotifReportRQ>";
                 XmlDocument ack = request(wrap(body, cred[0], cred[1]), cred[0], cred[1], g.getConfigValue("getep"), "notif");
                 XmlNodeList bad = ack.GetElementsByTagName("Error");
